@@ -1,0 +1,10 @@
+using UnityEngine;
+
+/// <summary>
+/// Empty placeholder type.
+/// </summary>
+public class ParallaxedImage
+{
+    public ParallaxedImage() {
+    }
+}

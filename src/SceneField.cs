@@ -1,0 +1,32 @@
+using System;
+using System.Xml;
+using System.Collections.Generic;
+
+public class SceneField : StateContainer {
+    public static Icon ICON = null;
+    /// <summary>
+    /// The XML element name differs from the class name.
+    /// </summary>
+    public const string ELEMENT_NAME = "SceneLayerField";
+    
+    //
+    //  Imports
+    //
+
+    public override bool _ImportAttributes(Dictionary<string, string> attributes) {
+        bool worked = base._ImportAttributes(attributes);
+        return worked;
+    }
+
+    public override bool _Import(XmlTextReader reader) {
+        bool worked = base._Import(reader);
+        return worked;
+    }
+
+    //
+    // These methods override ProjectComponent.
+    // 
+    public override string Type() {
+        return ELEMENT_NAME;
+    }
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace _PointerInputDevice
+{
+    /// <summary>
+    /// Shares the CLICK and CIRCLE names with Gesture.
+    /// </summary>
+    public enum ButtonActivationMethod {
+        CLICK, CIRCLE
+    }
+}
