@@ -1009,7 +1009,8 @@ public class CardViewerPanel : JPanel {
     public enum HotspotDisplayMode {
         CENTER,
         BORDER,
-        HIGHLIGHT
+        HIGHLIGHT,
+        COLOR
     }
 
     /// <summary>

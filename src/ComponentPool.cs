@@ -45,6 +45,64 @@ public class ComponentPool<T> where T : Behaviour
 		return result;
 	}
 
+	/// <summary>
+	/// Ends a frame: entries not handed out since the last reset are hidden, and the next Get starts
+	/// again from the first entry.
+	/// </summary>
+	public void Reset()
+	{
+		for (int i = this.m_poolIndex; i < this.m_poolTop; i++)
+		{
+			if (this.m_pool[i] != null)
+			{
+				this.m_pool[i].gameObject.SetActive(false);
+			}
+		}
+		this.m_poolIndex = 0;
+	}
+
+	public void Cleanup(Transform owner)
+	{
+		this.Cleanup(owner, owner);
+	}
+
+	/// <summary>
+	/// Before the owners are destroyed, every entry goes hidden to the shared pool; entries parented
+	/// under either owner are first taken out from under it so that they survive. Entries the shared
+	/// pool has no room for are destroyed.
+	/// </summary>
+	public void Cleanup(Transform owner, Transform otherOwner)
+	{
+		for (int i = 0; i < this.m_poolTop; i++)
+		{
+			T t = this.m_pool[i];
+			this.m_pool[i] = default(T);
+			if (t == null)
+			{
+				continue;
+			}
+			for (Transform parent = t.transform.parent; parent != null; parent = parent.parent)
+			{
+				if (parent == owner || parent == otherOwner)
+				{
+					t.transform.SetParent(null, false);
+					break;
+				}
+			}
+			t.gameObject.SetActive(false);
+			if (ComponentPool<T>.s_poolIndex < ComponentPool<T>.s_pool.Length)
+			{
+				ComponentPool<T>.s_pool[ComponentPool<T>.s_poolIndex++] = t;
+			}
+			else
+			{
+				Object.Destroy(t.gameObject);
+			}
+		}
+		this.m_poolIndex = 0;
+		this.m_poolTop = 0;
+	}
+
 	private static T GetGlobal()
 	{
 		T result;

@@ -507,7 +507,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
             m_pointerInputDevice.addListener(m_pointerInputListener);
 
             // Set the hotspot display mode appropriate for the input device
-            m_hotspotDisplayMode = (pointerInputDevice.getButtonActivationGesture() == PatchworkInputDevice.ButtonActivationGesture.SINGLE_CLICK)
+            m_hotspotDisplayMode = (pointerInputDevice.getButtonActivationGesture() == _PointerInputDevice.Gesture.CLICK)
                 ? CardViewerPanel.HotspotDisplayMode.COLOR : CardViewerPanel.HotspotDisplayMode.BORDER;
             foreach (CardViewer cardViewer in m_cardViewers.Values)
             {
@@ -874,9 +874,9 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
         return m_cardViewers[card];
     }
 
-    public IEnumerable getCardViewers()
+    public List<CardViewer> getCardViewers()
     {
-        return m_cardViewers.Values;
+        return new List<CardViewer>(m_cardViewers.Values);
     }
 
     public bool isOnGrid(Card card)

@@ -24,7 +24,8 @@ public class LocationTransition : ProjectComponent {
         RIGHT_BUTTON,
         UP_BUTTON,
         DOWN_BUTTON,
-        RING
+        RING,
+        AUTO
     };
 
     /// <summary>

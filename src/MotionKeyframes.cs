@@ -68,6 +68,14 @@ public partial class MotionKeyframes : ProjectComponent
 		public const int ELAPSED_FRACTION = 3;
 	}
 
+	/// <summary>
+	/// The values a graphic takes from keyframes, as channel numbers; SHAPE_ORIGIN has no channel.
+	/// </summary>
+	public enum ValueType
+	{
+		TRANSLATION = Channel.POSITION, ROTATION = Channel.ROTATION, SCALE = Channel.SCALE, ANIM_TIME = Channel.ELAPSED_FRACTION, SHAPE_ORIGIN
+	}
+
 
 	private string m_animationNodeName;
 	private InputMode m_inputMode;
@@ -469,6 +477,11 @@ public partial class MotionKeyframes : ProjectComponent
 		int lastIndex = animationNodeName.LastIndexOf(KF_NODE_SUFFIX);
 		string prefix = animationNodeName.Substring(0, lastIndex);
 		return prefix + PIVOT_NODE_SUFFIX;
+	}
+
+	public void getValueForFrame(double frame, int channel, out Vector3 result)
+	{
+		result = getValueForFrame(frame, getKeyframeMap(channel), getInterpolator(channel));
 	}
 
 	private Vector3 getValueForFrame(double frame, CheapSortedList valuesByKeyframe, Interpolator<Vector3> interpolator)

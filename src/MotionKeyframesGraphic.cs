@@ -660,6 +660,16 @@ public class MotionKeyframesGraphic : LocationLayerGraphic {
         return globalToNormal(globalPoint, ref result, m_normalAxis);
     }
 
+    /// <summary>
+    /// Re-expresses a point so that z lies along the normal axis and x, y along the two axes of
+    /// the plane it faces.
+    /// </summary>
+    private Vector3 globalToNormal(Vector3 globalPoint, ref Vector3 result, GeometricAxis normalAxis) {
+        result = new Vector3((float) globalPoint.getComponent(getVirtualXAxis(normalAxis)),
+            (float) globalPoint.getComponent(getVirtualYAxis(normalAxis)), (float) globalPoint.getComponent(normalAxis));
+        return result;
+    }
+
     private GeometricAxis getVirtualYAxis(GeometricAxis normalAxis) {
         switch (normalAxis) {
             case GeometricAxis.X: return GeometricAxis.Z;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-using CompassDirection = CompassLayerOwner.CompassDirection;
 
 /// <summary>
 /// Compass needle that swings toward the card at the tracked location and reports which of eight

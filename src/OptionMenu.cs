@@ -1,4 +1,3 @@
-using Splicers.Book.Spread.GridViewer.Panel;
 using System;
 using UnityEngine;
 using UnityEngine.UI;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Xml;
 using UnityEngine;
 
-using Cardamom.Collections;
 
 /// <summary>
 /// One timed slot in a play list: plays a sub-range of a referenced graphic after an optional

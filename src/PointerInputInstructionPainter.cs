@@ -107,7 +107,7 @@ public abstract class PointerInputInstructionPainter
 				}
 				break;
 			case InstructionPhase.INTERMISSION:
-				if (m_gridViewer.getStoryPhase() != _StoryPhase.CONNECTIONS_INITIAL
+				if (m_gridViewer.getStoryPhase() != GridViewerPanel.StoryPhase.PROLOGUE
 				    && getCardCount() > 0) {
 					nextPhase = InstructionPhase.DRAG_INSTRUCTIONS;
 					this.m_alpha = 0;

@@ -60,13 +60,13 @@ public abstract class SimulationClockAnimation : _Animation
 		return m_isLoop;
 	}
 
-	public void start() {
+	public virtual void start() {
 		m_isRunning = true;
 		m_startMillis = -1;
 		fireStarted();
 	}
 
-	public void stop() {
+	public virtual void stop() {
 		m_isRunning = false;
 		fireStopped();
 	}

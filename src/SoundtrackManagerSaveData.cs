@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using CommonUtils;
 
 /// <summary>
 /// Saved game data for the Soundtrack Manager.  Does NOT extend the IGlimmerData interface because we do not want to show

@@ -120,6 +120,16 @@ public partial struct Transform3D
 		m_matrix = other.m_matrix.inverse;
 	}
 
+	/// <summary>
+	/// The scale along each axis: the lengths of the matrix's first three columns.
+	/// </summary>
+	public void getScale(out Vector3 scale)
+	{
+		scale = new Vector3(new Vector3(m_matrix[0, 0], m_matrix[1, 0], m_matrix[2, 0]).magnitude,
+			new Vector3(m_matrix[0, 1], m_matrix[1, 1], m_matrix[2, 1]).magnitude,
+			new Vector3(m_matrix[0, 2], m_matrix[1, 2], m_matrix[2, 2]).magnitude);
+	}
+
 	public double getScale()
 	{
 		Vector3 scale;

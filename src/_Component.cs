@@ -251,6 +251,62 @@ public class _Component
         return false;
     }
 
+    /// <summary>
+    /// Vectors are written "x,y" and "x,y,z", colours "r,g,b" or "r,g,b,a" (0..1), rectangles
+    /// "x,y,width,height", grid coords "row,col" as GridCoords.encode writes them, and transforms
+    /// as 16 comma-separated floats in row-major order. A missing rectangle, coords or transform
+    /// reads as INVALID; a missing vector or colour as zero.
+    /// </summary>
+    public static bool GetAttribute(Dictionary<string, string> attributes, string name, out Vector2 value)
+    {
+        string str;
+        bool found = GetAttribute(attributes, name, out str);
+        value = found ? XMLVector2.FromString(str) : Vector2.zero;
+        return found;
+    }
+
+    public static bool GetAttribute(Dictionary<string, string> attributes, string name, out Vector3 value)
+    {
+        string str;
+        bool found = GetAttribute(attributes, name, out str);
+        value = found ? XMLVector3.FromString(str) : Vector3.zero;
+        return found;
+    }
+
+    public static bool GetAttribute(Dictionary<string, string> attributes, string name, out Color value)
+    {
+        string str;
+        bool found = GetAttribute(attributes, name, out str);
+        float[] rgba = found ? StringArrayTo<float>.Convert(str.Split(','), float.Parse) : new float[] { 0, 0, 0, 0 };
+        value = new Color(rgba[0], rgba[1], rgba[2], rgba.Length > 3 ? rgba[3] : 1f);
+        return found;
+    }
+
+    public static bool GetAttribute(Dictionary<string, string> attributes, string name, out Rectangle4d value)
+    {
+        string str;
+        bool found = GetAttribute(attributes, name, out str);
+        double[] xywh = found ? StringArrayTo<double>.Convert(str.Split(','), double.Parse) : null;
+        value = found ? new Rectangle4d(xywh[0], xywh[1], xywh[2], xywh[3]) : Rectangle4d.INVALID;
+        return found;
+    }
+
+    public static bool GetAttribute(Dictionary<string, string> attributes, string name, out GridCoords value)
+    {
+        string str;
+        bool found = GetAttribute(attributes, name, out str);
+        value = found ? new GridCoords(str) : GridCoords.INVALID;
+        return found;
+    }
+
+    public static bool GetAttribute(Dictionary<string, string> attributes, string name, out Transform3D value)
+    {
+        string str;
+        bool found = GetAttribute(attributes, name, out str);
+        value = found ? new Transform3D(StringArrayTo<float>.Convert(str.Split(','), float.Parse)) : Transform3D.INVALID;
+        return found;
+    }
+
 
 	public bool ImportAttributes (XmlTextReader reader)
     {

@@ -1,0 +1,143 @@
+// Stand-in for part of the Unity engine, written for this project: colours (Color with float
+// channels 0..1, Color32 with byte channels 0..255).
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+  public struct Color : IEquatable<Color>, IFormattable
+  {
+    public float r;
+    public float g;
+    public float b;
+    public float a;
+
+    public Color(float r, float g, float b, float a)
+    {
+      this.r = r;
+      this.g = g;
+      this.b = b;
+      this.a = a;
+    }
+
+    public Color(float r, float g, float b) : this(r, g, b, 1f) { }
+
+    public static Color red { get { return new Color(1, 0, 0, 1); } }
+    public static Color green { get { return new Color(0, 1, 0, 1); } }
+    public static Color blue { get { return new Color(0, 0, 1, 1); } }
+    public static Color white { get { return new Color(1, 1, 1, 1); } }
+    public static Color black { get { return new Color(0, 0, 0, 1); } }
+    public static Color yellow { get { return new Color(1, 0.92156863f, 0.015686275f, 1); } }
+    public static Color cyan { get { return new Color(0, 1, 1, 1); } }
+    public static Color magenta { get { return new Color(1, 0, 1, 1); } }
+    public static Color gray { get { return new Color(0.5f, 0.5f, 0.5f, 1); } }
+    public static Color grey { get { return new Color(0.5f, 0.5f, 0.5f, 1); } }
+    public static Color clear { get { return new Color(0, 0, 0, 0); } }
+
+    public float this[int index]
+    {
+      get
+      {
+        switch (index)
+        {
+          case 0: return r;
+          case 1: return g;
+          case 2: return b;
+          case 3: return a;
+          default: throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!");
+        }
+      }
+      set
+      {
+        switch (index)
+        {
+          case 0: r = value; break;
+          case 1: g = value; break;
+          case 2: b = value; break;
+          case 3: a = value; break;
+          default: throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!");
+        }
+      }
+    }
+
+    public static Color Lerp(Color a, Color b, float t)
+    {
+      return LerpUnclamped(a, b, Mathf.Clamp01(t));
+    }
+
+    public static Color LerpUnclamped(Color a, Color b, float t)
+    {
+      return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+    }
+
+    public static Color operator +(Color a, Color b) { return new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a); }
+    public static Color operator -(Color a, Color b) { return new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a); }
+    public static Color operator *(Color a, Color b) { return new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a); }
+    public static Color operator *(Color a, float d) { return new Color(a.r * d, a.g * d, a.b * d, a.a * d); }
+    public static Color operator *(float d, Color a) { return new Color(a.r * d, a.g * d, a.b * d, a.a * d); }
+    public static Color operator /(Color a, float d) { return new Color(a.r / d, a.g / d, a.b / d, a.a / d); }
+
+    // Approximate, as the engine compares colours as 4D vectors.
+    public static bool operator ==(Color lhs, Color rhs) { return (Vector4)lhs == (Vector4)rhs; }
+    public static bool operator !=(Color lhs, Color rhs) { return !(lhs == rhs); }
+
+    public static implicit operator Vector4(Color c) { return new Vector4(c.r, c.g, c.b, c.a); }
+    public static implicit operator Color(Vector4 v) { return new Color(v.x, v.y, v.z, v.w); }
+
+    public override bool Equals(object other) { return other is Color && Equals((Color)other); }
+    public bool Equals(Color other) { return r == other.r && g == other.g && b == other.b && a == other.a; }
+    public override int GetHashCode() { return ((Vector4)this).GetHashCode(); }
+
+    public override string ToString() { return ToString(null, null); }
+    public string ToString(string format) { return ToString(format, null); }
+
+    public string ToString(string format, IFormatProvider formatProvider)
+    {
+      if (string.IsNullOrEmpty(format))
+        format = "F3";
+      if (formatProvider == null)
+        formatProvider = CultureInfo.InvariantCulture;
+      return "RGBA(" + r.ToString(format, formatProvider) + ", " + g.ToString(format, formatProvider) + ", "
+        + b.ToString(format, formatProvider) + ", " + a.ToString(format, formatProvider) + ")";
+    }
+  }
+
+  public struct Color32 : IEquatable<Color32>, IFormattable
+  {
+    public byte r;
+    public byte g;
+    public byte b;
+    public byte a;
+
+    public Color32(byte r, byte g, byte b, byte a)
+    {
+      this.r = r;
+      this.g = g;
+      this.b = b;
+      this.a = a;
+    }
+
+    static byte toByte(float f)
+    {
+      return (byte)Math.Round(Mathf.Clamp01(f) * 255f);
+    }
+
+    public static implicit operator Color32(Color c) { return new Color32(toByte(c.r), toByte(c.g), toByte(c.b), toByte(c.a)); }
+    public static implicit operator Color(Color32 c) { return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f); }
+
+    public override bool Equals(object other) { return other is Color32 && Equals((Color32)other); }
+    public bool Equals(Color32 other) { return r == other.r && g == other.g && b == other.b && a == other.a; }
+    public override int GetHashCode() { return (r << 24) | (g << 16) | (b << 8) | a; }
+
+    public override string ToString() { return ToString(null, null); }
+    public string ToString(string format) { return ToString(format, null); }
+
+    public string ToString(string format, IFormatProvider formatProvider)
+    {
+      if (formatProvider == null)
+        formatProvider = CultureInfo.InvariantCulture;
+      return "RGBA(" + r.ToString(format, formatProvider) + ", " + g.ToString(format, formatProvider) + ", "
+        + b.ToString(format, formatProvider) + ", " + a.ToString(format, formatProvider) + ")";
+    }
+  }
+}

@@ -1,0 +1,15 @@
+// Stand-in for part of the Unity engine, written for this project: a screen resolution.
+namespace UnityEngine
+{
+  public struct Resolution
+  {
+    public int width { get; set; }
+    public int height { get; set; }
+    public int refreshRate { get; set; }
+
+    public override string ToString()
+    {
+      return width + " x " + height + " @ " + refreshRate + "Hz";
+    }
+  }
+}

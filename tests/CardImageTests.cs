@@ -1,0 +1,110 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Xml;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+// What a card draws: the pooled image records, the layered image and sprite sheet forms the
+// project and the animations are written in, and the shapes the border and grid painters draw.
+[Collection("Game")]
+public class CardImageTests
+{
+  [Fact]
+  public void PooledRecordsComeBackClearedAfterAResetAndOthersAreNotRecycled()
+  {
+    ActiveGraphicImage.CanGet(true);
+    ActiveGraphicImage.ResetPool();
+    ActiveGraphicImage first = ActiveGraphicImage.Get();
+    first.m_alpha = 0.25f;
+    first.m_matrix = Matrix4x4.TRS(new Vector3(5, 5, 0), Quaternion.identity, Vector3.one);
+    first.m_children = ActiveGraphicImage.GetList();
+    first.m_children.Add(ActiveGraphicImage.s_dummy);
+    List<ActiveGraphicImage> firstList = first.m_children;
+
+    ActiveGraphicImage.ResetPool();
+    ActiveGraphicImage again = ActiveGraphicImage.Get();
+    Assert.Same(first, again);
+    Assert.Equal(1f, again.m_alpha);
+    Assert.Equal(Matrix4x4.identity, again.m_matrix);
+    Assert.Null(again.m_children);
+    Assert.Same(firstList, ActiveGraphicImage.GetList());
+    Assert.Empty(firstList);
+
+    // Outside the drawing window a record is the caller's own.
+    ActiveGraphicImage.CanGet(false);
+    ActiveGraphicImage kept = ActiveGraphicImage.Get();
+    ActiveGraphicImage.ResetPool();
+    ActiveGraphicImage.CanGet(true);
+    Assert.NotSame(kept, ActiveGraphicImage.Get());
+    ActiveGraphicImage.CanGet(false);
+    Assert.True(ActiveGraphicImage.s_dummy.dummy);
+  }
+
+  static bool ImportLayeredImage(string xml, out LayeredImage image)
+  {
+    image = new LayeredImage();
+    using (XmlTextReader reader = new XmlTextReader(new StringReader(xml)))
+    {
+      reader.MoveToContent();
+      return image.Import(reader);
+    }
+  }
+
+  [Fact]
+  public void ALayeredImageReadsItsLayersAndRejectsALayerWithoutTexture()
+  {
+    LayeredImage image;
+    Assert.True(ImportLayeredImage("<LayeredImage><layer texture=\"cards\\location.png\"/><layer texture=\"cards\\layer.png\"/></LayeredImage>", out image));
+    Assert.False(image.IsReallyEmpty());
+    Assert.True(ImportLayeredImage("<LayeredImage></LayeredImage>", out image));
+    Assert.True(image.IsReallyEmpty());
+    Assert.False(ImportLayeredImage("<LayeredImage><layer/></LayeredImage>", out image));
+    Assert.False(ImportLayeredImage("<LayeredImage><frame texture=\"a\"/></LayeredImage>", out image));
+  }
+
+  [Fact]
+  public void ASpriteSheetCountsFramesFromZeroUntilOneIsMissing()
+  {
+    SpriteSheet sheet = SpriteSheet.loadSprite(new TextAsset("# spin\nframe.0=cards\\spin_0.png\n\n frame.1 = cards\\spin_1.png\nframe.3=cards\\spin_3.png\n"), "animations", "spin");
+    Assert.Equal(2, sheet.getFrameCount());
+    Assert.Null(SpriteSheet.loadSprite(new TextAsset("# no frames\nfps=12\n"), "animations", "none"));
+  }
+
+  static List<Vector3> Positions(VertexHelper vbo)
+  {
+    List<Vector3> result = new List<Vector3>();
+    UIVertex vertex = UIVertex.simpleVert;
+    for (int i = 0; i < vbo.currentVertCount; i++)
+    {
+      vbo.PopulateUIVertex(ref vertex, i);
+      result.Add(vertex.position);
+    }
+    return result;
+  }
+
+  [Fact]
+  public void LinesGrowTowardTheirOffsetAndOutlinesStayInsideTheirRect()
+  {
+    VertexHelper vbo = new VertexHelper();
+    VBOUtil.DrawLine(vbo, new Vector2(0, 10), new Vector2(20, 10), Color.white, new Vector2(0, -2));
+    Assert.Equal(4, vbo.currentVertCount);
+    Assert.Equal(6, vbo.currentIndexCount);
+    foreach (Vector3 p in Positions(vbo))
+    {
+      Assert.InRange(p.y, 8f, 10f);
+    }
+
+    vbo.Clear();
+    VBOUtil.DrawRect(vbo, 10, 20, 30, 40, Color.white, 2f);
+    List<Vector3> outline = Positions(vbo);
+    Assert.Equal(16, outline.Count);
+    foreach (Vector3 p in outline)
+    {
+      Assert.InRange(p.x, 10f, 40f);
+      Assert.InRange(p.y, 20f, 60f);
+    }
+    // No part covers the middle.
+    Assert.DoesNotContain(outline, p => p.x > 12f && p.x < 38f && p.y > 22f && p.y < 58f);
+  }
+}
