@@ -3,7 +3,6 @@
 // credits, splash, audio). The controls are wired to the handlers the menus expose. Both the host
 // program and the tests build the game through this class.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -58,6 +57,19 @@ public static class GameScene
     {
       startupGo.AddComponent<AudioSource>();
     }
+
+    // The main camera (the UI canvas is an overlay; card shadows render below its depth).
+    GameObject cameraGo = new GameObject("Main Camera");
+    cameraGo.tag = "MainCamera";
+    cameraGo.transform.localPosition = new Vector3(0f, 0f, -10f);
+    cameraGo.AddComponent<Camera>().depth = -1f;
+
+    // Steam (no client here), the pad's rumble and sticks.
+    GameObject platformGo = new GameObject("Platform");
+    platformGo.SetActive(false);
+    platformGo.AddComponent<SteamManager>();
+    platformGo.AddComponent<Rumble>();
+    platformGo.AddComponent<SixAxis>();
 
     GameObject tableGo = new GameObject("TextTable");
     tableGo.SetActive(false);
@@ -172,6 +184,7 @@ public static class GameScene
     Place(fps, TopLeft, TopLeft, new Vector2(8f, -8f), new Vector2(160f, 40f));
     s.m_frameRateCounter = fps.gameObject.AddComponent<FrameRateCounter>();
     s.m_frameRateCounter.m_textAvg = Label("Avg", fps, "", false);
+    Place(s.m_frameRateCounter.m_textAvg.rectTransform, TopLeft, TopLeft, Vector2.zero, new Vector2(160f, 20f));
     s.m_frameRateCounter.m_textWorst = Label("Worst", fps, "", false);
     Place(s.m_frameRateCounter.m_textWorst.rectTransform, TopLeft, TopLeft, new Vector2(0f, -20f), new Vector2(160f, 20f));
 
@@ -199,6 +212,7 @@ public static class GameScene
     pointer.gameObject.SetActive(false);
 
     startupGo.SetActive(true);
+    platformGo.SetActive(true);
     tableGo.SetActive(true);
     canvasGo.SetActive(true);
     return s;
@@ -373,20 +387,20 @@ public static class GameScene
     // The manual save/load slots (and presets): a scroll view whose content holds the two
     // template buttons OptionMenu clones from.
     RectTransform files = Ui("Files", menu);
-    Place(files, Center, Center, new Vector2(150f, 100f), new Vector2(560f, 120f));
+    Place(files, Center, Center, new Vector2(150f, 100f), new Vector2(900f, 120f));
     RectTransform filesView = Fill(Ui("Viewport", files));
     m.m_loadSaveManual = Ui("Slots", filesView);
-    Place(m.m_loadSaveManual, Left, Left, Vector2.zero, new Vector2(560f, 100f));
-    SlotTemplate("Slot0", m.m_loadSaveManual, 100f);
-    SlotTemplate("Slot1", m.m_loadSaveManual, 250f);
+    Place(m.m_loadSaveManual, Left, Left, Vector2.zero, new Vector2(900f, 100f));
+    SlotTemplate("Slot0", m.m_loadSaveManual, 45f);
+    SlotTemplate("Slot1", m.m_loadSaveManual, 135f);
 
     // The chapter buttons: one a chapter, the last child a trailing spacer OptionMenu places after
     // the shown ones.
     RectTransform chapters = Ui("Chapters", menu);
-    Place(chapters, Center, Center, new Vector2(150f, -60f), new Vector2(560f, 120f));
+    Place(chapters, Center, Center, new Vector2(150f, -60f), new Vector2(900f, 120f));
     RectTransform chaptersView = Fill(Ui("Viewport", chapters));
     m.m_loadMilestone = Ui("List", chaptersView);
-    Place(m.m_loadMilestone, Left, Left, Vector2.zero, new Vector2(560f, 100f));
+    Place(m.m_loadMilestone, Left, Left, Vector2.zero, new Vector2(900f, 100f));
     int count = (o.Chapters > 0) ? o.Chapters : CountChapters();
     for (int i = 1; i <= count; ++i)
     {
@@ -402,16 +416,16 @@ public static class GameScene
     // The same slots through LoadSaveMenuController: the option named "Load" opens it to load,
     // "Save" to save.
     RectTransform slotsMenu = Ui("SlotMenu", menu);
-    Place(slotsMenu, Center, Center, new Vector2(150f, -200f), new Vector2(560f, 120f));
+    Place(slotsMenu, Center, Center, new Vector2(150f, -200f), new Vector2(900f, 120f));
     LoadSaveMenuController lsm = slotsMenu.gameObject.AddComponent<LoadSaveMenuController>();
     RectTransform lsmView = Fill(Ui("Viewport", slotsMenu));
     lsm.m_content = Ui("Content", lsmView);
-    Place(lsm.m_content, Left, Left, Vector2.zero, new Vector2(560f, 100f));
-    SlotTemplate("Slot0", lsm.m_content, 100f);
-    SlotTemplate("Slot1", lsm.m_content, 250f);
+    Place(lsm.m_content, Left, Left, Vector2.zero, new Vector2(900f, 100f));
+    SlotTemplate("Slot0", lsm.m_content, 45f);
+    SlotTemplate("Slot1", lsm.m_content, 135f);
     slotsMenu.gameObject.SetActive(false);
-    Option("Load", menu, "Load", new Vector2(-120f, -260f), lsm);
-    Option("Save", menu, "Save", new Vector2(20f, -260f), lsm);
+    Option("Load", menu, "Load", new Vector2(-190f, -260f), lsm);
+    Option("Save", menu, "Save", new Vector2(30f, -260f), lsm);
   }
 
   static void Option(string name, Transform menu, string label, Vector2 pos, MenuController controller)
@@ -425,7 +439,7 @@ public static class GameScene
   static void SlotTemplate(string name, RectTransform content, float x)
   {
     Button b = Btn(name, content, "", Vector2.zero, null, false);
-    Place((RectTransform)b.transform, Left, Left, new Vector2(x, 0f), new Vector2(140f, 60f));
+    Place((RectTransform)b.transform, Left, Left, new Vector2(x, 0f), new Vector2(80f, 60f));
   }
 
   static int CountChapters()
@@ -548,21 +562,12 @@ public static class GameScene
     Text proto = Label("Text", panel, "", false);
     Place(proto.rectTransform, Center, Center, Vector2.zero, new Vector2(800f, 30f));
 
-    RectTransform background = Fill(Ui("Background", panel));
-    Image backgroundImage = background.gameObject.AddComponent<Image>();
-    backgroundImage.color = Color.black;
-    backgroundImage.raycastTarget = false;
-    background.SetAsFirstSibling();
-
+    // The panel's RawImage is the stand-alone backdrop; m_background is left empty, since nothing
+    // hides it again once the menu credits end.
     CreditsController c = panel.gameObject.AddComponent<CreditsController>();
-    c.m_background = background.gameObject;
     c.m_menuSlider = menuSlider;
     c.m_nextButton = Btn("Next", panel, "Next", new Vector2(300f, -300f), c.NextPage);
     c.m_prevButton = Btn("Prev", panel, "Previous", new Vector2(-300f, -300f), c.PrevPage);
-    if (menuSlider != null)
-    {
-      Btn("Close", panel, "Close", new Vector2(0f, -300f), c.Close);
-    }
     panel.gameObject.SetActive(false);
     return c;
   }

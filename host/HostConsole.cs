@@ -5,6 +5,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -55,11 +57,11 @@ public class HostConsole
       {
         case "wait":
           Need(w, 2);
-          StandIn.RunSeconds(Num(w[1]));
+          RunSeconds(Num(w[1]));
           break;
         case "frames":
           Need(w, 2);
-          StandIn.RunFrames((int)Num(w[1]));
+          RunFrames((int)Num(w[1]));
           break;
         case "move":
           Need(w, 3);
@@ -115,36 +117,75 @@ public class HostConsole
     return !StandIn.QuitRequested;
   }
 
+  // ------------------------------------------------------------------ frames
+
+  static readonly FieldInfo s_importRunning =
+    typeof(XmlImporter).GetField("isThreadRunning", BindingFlags.Instance | BindingFlags.NonPublic);
+
+  /// <summary>
+  /// One frame of the player loop. Unity's frames take real time, in which the game's loading
+  /// thread (XmlImporter) parses the project; here frames take none, so each frame first lets
+  /// that thread finish, and loading ends at the same frame on every run.
+  /// </summary>
+  public static void Frame()
+  {
+    Startup s = Startup.Get();
+    if (s != null && s_importRunning != null)
+    {
+      foreach (XmlImporter importer in s.GetComponents<XmlImporter>())
+      {
+        while ((bool)s_importRunning.GetValue(importer))
+        {
+          Thread.Sleep(1);
+        }
+      }
+    }
+    StandIn.Frame();
+  }
+
+  public static void RunFrames(int n)
+  {
+    for (int i = 0; i < n && !StandIn.QuitRequested; ++i)
+    {
+      Frame();
+    }
+  }
+
+  public static void RunSeconds(float seconds)
+  {
+    RunFrames((int)Math.Ceiling(seconds / StandIn.FrameStep - 1e-4));
+  }
+
   // ------------------------------------------------------------------ input
 
   public void Move(float x, float y)
   {
     StandIn.SetMousePosition(new Vector2(x, y));
-    StandIn.Frame();
+    Frame();
   }
 
   public void Click(float x, float y)
   {
     Move(x, y);
     StandIn.SetMouseButton(0, true);
-    StandIn.Frame();
+    Frame();
     StandIn.SetMouseButton(0, false);
-    StandIn.Frame();
+    Frame();
   }
 
   public void Drag(float x1, float y1, float x2, float y2)
   {
     Move(x1, y1);
     StandIn.SetMouseButton(0, true);
-    StandIn.Frame();
+    Frame();
     for (int i = 1; i <= DragSteps; ++i)
     {
       float f = (float)i / DragSteps;
       StandIn.SetMousePosition(new Vector2(x1 + (x2 - x1) * f, y1 + (y2 - y1) * f));
-      StandIn.Frame();
+      Frame();
     }
     StandIn.SetMouseButton(0, false);
-    StandIn.Frame();
+    Frame();
   }
 
   public void Key(string spec)
@@ -158,12 +199,12 @@ public class HostConsole
     {
       StandIn.SetKey(k, true);
     }
-    StandIn.Frame();
+    Frame();
     for (int i = keys.Count - 1; i >= 0; --i)
     {
       StandIn.SetKey(keys[i], false);
     }
-    StandIn.Frame();
+    Frame();
   }
 
   static KeyCode ParseKey(string name)

@@ -45,7 +45,7 @@ namespace UnityEngine.UI
       get { return m_Color; }
       set
       {
-        if (m_Color != value)
+        if (!m_Color.Equals(value))
         {
           m_Color = value;
           SetVerticesDirty();

@@ -7,6 +7,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.UI
 {
+  [RequireComponent(typeof(RectTransform))]
   public class Mask : UIBehaviour
   {
     [SerializeField] private bool m_ShowMaskGraphic = true;

@@ -237,12 +237,10 @@ namespace UnityEngine
       return GetComponentInChildren<T>(false);
     }
 
+    // The object asked is searched whatever its own state (the game asks a hidden dialog for its
+    // text); below it, a child that is switched off is passed over unless includeInactive.
     public T GetComponentInChildren<T>(bool includeInactive)
     {
-      if (!includeInactive && !m_activeInHierarchy)
-      {
-        return default(T);
-      }
       T found = GetComponent<T>();
       if (found != null)
       {
@@ -250,6 +248,10 @@ namespace UnityEngine
       }
       foreach (Transform child in m_transform.m_children)
       {
+        if (!includeInactive && !child.m_gameObject.m_activeSelf)
+        {
+          continue;
+        }
         found = child.m_gameObject.GetComponentInChildren<T>(includeInactive);
         if (found != null)
         {
