@@ -98,10 +98,22 @@ public static class GameScene
     s.m_CardGridRender = game;
     s.m_grid = Fill(Ui("Grid", game)).gameObject;
     s.m_shrinkParent = Fill(Ui("ShrinkParent", game));
+    // The margin images beside the board, off until the project's margins are shown.
+    // PlayingGridPainter gives left/right x from the board's left edge and top/bottom y from its
+    // bottom edge (its rect is centred on 0), so they are anchored there.
+    foreach (MarginImage.Side side in new[] { MarginImage.Side.LEFT, MarginImage.Side.RIGHT, MarginImage.Side.TOP, MarginImage.Side.BOTTOM })
+    {
+      RectTransform margin = Ui("Margin" + side, game);
+      Vector2 edge = (side == MarginImage.Side.LEFT || side == MarginImage.Side.RIGHT) ? new Vector2(0f, 0.5f) : new Vector2(0.5f, 0f);
+      Place(margin, edge, edge, Vector2.zero, Vector2.zero);
+      margin.gameObject.AddComponent<Image>().enabled = false;
+      margin.gameObject.AddComponent<MarginImage>().m_side = side;
+    }
 
     // Phone zoom: the zoomed stack and its small copy.
     s.m_zoomCanvas = Fill(Ui("Zoom", root));
-    RectTransform zoomImage = Fill(Ui("ZoomImage", s.m_zoomCanvas));
+    RectTransform zoomImage = Ui("ZoomImage", s.m_zoomCanvas);
+    Place(zoomImage, Center, Center, Vector2.zero, new Vector2(Screen.height, Screen.height));
     s.m_zoomImage = zoomImage.gameObject.AddComponent<CardZoom>();
     s.m_zoomMiniImage = Ui("ZoomMini", s.m_zoomCanvas);
     Place(s.m_zoomMiniImage, Center, Center, Vector2.zero, new Vector2(175f, 175f));
@@ -315,8 +327,8 @@ public static class GameScene
     s.m_sfxMenuDeselect = Effect("MenuDeselect", sfx.transform, click);
     s.m_sfxMenuDialogOpen = Effect("DialogOpen", sfx.transform, click);
     s.m_sfxMenuDialogClose = Effect("DialogClose", sfx.transform, click);
-    s.m_sfxPing = Effect("Ping", sfx.transform, click);
-    s.m_sfxPingEmpty = Effect("PingEmpty", sfx.transform, click);
+    s.m_sfxPing = Effect("Ping", sfx.transform, Resources.Load<AudioClip>("sound/ui/ping"));
+    s.m_sfxPingEmpty = Effect("PingEmpty", sfx.transform, Resources.Load<AudioClip>("sound/ui/ping_empty"));
     s.m_sfxNonInteractive = Effect("NonInteractive", sfx.transform, click);
   }
 
@@ -496,17 +508,17 @@ public static class GameScene
     t.m_joystickSpeed.onValueChanged.AddListener(v => t.OnJoystickSpeedChanged(t.m_joystickSpeed));
     t.m_joystickAccel = Sld("JoystickAccel", panel, "Joystick accel", TRow(row++), 0f, 5000f, Settings.GetJoystickAccel(), null);
     t.m_joystickAccel.onValueChanged.AddListener(v => t.OnJoystickAccelChanged(t.m_joystickAccel));
-    t.m_joystickDecel = Sld("JoystickDecel", panel, "Joystick decel", TRow(row++), 0f, 5000f, Settings.GetJoystickDecel(), null);
+    t.m_joystickDecel = Sld("JoystickDecel", panel, "Joystick decel", TRow(row++), 0f, 20000f, Settings.GetJoystickDecel(), null);
     t.m_joystickDecel.onValueChanged.AddListener(v => t.OnJoystickDecelChanged(t.m_joystickDecel));
     t.m_magnetRadius = Sld("MagnetRadius", panel, "Magnet radius", TRow(row++), 0f, 500f, Settings.GetMagnetRadius(), null);
     t.m_magnetRadius.onValueChanged.AddListener(v => t.OnMagnetRadiusChanged(t.m_magnetRadius));
     t.m_buttonRadius = Sld("ButtonRadius", panel, "Button radius", TRow(row++), 0f, 500f, Settings.GetButtonRadius(), null);
     t.m_buttonRadius.onValueChanged.AddListener(v => t.OnButtonRadiusChanged(t.m_buttonRadius));
-    t.m_magnetPower = Sld("MagnetPower", panel, "Magnet power", TRow(row++), 0f, 10f, Settings.GetMagnetPower(), null);
+    t.m_magnetPower = Sld("MagnetPower", panel, "Magnet power", TRow(row++), 0f, 5000f, Settings.GetMagnetPower(), null);
     t.m_magnetPower.onValueChanged.AddListener(v => t.OnMagnetPowerChanged(t.m_magnetPower));
-    t.m_panelSpeed = Sld("PanelSpeed", panel, "Panel speed", TRow(row++), 0f, 10f, Settings.GetPanelSpeed(), null);
+    t.m_panelSpeed = Sld("PanelSpeed", panel, "Panel speed", TRow(row++), 0f, 1000f, Settings.GetPanelSpeed(), null);
     t.m_panelSpeed.onValueChanged.AddListener(v => t.OnPanelSpeedChanged(t.m_panelSpeed));
-    t.m_transitionSpeed = Sld("TransitionSpeed", panel, "Transition speed", TRow(row++), 0f, 10f, Settings.GetTransitionSpeed(), null);
+    t.m_transitionSpeed = Sld("TransitionSpeed", panel, "Transition speed", TRow(row++), 0f, 500f, Settings.GetTransitionSpeed(), null);
     t.m_transitionSpeed.onValueChanged.AddListener(v => t.OnTransitionChanged(t.m_transitionSpeed));
 
     Slider scale = Sld("HotspotButtonScale", panel, "Hotspot button scale", TRow(row++), 0.25f, 4f, TweakerMenu.s_hotspotButtonScale, null);

@@ -29,6 +29,8 @@ public class HostConsole
     "                            Options/Ping, Confirm/Yes\n" +
     "  controls                  list the controls on screen\n" +
     "  screen                    list what would be on screen\n" +
+    "  audio                     list the sound sources (clip, mixer group, state, time, volume)\n" +
+    "                            and the mixer's snapshot\n" +
     "  close                     close the window\n" +
     "  quit                      end the input\n" +
     "  help                      this text";
@@ -91,6 +93,9 @@ public class HostConsole
           break;
         case "screen":
           m_out.Write(StandIn.ListScreen());
+          break;
+        case "audio":
+          m_out.Write(ListAudio());
           break;
         case "close":
           StandIn.CloseWindow();
@@ -224,6 +229,39 @@ public class HostConsole
       return k;
     }
     throw new CommandError("unknown key: " + name);
+  }
+
+  // ------------------------------------------------------------------ audio
+
+  /// <summary>
+  /// One line per AudioSource: path, clip, mixer group, playing/paused/stopped, time, volume; then
+  /// the master mixer's snapshot. Nothing is heard here, so this is how the soundtrack is seen.
+  /// </summary>
+  public static string ListAudio()
+  {
+    System.Text.StringBuilder b = new System.Text.StringBuilder();
+    foreach (GameObject go in StandIn.AllGameObjects)
+    {
+      foreach (AudioSource a in go.GetComponents<AudioSource>())
+      {
+        string state = a.isPlaying ? "playing" : (a.IsPaused ? "paused" : "stopped");
+        b.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0} clip={1} group={2} {3} time={4:0.00} volume={5:0.00}",
+          PathOf(go.transform), (a.clip != null) ? a.clip.name : "-",
+          (a.outputAudioMixerGroup != null) ? a.outputAudioMixerGroup.name : "-", state, a.time, a.volume));
+      }
+    }
+    Startup s = Startup.Get();
+    UnityEngine.Audio.AudioMixerSnapshot snap = (s != null && s.m_masterMixer != null) ? s.m_masterMixer.audioMixer.CurrentSnapshot : null;
+    b.AppendLine("snapshot: " + ((snap != null) ? snap.name : "-"));
+    float db;
+    foreach (string p in new[] { "volume_Master", "volume_SFX", "volume_Music" })
+    {
+      if (snap != null && snap.audioMixer.GetFloat(p, out db))
+      {
+        b.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0}: {1:0.00} dB", p, db));
+      }
+    }
+    return b.ToString();
   }
 
   // ------------------------------------------------------------------ controls

@@ -1039,7 +1039,8 @@ public class Startup : MonoBehaviour
   public void SetPause(bool pause)
   {
     m_paused = pause;
-    if (m_panel != null)
+    // In play the board is unpaused by DelayedUnpauseGame, half a second later (PauseGame).
+    if (m_panel != null && (pause || m_gameState != GameState.PLAY_GAME))
     {
       m_panel.setPaused(pause);
     }

@@ -36,6 +36,13 @@ namespace UnityEngine
           sb.Append(new string(' ', depth * 2)).Append(path).Append(' ').Append(DescribeGraphic(g)).Append('\n');
         }
       }
+      // A mesh set straight on the CanvasRenderer of an object whose Graphic is off is drawn too.
+      CanvasRenderer cr = t.GetComponent<CanvasRenderer>();
+      Graphic own = t.GetComponent<Graphic>();
+      if (cr != null && cr.mesh != null && (own == null || !own.enabled))
+      {
+        sb.Append(new string(' ', depth * 2)).Append(path).Append(' ').Append(DescribeMesh(cr, t as RectTransform)).Append('\n');
+      }
       for (int i = 0; i < t.childCount; i++)
       {
         Transform child = t.GetChild(i);
@@ -103,11 +110,38 @@ namespace UnityEngine
       return sb.ToString();
     }
 
+    // Mesh name, the screen bounds of its vertices, the material colour's alpha, the vertex count.
+    private static string DescribeMesh(CanvasRenderer cr, RectTransform rt)
+    {
+      Mesh mesh = cr.mesh;
+      StringBuilder sb = new StringBuilder("CanvasRenderer [").Append(mesh.name).Append(']');
+      if (rt != null && mesh.vertices.Length > 0)
+      {
+        Vector3 min = mesh.vertices[0], max = mesh.vertices[0];
+        foreach (Vector3 v in mesh.vertices)
+        {
+          min = new Vector3(Mathf.Min(min.x, v.x), Mathf.Min(min.y, v.y), 0f);
+          max = new Vector3(Mathf.Max(max.x, v.x), Mathf.Max(max.y, v.y), 0f);
+        }
+        Rect r = ScreenRect(rt, rt.localToWorldMatrix, new Rect(min.x, min.y, max.x - min.x, max.y - min.y));
+        sb.AppendFormat(CultureInfo.InvariantCulture, " ({0},{1} {2}x{3})", Mathf.RoundToInt(r.x), Mathf.RoundToInt(r.y), Mathf.RoundToInt(r.width), Mathf.RoundToInt(r.height));
+      }
+      Material m = cr.GetMaterial();
+      sb.AppendFormat(CultureInfo.InvariantCulture, " a={0:0.##}", m != null ? m.color.a : 1f);
+      return sb.Append(" v=").Append(mesh.vertices.Length).ToString();
+    }
+
     // The rect's world corners, through the canvas camera when the root canvas has one.
     private static Rect ScreenRect(Graphic g, RectTransform rt)
     {
-      Vector3[] corners = new Vector3[4];
-      rt.GetWorldCorners(corners);
+      return ScreenRect(rt, rt.localToWorldMatrix, rt.rect);
+    }
+
+    // A rect in rt's local space, through the matrix to world space and on to the screen.
+    private static Rect ScreenRect(RectTransform rt, Matrix4x4 m, Rect r)
+    {
+      Vector3[] corners = { m.MultiplyPoint(new Vector3(r.xMin, r.yMin, 0f)), m.MultiplyPoint(new Vector3(r.xMin, r.yMax, 0f)),
+        m.MultiplyPoint(new Vector3(r.xMax, r.yMax, 0f)), m.MultiplyPoint(new Vector3(r.xMax, r.yMin, 0f)) };
       Transform root = MaskUtilities.FindRootSortOverrideCanvas(rt);
       Canvas canvas = root != null ? root.GetComponent<Canvas>() : null;
       float xMin = float.MaxValue, yMin = float.MaxValue, xMax = float.MinValue, yMax = float.MinValue;

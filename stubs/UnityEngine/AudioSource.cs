@@ -22,6 +22,9 @@ namespace UnityEngine
     public AudioMixerGroup outputAudioMixerGroup { get { return m_output; } set { m_output = value; } }
     public bool isPlaying { get { return m_playing; } }
 
+    // Not engine API: paused (Pause) and not yet resumed or stopped, for the host and tests.
+    public bool IsPaused { get { return m_paused; } }
+
     public float volume { get { return m_volume; } set { m_volume = Mathf.Clamp01(value); } }
     public float pitch { get { return m_pitch; } set { m_pitch = Mathf.Clamp(value, -3f, 3f); } }
     public float panStereo { get { return m_panStereo; } set { m_panStereo = Mathf.Clamp(value, -1f, 1f); } }

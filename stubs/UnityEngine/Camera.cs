@@ -104,6 +104,12 @@ namespace UnityEngine
     {
       m_mesh = mesh;
     }
+
+    // The mesh set on it (what the stand-in's screen listing shows).
+    internal Mesh mesh
+    {
+      get { return m_mesh; }
+    }
   }
 
   public sealed class CanvasGroup : Behaviour

@@ -194,6 +194,12 @@ namespace UnityEngine
         float s = canvas.scaleFactor == 0f ? 1f : canvas.scaleFactor;
         return new Vector3(s, s, s);
       }
+      // A camera's canvas is scaled to fill its camera's view (as Unity drives it).
+      if (canvas != null && canvas.renderMode == RenderMode.ScreenSpaceCamera && canvas.worldCamera != null && canvas.worldCamera.orthographic)
+      {
+        float s = 2f * canvas.worldCamera.orthographicSize / canvas.worldCamera.pixelHeight;
+        return new Vector3(s, s, s);
+      }
       return m_localScale;
     }
 

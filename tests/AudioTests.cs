@@ -1,0 +1,194 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// Jobs: the soundtrack and the interface sounds, seen through the host's `audio` listing (one line a
+// sound source: path, clip, mixer group, playing/paused/stopped, time, volume; then the snapshot).
+public class AudioTests
+{
+  // Up to the starting card on the grid in the prologue, at locA1 (the ambient `room`).
+  static readonly string[] s_start = { "wait 10", "press ENGLISH", "wait 4" };
+  // The hotspot takes cardA to locA2 (state open: milestone chapter1, chapters phase); then cardA is
+  // dragged from cell (0,0) to (1,1), which pulls cardB out and brings cardA back to locA1.
+  static readonly string[] s_drag = { "click 640 360", "wait 4", "drag 400 600 825 175" };
+
+  // Each `audio` listing of a run, in order (a listing ends with its snapshot line).
+  static List<string[]> Listings(string log)
+  {
+    List<string[]> result = new List<string[]>();
+    List<string> current = new List<string>();
+    foreach (string line in log.Split('\n'))
+    {
+      if (line.StartsWith("Startup"))
+      {
+        current.Add(line);
+      }
+      else if (line.StartsWith("snapshot: "))
+      {
+        current.Add(line);
+        result.Add(current.ToArray());
+        current = new List<string>();
+      }
+    }
+    return result;
+  }
+
+  static string[] Play(params string[][] parts)
+  {
+    using (HostRun run = new HostRun())
+    {
+      string log = run.Play(parts.SelectMany(p => p).ToArray());
+      Assert.DoesNotContain("Missing audio group", log);
+      Assert.DoesNotContain("exception", log);
+      return Listings(log).Select(l => string.Join("\n", l)).ToArray();
+    }
+  }
+
+  [Fact]
+  public void TheOpeningMusicFadesOutAsPlayBegins()
+  {
+    string[] l = Play(new[] { "wait 10", "audio", "press ENGLISH", "wait 0.5", "audio", "wait 2", "audio" });
+    Assert.Contains("Startup/OpeningMusic clip=opening group=Music_Master playing time=1.00 volume=1.00", l[0]);
+    Assert.Matches(@"OpeningMusic clip=opening group=Music_Master playing time=\S+ volume=0\.[1-9]", l[1]);
+    Assert.Contains("Startup/OpeningMusic clip=opening group=Music_Master stopped time=0.00 volume=0.00", l[2]);
+  }
+
+  // DoLoadAudio read the soundtrack; the card's location plays its ambient entry on "Ambient".
+  [Fact]
+  public void TheStartingLocationPlaysItsAmbientSound()
+  {
+    string[] l = Play(s_start, new[] { "audio" });
+    Assert.Matches(@"\nStartup clip=room group=Ambient playing ", l[0]);
+    Assert.Contains("snapshot: Unpaused", l[0]);
+  }
+
+  [Fact]
+  public void TheMilestoneMusicPlaysWhenItBecomesActive()
+  {
+    string[] l = Play(s_start, new[] { "audio", "click 640 360", "wait 0.5", "audio" });
+    Assert.DoesNotContain("clip=theme", l[0]);
+    Assert.Contains("clip=theme group=Score playing time=0.5", l[1]);
+    // locA2 has no ambient entry.
+    Assert.DoesNotContain("clip=room group=Ambient playing", l[1]);
+  }
+
+  [Fact]
+  public void LiftingAndDroppingACardPlayTheInterfaceSounds()
+  {
+    string[] l = Play(s_start, s_drag, new[] { "audio", "wait 1", "audio" });
+    Assert.Contains("clip=lift group=Interface playing", l[0]);
+    Assert.Contains("clip=drop group=Interface", l[1]);
+  }
+
+  // Ambient pauses after its group's delay; Interface does not pause: the lift plays on to its end.
+  [Fact]
+  public void PausingPausesTheGroupsThatSaySoAndResumingResumes()
+  {
+    string[] l = Play(s_start, s_drag, new[] { "key Escape", "audio", "frames 10", "audio", "press Resume", "wait 1", "audio" });
+    Assert.Contains("clip=room group=Ambient playing", l[0]);
+    Assert.Contains("clip=lift group=Interface playing", l[0]);
+    Assert.Contains("snapshot: Paused", l[0]);
+    Assert.Contains("clip=room group=Ambient paused", l[1]);
+    Assert.Contains("clip=lift group=Interface stopped", l[1]);
+    Assert.Contains("clip=room group=Ambient playing", l[2]);
+    Assert.Contains("snapshot: Unpaused", l[2]);
+  }
+
+  // The menu's opening and closing sounds each take an idle source of the pool on Startup (the
+  // first is still playing when the second starts).
+  [Fact]
+  public void TheMenuSoundsPlayThroughThePool()
+  {
+    string[] l = Play(s_start, new[] { "key Escape", "frames 10", "press Resume", "audio" });
+    Assert.Equal(2, l[0].Split('\n').Count(s => s.StartsWith("Startup clip=click group=SFX_Master playing")));
+  }
+
+  // ------------------------------------------------------------------ the rules they rest on
+
+  static void WithScene(System.Action body)
+  {
+    string saves = Path.Combine(Path.GetTempPath(), "patchwork-test-" + System.Guid.NewGuid().ToString("N"));
+    try
+    {
+      StandIn.Reset();
+      StandIn.PersistentDataPath = saves;
+      StandIn.ResourcesPath = HostRun.ResourcesDir();
+      GameScene.Build(new SceneOptions());
+      HostConsole.RunFrames(1);
+      body();
+    }
+    finally
+    {
+      StandIn.Reset();
+      if (Directory.Exists(saves))
+      {
+        Directory.Delete(saves, true);
+      }
+    }
+  }
+
+  // A track goes to the first group that prefixes its id ("SFX_Master" before "SFX"); that group
+  // says whether it pauses, and whether after a delay; an id no group prefixes is logged.
+  [Fact]
+  public void TheFirstGroupThatPrefixesTheTrackDecides()
+  {
+    WithScene(() =>
+    {
+      Assert.Equal("SFX_Master", Startup.GetAudioMixer("SFX_Master").name);
+      Assert.Equal("SFX", Startup.GetAudioMixer("SFX2-bang").name);
+      Assert.Equal("Score", Startup.GetAudioMixer("Score Local1-theme").name);
+
+      bool delayed;
+      Assert.True(Startup.ShouldIPause("Ambient3-room", out delayed) && delayed);
+      Assert.True(Startup.ShouldIPause("Transition-door", out delayed) && !delayed);
+      Assert.False(Startup.ShouldIPause("Interface-lift", out delayed));
+
+      List<string> log = new List<string>();
+      System.Action<string> seen = log.Add;
+      StandIn.LogMessage += seen;
+      try
+      {
+        Assert.Null(Startup.GetAudioMixer("Bogus-x"));
+      }
+      finally
+      {
+        StandIn.LogMessage -= seen;
+      }
+      Assert.Contains("Error: Missing audio group Bogus-x", log);
+    });
+  }
+
+  // A delayed pause lands after its delay, once however often asked; resuming first cancels it;
+  // once landed the source can be delayed-paused again.
+  [Fact]
+  public void ADelayedPauseLandsAfterItsDelayUnlessResumedFirst()
+  {
+    WithScene(() =>
+    {
+      AudioSource source = new GameObject("Probe").AddComponent<AudioSource>();
+      source.clip = Resources.Load<AudioClip>("sound/music/theme");
+      source.Play();
+
+      Startup.DelayedPauseAudio(source, 0.11f);
+      HostConsole.RunFrames(3);
+      Startup.DelayedPauseAudio(source, 0.11f);
+      Assert.True(source.isPlaying);
+      HostConsole.RunFrames(5);
+      Assert.True(source.IsPaused);
+
+      source.UnPause();
+      Startup.DelayedPauseAudio(source, 0.11f);
+      HostConsole.RunFrames(8);
+      Assert.True(source.IsPaused);
+
+      source.UnPause();
+      Startup.DelayedPauseAudio(source, 0.11f);
+      HostConsole.RunFrames(2);
+      Startup.NotifyUnpauseAudio(source);
+      HostConsole.RunSeconds(0.5f);
+      Assert.True(source.isPlaying);
+    });
+  }
+}

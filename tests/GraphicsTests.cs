@@ -1,0 +1,88 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+// Job: every kind of graphic, script and viewpoint a location can hold draws. From the start, the
+// starting card's top-left hotspot leads (animated) to the gallery location locA3, whose layers hold
+// one graphic of each kind (their images come from the unreachable "library" location); its
+// bottom-right hotspot leads on (animated) to locA4 (offset viewpoint), then locA5 (interpolated
+// viewpoint), then home. Each kind is found in the host's screen listing by its image's name.
+public class GraphicsTests
+{
+  // The listings of a log, each starting at the grid painter's line.
+  static string[] Listings(string log)
+  {
+    return Regex.Split(log, "(?m)^(?= *Canvas/Game/Grid/PlayingGridPainter )").Skip(1).ToArray();
+  }
+
+  // The line showing the image named name in a listing ("" if none), and its "(x,y wxh)".
+  static string Line(string listing, string name)
+  {
+    return listing.Split('\n').FirstOrDefault(l => l.Contains("/" + name + " ")) ?? "";
+  }
+
+  static string Place(string listing, string name)
+  {
+    return Regex.Match(Line(listing, name), "\\(-?\\d+,-?\\d+ \\d+x\\d+\\)").Value;
+  }
+
+  [Fact]
+  public void EveryKindOfGraphicScriptAndViewpointDrawsWhereItIsAndAnimates()
+  {
+    using (HostRun run = new HostRun())
+    {
+      string log = run.Play("wait 10", "press ENGLISH", "wait 4",
+        "click 480 520", "wait 1.25", "screen", "wait 1", "screen",
+        "wait 7", "click 780 220", "wait 0.3", "screen", "wait 0.4", "screen",
+        "wait 3", "click 780 220", "wait 0.5", "screen",
+        "click 780 220", "wait 1", "click 640 360", "wait 3", "screen");
+      string[] l = Listings(log);
+      Assert.Equal(6, l.Length);
+      string a = l[0], b = l[1];
+
+      // Static graphics, each at its margins region of the card (card at 465,185 350x350).
+      Assert.Equal("(570,272 70x70)", Place(a, "linked.png"));                    // LinkedGraphic
+      Assert.Equal("(482,360 70x70)", Place(a, "cardA/reveal.png"));                    // ProgressiveRevealGraphic
+      Assert.Equal("(658,448 70x70)", Place(a, "cardA/conditional.png"));               // ConditionalGraphic
+      Assert.Equal("(728,412 70x70)", Place(a, "cardA/offset.png"));                    // ConditionalOffsetGraphic, moved 0.1 card up
+      Assert.Equal("(658,272 70x70)", Place(a, "cardA/hole.png"));                      // HoleGraphic: a mask over what lies behind
+      Assert.Contains(a.Split('\n'), x => x.Contains("cardA/hole.png/location.png "));
+      // ShadowGraphic: its caster is drawn off-screen (the panel's camera rig, CARD_SIZE texture)
+      // and shown as a half-alpha render texture over the card.
+      Assert.Contains("InvertableRawImage [shadow] (465,185 350x350) a=0.5", Line(a, "project.cardA.sceneA.locA3.gallery.shadow"));
+      Assert.Equal("(113,183 70x70)", Place(a, "canvas/scaler/shadow.png"));
+      Assert.Equal("(0,0 350x350)", Place(a, "canvas/scaler"));
+      // NeedleScript draws its needle (and its shadow image) about the card centre.
+      Assert.Equal("(658,360 70x70)", Place(a, "cardA/needle.png"));
+      Assert.Equal("(570,356 70x70)", Place(a, "cardA/shadow.png"));
+
+      // Animated graphics move (or change) between two listings a second apart.
+      Assert.NotEqual(Place(a, "motion.png"), Place(b, "motion.png"));                  // MotionKeyframesGraphic
+      Assert.NotEqual("", Place(b, "motion.png"));
+      Assert.NotEqual("", Line(a, "playlist_a.png"));                                   // PlayListGraphic: a, then b
+      Assert.NotEqual("", Line(b, "playlist_b.png"));
+      Assert.NotEqual("", Line(a, "cardA/spin_0.png"));                                 // SpriteSequenceGraphic
+      Assert.NotEqual("", Line(b, "cardA/spin_2.png"));
+      Assert.Contains("a=0.42", Line(a, "cardA/reveal.png"));                           // ProgressiveRevealGraphic fades in
+      Assert.Contains("a=1 ", Line(b, "cardA/reveal.png"));
+      Assert.Contains("CanvasRenderer [FlameMesh]", Line(b, "cardA/Flame"));            // FireScript's flame mesh grows
+      Assert.NotEqual(Line(a, "cardA/Flame"), Line(b, "cardA/Flame"));
+      // The parallax layer at its home viewpoint (StandardViewpoint of locA3).
+      Assert.Equal("(605,325 70x70)", Place(a, "cardA/parallax.png"));
+
+      // Animated transition locA3 -> locA4: the non-background (parallax) layer moves and scales
+      // as the camera goes to the OffsetViewpoint; the background stays.
+      Assert.NotEqual(Place(l[2], "cardA/parallax.png"), Place(l[3], "cardA/parallax.png"));
+      Assert.Equal("(465,185 350x350)", Place(l[3], "cardA/location.png"));
+      // locA5 (InterpViewpoint between locA3 and locA4) shows its own background and the layer.
+      Assert.Equal("(465,185 350x350)", Place(l[4], "cardA/viewpoint.png"));
+      Assert.Equal("(605,325 70x70)", Place(l[4], "cardA/parallax.png"));
+
+      // The project's margin graphics around the board once the field is open (locA2).
+      Assert.Contains("Image [margin_left] (-420,10 700x700)", Line(l[5], "Game/MarginLEFT"));
+      Assert.Contains("Image [margin_right] (1000,10 700x700)", Line(l[5], "Game/MarginRIGHT"));
+      Assert.NotEqual("", Line(l[5], "Game/MarginTOP"));
+      Assert.NotEqual("", Line(l[5], "Game/MarginBOTTOM"));
+    }
+  }
+}
