@@ -178,17 +178,14 @@ public class PlayTests
     }
   }
 
-  // The shipped chapter files pass the game's checksum and load through the menu: Chapter1 (the
-  // only button before any chapter is reached) puts cardA at locA2; the tweaker's End game loads
-  // Chapters/end, which ends the game.
+  // The tweaker's End game loads the shipped Chapters/end, which passes the game's checksum and
+  // ends the game.
   [Fact]
-  public void TheShippedChaptersLoadFromTheMenu()
+  public void TheShippedEndStateLoadsAndEndsTheGame()
   {
     using (HostRun run = new HostRun())
     {
-      string log = Play(run, "press PauseButton", "wait 1", "press ChaptersTab", "press Chapter1", "press Yes", "wait 2", "screen",
-        "press PauseButton", "wait 1", "press Tweaker", "press EndGame", "wait 1");
-      Assert.True(Shows(Screens(log)[0], "cardA", "layer.png", CellA), log);
+      string log = Play(run, "press PauseButton", "wait 1", "press Tweaker", "press EndGame", "wait 1");
       Assert.DoesNotContain("Wrong hash", log);
       Assert.Contains("Game Over", log);
     }

@@ -18,22 +18,10 @@ namespace UnityEngine.UI
     [SerializeField] protected Vector2 m_ReferenceResolution = new Vector2(800, 600);
     [SerializeField] protected float m_MatchWidthOrHeight = 0f;
 
-    public ScaleMode uiScaleMode
-    {
-      get { return m_UiScaleMode; }
-      set { m_UiScaleMode = value; }
-    }
-
     public float scaleFactor
     {
       get { return m_ScaleFactor; }
       set { m_ScaleFactor = Mathf.Max(0.01f, value); }
-    }
-
-    public Vector2 referenceResolution
-    {
-      get { return m_ReferenceResolution; }
-      set { m_ReferenceResolution = value; }
     }
 
     // 0 scales with the screen width, 1 with its height, between them on a log scale.

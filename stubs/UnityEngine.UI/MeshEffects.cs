@@ -27,12 +27,6 @@ namespace UnityEngine.UI
       set { m_EffectDistance = value; }
     }
 
-    public bool useGraphicAlpha
-    {
-      get { return m_UseGraphicAlpha; }
-      set { m_UseGraphicAlpha = value; }
-    }
-
     public override void ModifyMesh(VertexHelper vh)
     {
       AddCopies(vh, new Vector2[] { m_EffectDistance });

@@ -41,10 +41,6 @@ namespace UnityEngine.UI
       set { m_Interactable = value; }
     }
 
-    public virtual bool IsInteractable()
-    {
-      return m_Interactable;
-    }
   }
 
   public class Button : Selectable

@@ -60,13 +60,6 @@ namespace UnityEngine.UI
       vertex.uv0 = m_Uv0s[i];
     }
 
-    public void SetUIVertex(UIVertex vertex, int i)
-    {
-      m_Positions[i] = vertex.position;
-      m_Colors[i] = vertex.color;
-      m_Uv0s[i] = vertex.uv0;
-    }
-
     public void AddVert(Vector3 position, Color32 color, Vector2 uv0)
     {
       m_Positions.Add(position);

@@ -147,9 +147,5 @@ namespace UnityEngine
       StandIn.StopCoroutine(this, null, routine);
     }
 
-    public void StopAllCoroutines()
-    {
-      StandIn.StopCoroutinesOf(this);
-    }
   }
 }

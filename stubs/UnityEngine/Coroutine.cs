@@ -45,10 +45,6 @@ namespace UnityEngine
   // Loading here is done at once, so an operation is always finished.
   public class AsyncOperation : YieldInstruction
   {
-    public bool isDone
-    {
-      get { return true; }
-    }
 
     public float progress
     {

@@ -92,15 +92,5 @@ namespace UnityEngine
       return s_keys.m_down.Contains((int)key);
     }
 
-    public static bool GetKeyUp(KeyCode key)
-    {
-      return s_keys.m_up.Contains((int)key);
-    }
-
-    public static float GetAxis(string axisName)
-    {
-      float value;
-      return s_axes.TryGetValue(axisName, out value) ? value : 0f;
-    }
   }
 }

@@ -6,7 +6,6 @@ namespace UnityEngine
   public struct Mathf
   {
     public const float PI = (float)Math.PI;
-    public const float Infinity = float.PositiveInfinity;
     public const float NegativeInfinity = float.NegativeInfinity;
     public const float Deg2Rad = (float)(Math.PI / 180.0);
     public const float Rad2Deg = (float)(180.0 / Math.PI);
@@ -35,8 +34,6 @@ namespace UnityEngine
     public static float Floor(float f) { return (float)Math.Floor(f); }
     // Halves round to the even neighbour.
     public static float Round(float f) { return (float)Math.Round(f); }
-    public static int CeilToInt(float f) { return (int)Math.Ceiling(f); }
-    public static int FloorToInt(float f) { return (int)Math.Floor(f); }
     public static int RoundToInt(float f) { return (int)Math.Round(f); }
 
     public static float Sign(float f) { return f >= 0f ? 1f : -1f; }
@@ -63,11 +60,6 @@ namespace UnityEngine
 
     public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
     public static float LerpUnclamped(float a, float b, float t) { return a + (b - a) * t; }
-
-    public static float InverseLerp(float a, float b, float value)
-    {
-      return a != b ? Clamp01((value - a) / (b - a)) : 0f;
-    }
 
     // Equal within a small tolerance relative to the larger magnitude.
     public static bool Approximately(float a, float b)

@@ -67,16 +67,6 @@ namespace UnityEngine
     public Vector4 GetColumn(int index) { return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]); }
     public Vector4 GetRow(int index) { return new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]); }
 
-    public void SetColumn(int index, Vector4 column)
-    {
-      this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w;
-    }
-
-    public void SetRow(int index, Vector4 row)
-    {
-      this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w;
-    }
-
     public Vector3 MultiplyPoint(Vector3 point)
     {
       Vector3 r = MultiplyPoint3x4(point);
@@ -91,19 +81,6 @@ namespace UnityEngine
         m00 * point.x + m01 * point.y + m02 * point.z + m03,
         m10 * point.x + m11 * point.y + m12 * point.z + m13,
         m20 * point.x + m21 * point.y + m22 * point.z + m23);
-    }
-
-    public Vector3 MultiplyVector(Vector3 vector)
-    {
-      return new Vector3(
-        m00 * vector.x + m01 * vector.y + m02 * vector.z,
-        m10 * vector.x + m11 * vector.y + m12 * vector.z,
-        m20 * vector.x + m21 * vector.y + m22 * vector.z);
-    }
-
-    public Matrix4x4 transpose
-    {
-      get { return new Matrix4x4(GetRow(0), GetRow(1), GetRow(2), GetRow(3)); }
     }
 
     public float determinant

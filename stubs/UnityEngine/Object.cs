@@ -37,11 +37,6 @@ namespace UnityEngine
       m_name = value;
     }
 
-    public int GetInstanceID()
-    {
-      return m_instanceID;
-    }
-
     public override string ToString()
     {
       return name + " (" + GetType().FullName + ")";
@@ -104,14 +99,6 @@ namespace UnityEngine
         return;
       }
       StandIn.QueueDestroy(obj, Time.time + t);
-    }
-
-    public static void DestroyImmediate(Object obj)
-    {
-      if (!IsNull(obj))
-      {
-        obj.DestroyNow();
-      }
     }
 
     internal virtual void DestroyNow()

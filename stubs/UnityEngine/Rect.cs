@@ -26,11 +26,6 @@ namespace UnityEngine
 
     public static Rect zero { get { return new Rect(0, 0, 0, 0); } }
 
-    public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax)
-    {
-      return new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
-    }
-
     public void Set(float x, float y, float width, float height)
     {
       m_XMin = x;
@@ -107,11 +102,6 @@ namespace UnityEngine
     public bool Contains(Vector3 point)
     {
       return Contains(new Vector2(point.x, point.y));
-    }
-
-    public bool Overlaps(Rect other)
-    {
-      return other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
     }
 
     public static bool operator ==(Rect lhs, Rect rhs)

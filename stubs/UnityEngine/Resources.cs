@@ -93,11 +93,6 @@ namespace UnityEngine
       assetToUnload.m_destroyed = true;
     }
 
-    public static AsyncOperation UnloadUnusedAssets()
-    {
-      return new AsyncOperation();
-    }
-
     private static IEnumerable<string> Files(string dir, string name)
     {
       string root = StandIn.ResourcesPath;

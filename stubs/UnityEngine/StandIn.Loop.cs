@@ -446,15 +446,5 @@ namespace UnityEngine
       Input.Set(Input.s_keys, (int)k, down);
     }
 
-    public static void SetAxis(string name, float value)
-    {
-      Input.s_axes[name] = value;
-    }
-
-    // Mouse wheel movement seen by the next frame.
-    public static void SetMouseScrollDelta(Vector2 delta)
-    {
-      Input.s_mouseScrollDelta = delta;
-    }
   }
 }

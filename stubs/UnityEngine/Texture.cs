@@ -22,7 +22,6 @@ namespace UnityEngine
 
   public sealed class Texture2D : Texture
   {
-    private static Texture2D s_whiteTexture;
     private Color[] m_pixels;
 
     public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
@@ -33,27 +32,6 @@ namespace UnityEngine
     {
       m_width = width;
       m_height = height;
-    }
-
-    public static Texture2D whiteTexture
-    {
-      get
-      {
-        if (Object.IsNull(s_whiteTexture))
-        {
-          s_whiteTexture = new Texture2D(4, 4);
-          s_whiteTexture.name = "UnityWhite";
-          for (int y = 0; y < 4; ++y)
-          {
-            for (int x = 0; x < 4; ++x)
-            {
-              s_whiteTexture.SetPixel(x, y, Color.white);
-            }
-          }
-          s_whiteTexture.Apply();
-        }
-        return s_whiteTexture;
-      }
     }
 
     public void SetPixel(int x, int y, Color color)
