@@ -125,22 +125,23 @@ public class LayeredImage : _Component
     return result;
   }
 
-  /// <summary>
-  /// The sprite is made once per sheet load and made again after the sheet was released and loaded
-  /// anew.
-  /// </summary>
   private Sprite GetSprite(VirtualTexture texture)
   {
-    if (texture.texture == null)
-    {
-      return null;
-    }
+    return (texture.texture == null) ? null : GetSprite(m_sprites, texture);
+  }
+
+  /// <summary>
+  /// The sprite is made once per sheet load and made again after the sheet was released and loaded
+  /// anew; SpriteSheet keeps its frames' sprites the same way.
+  /// </summary>
+  public static Sprite GetSprite(Dictionary<VirtualTexture, Sprite> sprites, VirtualTexture texture)
+  {
     Sprite sprite;
-    m_sprites.TryGetValue(texture, out sprite);
+    sprites.TryGetValue(texture, out sprite);
     if (sprite == null || sprite.texture != texture.texture)
     {
       sprite = Sprite.Create(texture.texture, new Rect(texture.u, texture.v, texture.width, texture.height), new Vector2(0.5f, 0.5f));
-      m_sprites[texture] = sprite;
+      sprites[texture] = sprite;
     }
     return sprite;
   }

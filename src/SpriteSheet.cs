@@ -116,13 +116,7 @@ public class SpriteSheet
       return null;
     }
 
-    Sprite sprite;
-    m_sprites.TryGetValue(frame, out sprite);
-    if (sprite == null || sprite.texture != frame.texture)
-    {
-      sprite = Sprite.Create(frame.texture, new Rect(frame.u, frame.v, frame.width, frame.height), new Vector2(0.5f, 0.5f));
-      m_sprites[frame] = sprite;
-    }
+    Sprite sprite = LayeredImage.GetSprite(m_sprites, frame);
 
     float originalW = frame.originalW > 0 ? frame.originalW : frame.width;
     float originalH = frame.originalH > 0 ? frame.originalH : frame.height;
