@@ -57,12 +57,14 @@ public class MenuTests
       // The first run's language choice after the splash: German.
       string log = run.Play("wait 10", "press GERMAN", "wait 4", "key Escape", "wait 0.5", "mark german", "screen",
         "press Ping", "press FullScreen", "wait 0.1", "mark full", "screen", "key Alt+Return", "wait 0.1", "mark window", "screen",
+        "key Alt+Return", "wait 0.1", "key Alt+Return", "wait 0.1", "mark keys", "screen",
         "press Options/Language", "wait 0.1", "press ENGLISH", "wait 0.1", "mark english", "screen",
         "press SFXVolume 0.5", "press MusicVolume 0", "wait 1.5", "mark volume", "audio");
       Assert.Contains("Set Language to German", log);
       Assert.Contains("Options/Resume/Label Text [Arial] (240,614 200x32) a=1 \"Weiter\"", Section(log, "german"));
       Assert.Contains("Canvas/PauseOverlay Image [-] (0,0 1920x1080)", Section(log, "full"));
       Assert.Contains("Canvas/PauseOverlay Image [-] (0,0 1280x720)", Section(log, "window"));
+      Assert.Contains("Canvas/PauseOverlay Image [-] (0,0 1280x720)", Section(log, "keys"));
       Assert.Contains("Options/Resume/Label Text [Arial] (240,614 200x32) a=1 \"Resume\"", Section(log, "english"));
       Assert.Contains("Options/Ping/Check Image [ping_off]", Section(log, "english"));
       Assert.Contains("volume_SFX: -6.02 dB", Section(log, "volume"));

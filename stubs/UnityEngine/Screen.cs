@@ -1,5 +1,6 @@
 // Stand-in for part of the Unity engine, written for this project: the window (1280x720 unless
-// changed), the display it is on, and the cursor.
+// changed), the display it is on, and the cursor. As in the engine, a change of resolution or mode
+// takes effect when the frame ends.
 namespace UnityEngine
 {
   public sealed class Screen
@@ -8,6 +9,9 @@ namespace UnityEngine
     private static int s_height = 720;
     private static bool s_fullScreen;
     private static Resolution s_display = new Resolution { width = 1920, height = 1080, refreshRate = 60 };
+    private static int s_pendingWidth = 1280;
+    private static int s_pendingHeight = 720;
+    private static bool s_pendingFullScreen;
 
     public static int width
     {
@@ -22,7 +26,7 @@ namespace UnityEngine
     public static bool fullScreen
     {
       get { return s_fullScreen; }
-      set { s_fullScreen = value; }
+      set { s_pendingFullScreen = value; }
     }
 
     // The display's mode, or the window's when it is full screen.
@@ -33,16 +37,23 @@ namespace UnityEngine
 
     public static void SetResolution(int width, int height, bool fullscreen)
     {
-      s_width = width;
-      s_height = height;
-      s_fullScreen = fullscreen;
+      s_pendingWidth = width;
+      s_pendingHeight = height;
+      s_pendingFullScreen = fullscreen;
+    }
+
+    // The end of the frame: the requested size and mode take effect.
+    internal static void EndFrame()
+    {
+      s_width = s_pendingWidth;
+      s_height = s_pendingHeight;
+      s_fullScreen = s_pendingFullScreen;
     }
 
     internal static void Reset()
     {
-      s_width = 1280;
-      s_height = 720;
-      s_fullScreen = false;
+      SetResolution(1280, 720, false);
+      EndFrame();
     }
   }
 

@@ -136,6 +136,7 @@ namespace UnityEngine
       Compact();
       Time.EndFrame();
       Input.EndFrame();
+      Screen.EndFrame();
     }
 
     public static void RunFrames(int n)
