@@ -180,10 +180,12 @@ public static class GameScene
     bookButton.onClick.AddListener(s.PauseClicked);
 
     // Dialogs and menus.
-    GameObject langSelect = BuildLanguageDialog(root);
+    // The options' language dialog can be closed to keep the language; the one after the splash
+    // waits for a choice, since the splash ends only on one.
+    GameObject langSelect = BuildLanguageDialog(root, true);
     BuildMenu(s, root, langSelect, o);
-    splashController.m_langSelect = langSelect;
     langSelect.transform.SetAsLastSibling();
+    splashController.m_langSelect = BuildLanguageDialog(root, false);
 
     TweakerMenu tweaker = BuildTweaker(s, root);
     s_tweakerButton.onClick.AddListener(tweaker.OnShow);
@@ -472,7 +474,7 @@ public static class GameScene
     return max;
   }
 
-  static GameObject BuildLanguageDialog(Transform root)
+  static GameObject BuildLanguageDialog(Transform root, bool closable)
   {
     RectTransform dialog = Ui("LanguageSelect", root);
     Place(dialog, Center, Center, Vector2.zero, new Vector2(600f, 640f));
@@ -487,7 +489,10 @@ public static class GameScene
       string langName = ((TextTable.Language)i).ToString();
       Btn(langName, dialog, langName, pos, () => Startup.Get().m_menuController.OnSetLanguage(lang), false);
     }
-    Btn("Close", dialog, "Close", new Vector2(0f, -280f), () => Startup.Get().m_menuController.OnCloseLanguage());
+    if (closable)
+    {
+      Btn("Close", dialog, "Close", new Vector2(0f, -280f), () => Startup.Get().m_menuController.OnCloseLanguage());
+    }
     dialog.gameObject.SetActive(false);
     return dialog.gameObject;
   }

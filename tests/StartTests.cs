@@ -13,7 +13,7 @@ public class StartTests
   {
     using (HostRun run = new HostRun())
     {
-      string log = run.Play("wait 0.5", "screen", "frobnicate 1", "wait 10", "press ENGLISH", "wait 4", "screen");
+      string log = run.Play("wait 0.5", "screen", "frobnicate 1", "wait 10", "controls", "press ENGLISH", "wait 4", "screen");
       string[] lines = log.Split('\n');
       int splash = System.Array.FindIndex(lines, l => l.Contains("Canvas/Splash Image [logo]"));
       int loaded = System.Array.FindIndex(lines, l => l.StartsWith("Finished loading"));
@@ -21,6 +21,9 @@ public class StartTests
       Assert.True(System.Array.FindIndex(lines, l => l.StartsWith("Parsing project xml")) < loaded);
       Assert.True(splash < loaded);
       Assert.Contains("unknown command: frobnicate", log);
+      // The language dialog after the splash offers no Close: the splash ends only on a choice.
+      Assert.Contains("Canvas/LanguageSelect/ENGLISH", log);
+      Assert.DoesNotContain("LanguageSelect/Close", log);
 
       string[] board = lines.Skip(loaded).ToArray();
       Assert.Contains(board, l => l.Contains("Grid/cardA/location.png InvertableImage [cards.0]"));
