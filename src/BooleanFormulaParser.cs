@@ -47,11 +47,11 @@ public class BooleanFormulaParser
                 switch(m_type)
                 {
                     case Type.AND:
-                        return m_left.Evaluate(varValues) && m_right.Evaluate(varValues);
+                        return m_left.Evaluate(varValues) && Evaluate(m_right, varValues);
                     case Type.OR:
-                        return m_left.Evaluate(varValues) || m_right.Evaluate(varValues);
+                        return m_left.Evaluate(varValues) || Evaluate(m_right, varValues);
                     case Type.NOT:
-                        return !m_right.Evaluate(varValues);
+                        return !Evaluate(m_right, varValues);
                     case Type.COMPOUND:
                         return m_left.Evaluate(varValues);
                     // A variable missing from the dictionary evaluates to false rather than
@@ -64,6 +64,15 @@ public class BooleanFormulaParser
                 };
 
                 return false;
+            }
+
+            /// <summary>
+            /// A missing right operand or formula ("a &amp;", a lone "!", an empty formula) is true, as
+            /// in the one-off evaluate, so "a &amp;" is a and "!" is false.
+            /// </summary>
+            public static bool Evaluate(part node, Dictionary<string, bool> varValues)
+            {
+                return node == null || node.Evaluate(varValues);
             }
         }
 
@@ -235,7 +244,7 @@ public class BooleanFormulaParser
 
         public bool Evaluate(Dictionary<string, bool> varValues)
         {
-            return m_expression.Evaluate(varValues);
+            return part.Evaluate(m_expression, varValues);
         }
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 [System.Serializable]
 public struct GridCoords {
@@ -14,10 +15,9 @@ public struct GridCoords {
 	
 	public GridCoords(string encodedForm) {
 		string[] encodedToks = encodedForm.Split(new string[] {","}, System.StringSplitOptions.None);
-		// Parsing uses the current culture, as does encode(); a save written under a comma-decimal
-		// culture would split wrongly.
-		m_row = float.Parse(encodedToks[0]);
-		m_col = float.Parse(encodedToks[1]);
+		// Parsing and encode() use the invariant culture, so the comma only ever separates the two.
+		m_row = float.Parse(encodedToks[0], CultureInfo.InvariantCulture);
+		m_col = float.Parse(encodedToks[1], CultureInfo.InvariantCulture);
 	}
 
 	public GridCoords(float row, float col) {
@@ -40,7 +40,7 @@ public struct GridCoords {
 	public double getColDouble() { return m_col; }
 	
 	public string encode() {
-		return m_row + "," + m_col;
+		return m_row.ToString(CultureInfo.InvariantCulture) + "," + m_col.ToString(CultureInfo.InvariantCulture);
 	}
 	
 	public GridCoords getGridCoords() {

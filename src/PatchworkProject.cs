@@ -196,9 +196,8 @@ public class PatchworkProject : ProjectComponent
 
 	public static bool isValidName(string name)
 	{
-		// This pattern also matches an empty string, so IsMatch alone is true for any name; only
-		// the trim comparison can reject, e.g. " a" or "a ".
-		Regex rgx = new Regex("[a-zA-Z0-9 \\.\\_]*");
+		// Letters, digits, spaces, dots and underscores only, with no leading or trailing space.
+		Regex rgx = new Regex("^[a-zA-Z0-9 \\._]*$");
 
 		if (rgx.IsMatch(name) && name.Trim().Equals(name))
 		{

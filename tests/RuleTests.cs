@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -31,6 +32,8 @@ public class RuleTests
     // A name the state does not hold is false.
     Assert.False(Eval("missing"));
     Assert.True(Eval("!missing"));
+    // An empty formula holds, as in the one-off evaluate.
+    Assert.True(Eval(" "));
   }
 
   [Fact]
@@ -42,6 +45,19 @@ public class RuleTests
     Assert.Equal(-1, coords.getCol());
     Assert.True(GridCoords.INVALID.Invalid());
     Assert.False(GridCoords.INVALID.Equals(GridCoords.INVALID));
+
+    // The text form is the same where the culture writes decimal commas.
+    CultureInfo culture = CultureInfo.CurrentCulture;
+    CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+    try
+    {
+      Assert.Equal("2.5,-0.5", new GridCoords(2.5f, -0.5f).encode());
+      Assert.True(new GridCoords("2.5,-0.5").Equals(new GridCoords(2.5f, -0.5f)));
+    }
+    finally
+    {
+      CultureInfo.CurrentCulture = culture;
+    }
   }
 
   [Fact]
