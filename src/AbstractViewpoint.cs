@@ -13,16 +13,15 @@ public class AbstractViewpoint : ProjectComponent, Viewpoint
 
 
     /// <summary>
-    /// Picks the viewpoint subclass by element name; returns null for unknown names or failed
-    /// imports.
+    /// Picks the viewpoint subclass by element name; returns null for a node that is not an
+    /// element, unknown names or failed imports.
     /// </summary>
     public static AbstractViewpoint ViewpointFactory(XmlTextReader reader)
     {
         if (reader.NodeType != XmlNodeType.Element)
         {
             Debug.Log("Using ViewpointFactory to parse " + reader.NodeType.ToString() + " : " + reader.Name);
-            // Being called on a non-element node ends the whole process instead of returning.
-            System.Environment.Exit(1);
+            return null;
         }
 
         AbstractViewpoint vp = null;

@@ -428,14 +428,6 @@ public partial class MotionKeyframes : ProjectComponent
 			}
 		}
 
-		// Reached also in MANUAL and IMPORTED modes and when the shape settings are overridden, so
-		// a resolvable script still supplies the cutout bounds before the stored value is used.
-		ScriptObject scriptObject = getScriptObject();
-		if (scriptObject != null)
-		{
-			return scriptObject.getKeyframesCutoutBounds(this);
-		}
-
 		return m_cutoutBounds;
 	}
 

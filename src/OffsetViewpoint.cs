@@ -30,7 +30,8 @@ public class OffsetViewpoint : AbstractViewpoint
         ok &= _Component.GetAttribute(attributes, ATTR_OFFSET, out m_cameraOffset);
         // offset and scale are optional:
         _Component.GetAttribute(attributes, ATTR_VIEWPORT_OFFSET, out m_viewportOffset);
-        _Component.GetAttribute(attributes, ATTR_VIEWPORT_SCALE, out m_viewportScale);
+        if (!_Component.GetAttribute(attributes, ATTR_VIEWPORT_SCALE, out m_viewportScale))
+            m_viewportScale = 1f;
         return ok;
     }
 

@@ -11,8 +11,8 @@ public class ReferenceList<T> : ReferenceList where T : ProjectComponent
 
 
 	/// <summary>
-	/// Builds the list once and caches it, even when empty or ownerless, so later calls never
-	/// search again.
+	/// Builds the list and caches it once every stored identifier has resolved; an ownerless list,
+	/// or one whose targets are not all loaded yet, is searched again on the next call.
 	/// </summary>
 	public List<T> resolve()
 	{
@@ -21,10 +21,11 @@ public class ReferenceList<T> : ReferenceList where T : ProjectComponent
 			return m_referentList;
 		}
 
-		m_referentList = new List<T>();
+		List<T> referentList = new List<T>();
 
 		if ( m_guids == null )
 		{
+			m_referentList = referentList;
 			return m_referentList;
 		}
 
@@ -34,7 +35,7 @@ public class ReferenceList<T> : ReferenceList where T : ProjectComponent
 
 		if ( m_owner == null )
 		{
-			return m_referentList;
+			return referentList;
 		}
 
 
@@ -46,14 +47,18 @@ public class ReferenceList<T> : ReferenceList where T : ProjectComponent
 			//
 			T referent = ProjectComponent.Find( guid ) as T;
 
-			// Identifiers that no longer match an object of type T are dropped.
+			// Identifiers that do not match an object of type T are left out of the list.
 			if ( referent != null )
 			{
-				m_referentList.Add( referent );
+				referentList.Add( referent );
 			}
 	 	}
 
-		return m_referentList;
+		if ( referentList.Count == m_guids.Count )
+		{
+			m_referentList = referentList;
+		}
+		return referentList;
 	}
 
 
@@ -68,8 +73,8 @@ public class ReferenceList<T> : ReferenceList where T : ProjectComponent
 				m_guids = new List<string>();
 			}
 
-			// The identifiers are rebuilt from the resolved list, so entries that failed to
-			// resolve are lost on save.
+			// The identifiers are rebuilt from the resolved list, which is only kept once every
+			// identifier has resolved; otherwise the stored identifiers are written unchanged.
 			m_guids.Clear();
 
 			foreach ( T referent in m_referentList )

@@ -266,14 +266,17 @@ public class Scene : ProjectComponent
              double m1 = v1.getInterpFraction();
              double m2 = v2.getInterpFraction();
 
-             // When o1 was recorded in the same direction as the move, fractions ascend; otherwise
-             // they descend, so a reverse move runs from 1 towards 0. Only o1's direction is
-             // checked, which works because all candidates share one pair of end locations.
-             if (v1.getFromLocation().Equals(m_fromLocation))
+             // Each is placed by how far along the move it lies: a location recorded in the other
+             // direction (from the move's end) lies at 1 - fraction.
+             if (!v1.getFromLocation().Equals(m_fromLocation))
              {
-                 return m1.CompareTo(m2);
+                 m1 = 1 - m1;
              }
-             return m2.CompareTo(m1);
+             if (!v2.getFromLocation().Equals(m_fromLocation))
+             {
+                 m2 = 1 - m2;
+             }
+             return m1.CompareTo(m2);
          }
      }
 
@@ -288,9 +291,10 @@ public class Scene : ProjectComponent
          {
              Script s1 = o1 as Script;
              Script s2 = o2 as Script;
-             // A script paired with a non-script sorts first; every other pair, including
-             // non-script against script, falls back to the default ordering.
+             // A script paired with a non-script sorts first; two scripts or two non-scripts fall
+             // back to the default ordering.
              if (s1 != null && s2 == null) return -1;
+             if (s1 == null && s2 != null) return 1;
              return ProjectComponent.DEFAULT_CHILD_COMPARATOR.Compare(o1, o2);
          }
      }
@@ -496,9 +500,7 @@ public class Scene : ProjectComponent
         SceneGraph sceneGraph = getSceneGraph();
         if (sceneGraph != null)
         {
-            // The pattern has no anchor, so any ID that contains REF anywhere matches, not only
-            // IDs that start with it.
-            Regex pattern_re = new Regex(REFERENCE_MESH_PREFIX + "[^;]*");
+            Regex pattern_re = new Regex("^" + REFERENCE_MESH_PREFIX + "[^;]*");
             // Calls getSceneGraph again rather than using the local, which returns the same cached
             // graph.
             foreach (String meshID in getSceneGraph().getMeshIDs())

@@ -18,7 +18,7 @@ public class Script : ProjectComponent
 
     // data members
     private string m_className;
-    private Dictionary<string, Reference<ProjectComponent>> m_variableValues;
+    private Dictionary<string, Reference<ProjectComponent>> m_variableValues = new Dictionary<string, Reference<ProjectComponent>> ();
     private Reference<Script> m_linkScript;
     private ScriptObject m_scriptObject;
 
@@ -158,7 +158,6 @@ public class Script : ProjectComponent
 
         Dictionary<string, ProjectComponent> varTable = new Dictionary<string, ProjectComponent> ();
 
-        // Throws if no varTable element was read, because m_variableValues stays null until then.
         foreach (string key in m_variableValues.Keys)
         {
             varTable [key] = m_variableValues [key].resolve ();

@@ -310,17 +310,13 @@ public class PackedTextures : Dictionary<string, VirtualTexture>
     {
         Dictionary<string, string> attributes = GetAttributes(reader);
         
-        // Read before advancing, since Read moves past the element. A non-empty element is
-        // consumed up to its end tag.
+        // A non-empty element is consumed up to its end tag; the reader is left on the element's
+        // last node, so the caller's Read moves on to the node after it.
         bool isempty = reader.IsEmptyElement;
-        reader.Read();
         if (!isempty)
         {
+            reader.Read();
             while (reader.NodeType == XmlNodeType.Whitespace)
-            {
-                reader.Read();
-            }
-            if (reader.NodeType == XmlNodeType.EndElement)
             {
                 reader.Read();
             }
@@ -407,38 +403,43 @@ public class PackedTextures : Dictionary<string, VirtualTexture>
     public void Import( StringReader xmlFile, string sheetBasePath )
     {
         System.Globalization.CultureInfo originalCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
-        // Fixes the culture so int.Parse reads numbers the same everywhere. An exception skips the
-        // restore below.
+        // Fixes the culture so int.Parse reads numbers the same everywhere; it is restored at the
+        // end, even when the import throws.
         System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
 
-        using (XmlTextReader reader = new XmlTextReader(xmlFile))
+        try
         {
-            reader.XmlResolver = null;
-            reader.MoveToContent();
-            do
+            using (XmlTextReader reader = new XmlTextReader(xmlFile))
             {
-                switch (reader.NodeType)
+                reader.XmlResolver = null;
+                reader.MoveToContent();
+                do
                 {
-                    case XmlNodeType.Element:
-                        if (reader.Name == "PackedTextures")
-                        {
-                            ImportSheets(reader, sheetBasePath);
-                        }
-                        else
-                        {
-                            UnityEngine.Debug.Log("Unexpected node while parsing packed texture xml - " + reader.NodeType.ToString() + " : " + reader.Name);
-                        }
-                        break;
-                    case XmlNodeType.Whitespace:
-                        break;
-                    default:
-                        UnityEngine.Debug.Log("PackedTextures: Unexpected xml root node - " + reader.NodeType.ToString() + " : " + reader.Name);
-                        break;
-                }
-            } while (reader.Read());
+                    switch (reader.NodeType)
+                    {
+                        case XmlNodeType.Element:
+                            if (reader.Name == "PackedTextures")
+                            {
+                                ImportSheets(reader, sheetBasePath);
+                            }
+                            else
+                            {
+                                UnityEngine.Debug.Log("Unexpected node while parsing packed texture xml - " + reader.NodeType.ToString() + " : " + reader.Name);
+                            }
+                            break;
+                        case XmlNodeType.Whitespace:
+                            break;
+                        default:
+                            UnityEngine.Debug.Log("PackedTextures: Unexpected xml root node - " + reader.NodeType.ToString() + " : " + reader.Name);
+                            break;
+                    }
+                } while (reader.Read());
+            }
         }
-
-        System.Threading.Thread.CurrentThread.CurrentCulture = originalCulture;
+        finally
+        {
+            System.Threading.Thread.CurrentThread.CurrentCulture = originalCulture;
+        }
     }
 
     public VirtualTexture GetVirtualTexture(string texturePath)

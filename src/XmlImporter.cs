@@ -37,45 +37,55 @@ public class XmlImporter : MonoBehaviour
 
 		PatchworkProject project = null;
 
-		using (XmlTextReader reader = new XmlTextReader(m_xmlFile))
+		try
 		{
-			reader.XmlResolver = null;
-			reader.MoveToContent();
-			do
+			using (XmlTextReader reader = new XmlTextReader(m_xmlFile))
 			{
-				switch (reader.NodeType)
+				reader.XmlResolver = null;
+				reader.MoveToContent();
+				do
 				{
-					case XmlNodeType.Element:
-						// Only the first root element is parsed. A failed import leaves the
-						// project null and logs later elements as unexpected.
-						if (project == null)
-						{
-							UnityEngine.Debug.Log("Parsing project xml - " + reader.NodeType.ToString() + " : " + reader.Name);
-							
-							project = new PatchworkProject();
-							if (project.Import(reader))
+					switch (reader.NodeType)
+					{
+						case XmlNodeType.Element:
+							// Only the first root element is parsed. A failed import leaves the
+							// project null and logs later elements as unexpected.
+							if (project == null)
 							{
-                                project.PostLoad();
+								UnityEngine.Debug.Log("Parsing project xml - " + reader.NodeType.ToString() + " : " + reader.Name);
+								
+								project = new PatchworkProject();
+								if (project.Import(reader))
+								{
+	                                project.PostLoad();
 
+								}
+								else
+								{
+									UnityEngine.Debug.LogError("Error parsing project xml - " + reader.NodeType.ToString() + " : " + reader.Name);
+									project = null;
+								}
 							}
 							else
 							{
-								UnityEngine.Debug.LogError("Error parsing project xml - " + reader.NodeType.ToString() + " : " + reader.Name);
-								project = null;
+								UnityEngine.Debug.Log("Unexpected xml node - " + reader.NodeType.ToString() + " : " + reader.Name);
 							}
-						}
-						else
-						{
-							UnityEngine.Debug.Log("Unexpected xml node - " + reader.NodeType.ToString() + " : " + reader.Name);
-						}
-						break;
-					case XmlNodeType.Whitespace:
-						break;
-					default:
-						UnityEngine.Debug.Log("Unexpected xml root node - " + reader.NodeType.ToString() + " : " + reader.Name);
-						break;
-				}
-			} while (reader.Read());
+							break;
+						case XmlNodeType.Whitespace:
+							break;
+						default:
+							UnityEngine.Debug.Log("Unexpected xml root node - " + reader.NodeType.ToString() + " : " + reader.Name);
+							break;
+					}
+				} while (reader.Read());
+			}
+		}
+		catch (System.Exception e)
+		{
+			// Malformed XML throws from the reader or a value parse; the import fails as a rejected
+			// project does, so that DoImport stops waiting.
+			UnityEngine.Debug.LogError("Error parsing project xml - " + e.Message);
+			project = null;
 		}
 
 		// The project is published before the flag clears, so DoImport sees it once its loop ends.
@@ -128,40 +138,45 @@ public class XmlImporter : MonoBehaviour
 
 		PatchworkProject project = null;
 
-		using (XmlTextReader reader = new XmlTextReader(xmlFile))
+		try
 		{
-			reader.XmlResolver = null;
-			reader.MoveToContent();
-			do
+			using (XmlTextReader reader = new XmlTextReader(xmlFile))
 			{
-				switch (reader.NodeType)
+				reader.XmlResolver = null;
+				reader.MoveToContent();
+				do
 				{
-					case XmlNodeType.Element:
-						if (project == null)
-						{
-							UnityEngine.Debug.Log( "Parsing project xml - "  + reader.NodeType.ToString() + " : " + reader.Name );
-
-							project = PatchworkProject.StaticImport(reader);
+					switch (reader.NodeType)
+					{
+						case XmlNodeType.Element:
 							if (project == null)
 							{
-								UnityEngine.Debug.Log("Error parsing project xml - " + reader.NodeType.ToString() + " : " + reader.Name);
-							}
-						}
-						else
-						{
-							UnityEngine.Debug.Log("Unexpected xml node - " + reader.NodeType.ToString() + " : " + reader.Name);
-						}
-						break;
-					case XmlNodeType.Whitespace:
-						break;
-					default:
-						UnityEngine.Debug.Log("Unexpected xml root node - " + reader.NodeType.ToString() + " : " + reader.Name);
-						break;
-				}
-			} while (reader.Read());
-		}
+								UnityEngine.Debug.Log( "Parsing project xml - "  + reader.NodeType.ToString() + " : " + reader.Name );
 
-		System.Threading.Thread.CurrentThread.CurrentCulture = originalCulture;
+								project = PatchworkProject.StaticImport(reader);
+								if (project == null)
+								{
+									UnityEngine.Debug.Log("Error parsing project xml - " + reader.NodeType.ToString() + " : " + reader.Name);
+								}
+							}
+							else
+							{
+								UnityEngine.Debug.Log("Unexpected xml node - " + reader.NodeType.ToString() + " : " + reader.Name);
+							}
+							break;
+						case XmlNodeType.Whitespace:
+							break;
+						default:
+							UnityEngine.Debug.Log("Unexpected xml root node - " + reader.NodeType.ToString() + " : " + reader.Name);
+							break;
+					}
+				} while (reader.Read());
+			}
+		}
+		finally
+		{
+			System.Threading.Thread.CurrentThread.CurrentCulture = originalCulture;
+		}
 
 		return project;
 	}

@@ -397,8 +397,9 @@ public class _Component
 					{
 						case "fieldModificationLog":
 						// Modification logs are skipped wholesale, children included, without
-						// reaching _Import.
-						reader.Skip();
+						// reaching _Import; the reader stops on the log's end tag (or the log
+						// itself when self-closing), so the loop's Read reaches the next node.
+						reader.ReadSubtree().Close();
 						break;
 
 						default:

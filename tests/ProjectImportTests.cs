@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -78,6 +79,40 @@ public class ProjectImportTests
     Assert.Equal(new[] { "clock_achievement_solved", "rock_puzzle_failed", "rock_puzzle_solved" },
       achievements.ConvertAll(m => m.getID()));
     Assert.Same(under, ((AtomicPredicate)achievements[2].getPredicate().getChildPredicates()[0]).getPredicateSubject());
+
+    // locA4's offset viewpoint, with no viewportScale, keeps locA3's viewport at its size.
+    SceneLocation locA3 = locations.Find(l => l.getID() == "locA3"), locA4 = locations.Find(l => l.getID() == "locA4");
+    Assert.Equal(locA3.getViewport(false).getWidth(), locA4.getViewport(false).getWidth());
+  }
+
+  static IEnumerator Then(MonoBehaviour owner, IEnumerator routine, System.Action done)
+  {
+    yield return owner.StartCoroutine(routine);
+    done();
+  }
+
+  // A project file cut short: the importer's worker thread fails and the load goes on with no project.
+  [Fact]
+  public void AProjectThatIsNotWellFormedEndsTheLoadWithNoProject()
+  {
+    StandIn.Reset();
+    try
+    {
+      XmlImporter importer = new GameObject("Importer").AddComponent<XmlImporter>();
+      bool done = false;
+      importer.StartCoroutine(Then(importer, importer.DoImport(new StringReader("<project guid=\"p\"><cards>")), () => done = true));
+      for (int i = 0; i < 1000 && !done; ++i)
+      {
+        StandIn.RunFrames(1);
+        System.Threading.Thread.Sleep(5);
+      }
+      Assert.True(done);
+      Assert.Null(importer.GetProject());
+    }
+    finally
+    {
+      StandIn.Reset();
+    }
   }
 
   [Fact]
@@ -181,5 +216,50 @@ public class ProjectImportTests
     }
     Assert.Equal(saved, written.ToString());
     Assert.Equal(1, data.getGridCoords().getCol());
+  }
+
+  [Fact]
+  public void AModificationLogIsPassedOverAndInBetweenLocationsComeInTheOrderOfTheMove()
+  {
+    ProjectComponent.ResetGuidMap();
+    string end = "<SceneLocation guid=\"{0}\" lastModified=\"0\" otherLocations=\"\" otherLocationLayers=\"\"/>";
+    string between = "<SceneLocation guid=\"{0}\" lastModified=\"0\" otherLocations=\"\" otherLocationLayers=\"\"><viewpoint>"
+      + "<InterpViewpoint guid=\"v{0}\" lastModified=\"0\" fromLocation=\"{1}\" toLocation=\"{2}\" interpFraction=\"{3}\"/></viewpoint></SceneLocation>";
+    Scene scene = new Scene();
+    Assert.True(Import(scene, "<Scene guid=\"s\" lastModified=\"0\"><fieldModificationLog><entry/></fieldModificationLog><sceneLocations>"
+      + string.Format(end, "a") + string.Format(end, "b")
+      + string.Format(between, "half", "a", "b", "0.5") + string.Format(between, "nearB", "b", "a", "0.1")
+      + "</sceneLocations></Scene>"));
+    List<SceneLocation> l = scene.getLocations();
+
+    // "nearB" was recorded from b: a tenth of the way from b is nine tenths of the way from a.
+    Assert.Equal(new[] { l[0], l[2], l[3], l[1] }, scene.getInterpLocations(l[0], l[1]));
+    Assert.Equal(new[] { l[1], l[3], l[2], l[0] }, scene.getInterpLocations(l[1], l[0]));
+  }
+
+  [Fact]
+  public void AScriptWithoutVariablesMakesItsObjectAndOverriddenKeyframesKeepTheirCutout()
+  {
+    ProjectComponent.ResetGuidMap();
+    Script script = new Script();
+    Assert.True(Import(script, "<Script guid=\"sc\" lastModified=\"0\" className=\"TwinkleScript\"/>"));
+    Assert.IsType<TwinkleScript>(script.getScriptObject());
+
+    MotionKeyframes keyframes = new MotionKeyframes();
+    Assert.True(Import(keyframes, "<MotionKeyframes guid=\"k\" lastModified=\"0\" inputMode=\"SCRIPT\" script=\"sc\" baseScale=\"1,1,1\" baseTranslation=\"0,0,0\""
+      + " overrideDuration=\"false\" overrideDurationValue=\"0\" overrideShapeSettings=\"true\" cutoutBounds=\"0.25,0.25,0.5,0.5\""
+      + " translationValueMode=\"RELATIVE_TO_CARD\" shapeOriginValueMode=\"RELATIVE_TO_CARD\"/>"));
+    Assert.Equal(0.75, keyframes.getCutoutBounds().getXMax());
+  }
+
+  // The packed-texture list Startup reads before the project: every Texture of each sheet, whether
+  // or not white space stands between the elements.
+  [Fact]
+  public void PackedTexturesReadEveryTextureOfEverySheet()
+  {
+    PackedTextures textures = new PackedTextures();
+    textures.Import(new StringReader("<PackedTextures><PackedTexture index=\"0\"><Texture source=\"a\"/><Texture source=\"b\"></Texture><Texture source=\"c\"/></PackedTexture>"
+      + "<PackedTexture index=\"1\">\n  <Texture source=\"d\"/>\n</PackedTexture></PackedTextures>"), "Packed/final/test");
+    Assert.Equal(new[] { "a", "b", "c", "d" }, textures.Keys);
   }
 }
