@@ -13,6 +13,7 @@ public class CardViewerRenderer {
     ActiveGraphic m_selectedGraphicAnimator;
 
     ProjectComponent m_displayTarget;
+    HashSet<SceneLocation> m_addingLocations;
     #endregion
 
     #region Public members
@@ -21,6 +22,7 @@ public class CardViewerRenderer {
 		m_visibleLocationLayers = new HashSet<SceneLocationLayer>();
 		m_visibleSceneLayers = new HashSet<SceneLayer>();
         m_activeGraphicsByLocationLayer = new Dictionary<SceneLocationLayer, List<ActiveGraphic>>();
+        m_addingLocations = new HashSet<SceneLocation>();
     }
     public void setOptionEnabled(CardViewer.Option option, bool enabled)   {
         switch(option) {
@@ -120,6 +122,11 @@ public class CardViewerRenderer {
     }
 
     private void addVisibleLocation(SceneLocation location, Transform3D transform) {
+        // A location already being added further up (locations that show each other, or a
+        // looping background chain) is not added again.
+        if (!m_addingLocations.Add(location)) {
+            return;
+        }
         // When the target is a single location layer, only layers of the same scene layer go to
         // the engine, though all displayed layers still count as visible.
         SceneLocationLayer singleLayer = m_displayTarget as SceneLocationLayer;
@@ -136,8 +143,7 @@ public class CardViewerRenderer {
             }
         }
 
-        // Shown locations reuse the caller's transform; recursion has no cycle guard, so locations
-        // that show each other would recurse without end.
+        // Shown locations reuse the caller's transform.
         foreach (SceneLocation showLocation in location.getShowOtherLocations()) {
             addVisibleLocation(showLocation, transform);
         }
@@ -159,6 +165,7 @@ public class CardViewerRenderer {
             }
             addVisibleLocation(backgroundSceneLocation, backgroundTransform);
         }
+        m_addingLocations.Remove(location);
     }
 
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using UnityEngine;
 using UnityEngine.UI;
@@ -106,5 +107,21 @@ public class CardImageTests
     }
     // No part covers the middle.
     Assert.DoesNotContain(outline, p => p.x > 12f && p.x < 38f && p.y > 22f && p.y < 58f);
+  }
+
+  // A location shows the layers of the locations it names, and theirs in turn; two locations that
+  // show each other each show both.
+  [Fact]
+  public void LocationsThatShowEachOtherShowBoth()
+  {
+    string xml = File.ReadAllText(Path.Combine(HostRun.ResourcesDir(), "project.xml"))
+      .Replace("id=\"locA1\" otherLocations=\"\"", "id=\"locA1\" otherLocations=\"gA_L2\"")
+      .Replace("id=\"locA2\" otherLocations=\"\"", "id=\"locA2\" otherLocations=\"gA_L1\"");
+    PatchworkProject project = XmlImporter.Import(new StringReader(xml));
+    Card card = project.getStartingCard();
+    List<SceneLocation> locations = card.getScenes()[0].getLocations();
+    CardViewerRenderer renderer = new CardViewerRenderer(new Vector2(350, 350), card);
+    renderer.setRenderTarget(locations[0]);
+    Assert.Equal(new[] { "layerA1", "layerA2" }, renderer.getVisibleLocationLayers().Select(l => l.getID()).OrderBy(id => id));
   }
 }
