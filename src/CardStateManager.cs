@@ -156,7 +156,7 @@ public class CardStateManager : PredicateEvaluator
     }
 
     /// <summary>
-    /// A link is enabled when its card has a viewer and both cards pass the optional location
+    /// A link is enabled when both cards have a viewer and both cards pass the optional location
     /// checks and the link predicate. A link with no other card is never enabled. When valid
     /// other-card locations are given, a card in transition must have both the source and the
     /// destination location in that list.
@@ -173,7 +173,7 @@ public class CardStateManager : PredicateEvaluator
         var viewer = getViewerForCard(card);
         var otherCardViewer = getViewerForCard(otherCard);
 
-        if (viewer == null)
+        if (viewer == null || otherCardViewer == null)
         {
             return false;
         }
@@ -191,8 +191,7 @@ public class CardStateManager : PredicateEvaluator
         if (checkOtherLocation)
         {
             var validLocations = cardLink.getOtherCardLocations();
-            // An empty list of valid locations means the other card may be anywhere. Note that
-            // otherCardViewer is dereferenced only inside this branch.
+            // An empty list of valid locations means the other card may be anywhere.
             if (validLocations.Count > 0)
             {
                 var currentTarget = otherCardViewer.getTarget();
