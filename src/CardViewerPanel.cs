@@ -44,10 +44,10 @@ public class CardViewerPanel : JPanel {
 
     private float					m_cameraY = -1f;
     /// <summary>
-    /// Per-instance copy read by Init, which takes the current value for this panel's off-screen
-    /// cameras and then raises it by 2, so each panel gets its own camera row starting at -2.
+    /// Shared by all panels: Init takes the current value for this panel's off-screen cameras and
+    /// then raises it by 2, so each panel gets its own camera row, the first at -2.
     /// </summary>
-    private float					s_cameraY = -2f;
+    private static float			s_cameraY = -2f;
 
     private const float				s_interactiveFadeTime = 0.25f;
 

@@ -124,4 +124,49 @@ public class CardImageTests
     renderer.setRenderTarget(locations[0]);
     Assert.Equal(new[] { "layerA1", "layerA2" }, renderer.getVisibleLocationLayers().Select(l => l.getID()).OrderBy(id => id));
   }
+
+  // The game as the start builds it, played up to the chapters (cardA opened by its hotspot).
+  static void InChapters(System.Action<HostConsole> body)
+  {
+    string saves = Path.Combine(Path.GetTempPath(), "patchwork-test-" + System.Guid.NewGuid().ToString("N"));
+    try
+    {
+      StandIn.Reset();
+      StandIn.PersistentDataPath = saves;
+      StandIn.ResourcesPath = HostRun.ResourcesDir();
+      GameScene.Build(new SceneOptions());
+      HostConsole console = new HostConsole(TextWriter.Null);
+      foreach (string command in new[] { "wait 10", "press ENGLISH", "wait 4", "click 640 360", "wait 3" })
+      {
+        console.Execute(command);
+      }
+      body(console);
+    }
+    finally
+    {
+      StandIn.Reset();
+      if (Directory.Exists(saves))
+      {
+        Directory.Delete(saves, true);
+      }
+    }
+  }
+
+  // cardB pulled out to (0,1), then cardA dropped on it: they swap, both flying with their card
+  // shadow, each rendered through an off-screen camera of its own panel, apart from the other's.
+  [Fact]
+  public void CardsCastingShadowsTogetherRenderThemApart()
+  {
+    InChapters(console =>
+    {
+      foreach (string command in new[] { "drag 465 535 815 535", "wait 2", "drag 465 535 815 535", "frames 2" })
+      {
+        console.Execute(command);
+      }
+      Vector3[] cameras = StandIn.AllGameObjects.Where(g => g.activeInHierarchy && g.GetComponent<Camera>() != null && g.GetComponent<Camera>().targetTexture != null)
+        .Select(g => g.transform.position).ToArray();
+      Assert.Equal(2, cameras.Length);
+      Assert.NotEqual(cameras[0], cameras[1]);
+    });
+  }
 }
