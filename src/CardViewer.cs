@@ -296,8 +296,8 @@ public class CardViewer
     {
         foreach (SceneLayer layer in m_primaryRenderer.getVisibleSceneLayers())
         {
-            if (!m_animatedGraphicsBySceneLayer.ContainsKey(layer)
-                && !m_dynamicGraphicsBySceneLayer.ContainsKey(layer))
+            if (m_animatedGraphicsBySceneLayer.ContainsKey(layer)
+                || m_dynamicGraphicsBySceneLayer.ContainsKey(layer))
             {
                 return true;
             }

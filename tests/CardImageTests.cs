@@ -125,8 +125,9 @@ public class CardImageTests
     Assert.Equal(new[] { "layerA1", "layerA2" }, renderer.getVisibleLocationLayers().Select(l => l.getID()).OrderBy(id => id));
   }
 
-  // The game as the start builds it, played up to the chapters (cardA opened by its hotspot).
-  static void InChapters(System.Action<HostConsole> body)
+  // The game as the start builds it, played up to the starting card on the grid; body gets the
+  // console and the grid.
+  static void Playing(System.Action<HostConsole, GridViewerPanel> body)
   {
     string saves = Path.Combine(Path.GetTempPath(), "patchwork-test-" + System.Guid.NewGuid().ToString("N"));
     try
@@ -134,13 +135,13 @@ public class CardImageTests
       StandIn.Reset();
       StandIn.PersistentDataPath = saves;
       StandIn.ResourcesPath = HostRun.ResourcesDir();
-      GameScene.Build(new SceneOptions());
+      Startup startup = GameScene.Build(new SceneOptions());
       HostConsole console = new HostConsole(TextWriter.Null);
-      foreach (string command in new[] { "wait 10", "press ENGLISH", "wait 4", "click 640 360", "wait 3" })
+      foreach (string command in new[] { "wait 10", "press ENGLISH", "wait 4" })
       {
         console.Execute(command);
       }
-      body(console);
+      body(console, startup.m_grid.GetComponent<GridViewerPanel>());
     }
     finally
     {
@@ -152,14 +153,15 @@ public class CardImageTests
     }
   }
 
-  // cardB pulled out to (0,1), then cardA dropped on it: they swap, both flying with their card
-  // shadow, each rendered through an off-screen camera of its own panel, apart from the other's.
+  // In the chapters, cardB pulled out to (0,1), then cardA dropped on it: they swap, both flying
+  // with their card shadow, each rendered through an off-screen camera of its own panel, apart
+  // from the other's.
   [Fact]
   public void CardsCastingShadowsTogetherRenderThemApart()
   {
-    InChapters(console =>
+    Playing((console, grid) =>
     {
-      foreach (string command in new[] { "drag 465 535 815 535", "wait 2", "drag 465 535 815 535", "frames 2" })
+      foreach (string command in new[] { "click 640 360", "wait 3", "drag 465 535 815 535", "wait 2", "drag 465 535 815 535", "frames 2" })
       {
         console.Execute(command);
       }
@@ -167,6 +169,21 @@ public class CardImageTests
         .Select(g => g.transform.position).ToArray();
       Assert.Equal(2, cameras.Length);
       Assert.NotEqual(cameras[0], cameras[1]);
+    });
+  }
+
+  // The starting location shows still graphics; the gallery that its top-left hotspot leads to
+  // animates.
+  [Fact]
+  public void ACardsDisplayChangesWhileItsGraphicsAnimate()
+  {
+    Playing((console, grid) =>
+    {
+      CardViewer cardA = grid.getCardViewers().Single(v => v.getCard().getID() == "cardA");
+      Assert.False(cardA.isDisplayChanging());
+      console.Execute("click 480 520");
+      console.Execute("wait 1.25");
+      Assert.True(cardA.isDisplayChanging());
     });
   }
 }
