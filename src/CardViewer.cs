@@ -33,6 +33,7 @@ public class CardViewer
     private List<CardViewerRenderer> m_renderers;
     private AnimationListener m_animationListener;
     private CardViewerListener m_underCardListener;
+    private SimulationClockListener m_clockListener;
     private CardShadow m_shadow;
     private bool m_initialized;
 
@@ -194,7 +195,8 @@ public class CardViewer
             this, simulationClock, size);
         m_animationListener = new _AnimationListener(this);
         m_underCardListener = new _CardViewerListener(this);
-        simulationClock.addListener(new _SimulationClockListener(this));
+        m_clockListener = new _SimulationClockListener(this);
+        simulationClock.addListener(m_clockListener);
 
         // Each linked graphic with a target gets its own renderer. That renderer is also in
         // m_renderers, so graphic activation and state updates reach it too.
@@ -1862,6 +1864,7 @@ public class CardViewer
 
     public void CleanUp()
     {
+        m_gridViewerPanel.getSimulationClock().removeListener(m_clockListener);
         // Destroying the panel's GameObject also removes the panel itself. Nothing in this viewer
         // uses it afterwards.
         if (m_panel != null)

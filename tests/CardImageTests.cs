@@ -1,6 +1,8 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml;
 using UnityEngine;
 using UnityEngine.UI;
@@ -184,6 +186,24 @@ public class CardImageTests
       console.Execute("click 480 520");
       console.Execute("wait 1.25");
       Assert.True(cardA.isDisplayChanging());
+    });
+  }
+
+  // A new game from the menu makes new card viewers; the old ones leave the game's clock.
+  [Fact]
+  public void ANewGameLeavesNoOldCardViewerOnTheClock()
+  {
+    Playing((console, grid) =>
+    {
+      FieldInfo listeners = typeof(SimulationClock).GetField("m_listeners", BindingFlags.Instance | BindingFlags.NonPublic);
+      int before = ((ICollection)listeners.GetValue(grid.getSimulationClock())).Count;
+      CardViewer old = grid.getCardViewers()[0];
+      foreach (string command in new[] { "press PauseButton", "wait 1", "press NewGame", "press Confirm/Yes", "wait 1" })
+      {
+        console.Execute(command);
+      }
+      Assert.NotSame(old, grid.getCardViewers()[0]);
+      Assert.Equal(before, ((ICollection)listeners.GetValue(grid.getSimulationClock())).Count);
     });
   }
 }
