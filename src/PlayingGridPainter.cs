@@ -161,9 +161,7 @@ public class PlayingGridPainter : Graphic
 				           (int) MathUtils.interpolate(fractionComplete, from.x, to.x),
 				           (int) MathUtils.interpolate(fractionComplete, from.y, to.y));
 
-		// This uses the class line colour, not the color argument, so the gridAlpha fade passed in
-		// has no effect on the lines.
-		VBOUtil.DrawLine(vbo, from, Point, BOUNDARY_LINE_COLOR, thickness);
+		VBOUtil.DrawLine(vbo, from, Point, color, thickness);
 	}
 
 	/// <summary>

@@ -206,4 +206,32 @@ public class CardImageTests
       Assert.Equal(before, ((ICollection)listeners.GetValue(grid.getSimulationClock())).Count);
     });
   }
+
+  // The epilogue fades the grid out through its alpha: the lines between the cells (grey, 2x2
+  // in the chapters) fade with it.
+  [Fact]
+  public void GridLinesFadeWithTheGrid()
+  {
+    Playing((console, grid) =>
+    {
+      console.Execute("click 640 360");
+      console.Execute("wait 3");
+      PlayingGridPainter painter = grid.GetComponentInChildren<PlayingGridPainter>();
+      painter.setGridAlpha(0.5f);
+      VertexHelper vbo = new VertexHelper();
+      typeof(PlayingGridPainter).GetMethod("OnPopulateMesh", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(painter, new object[] { vbo });
+      List<Color32> lines = new List<Color32>();
+      UIVertex vertex = UIVertex.simpleVert;
+      for (int i = 0; i < vbo.currentVertCount; i++)
+      {
+        vbo.PopulateUIVertex(ref vertex, i);
+        if (vertex.color.r == 200)
+        {
+          lines.Add(vertex.color);
+        }
+      }
+      Assert.Equal(8, lines.Count);
+      Assert.All(lines, c => Assert.InRange(c.a, 127, 128));
+    });
+  }
 }
