@@ -53,9 +53,8 @@ public class CardShadow {
     double ratio = 1, ratioY = 1;
     if (m_cardViewer != null) {
       Vector2 cardSize = m_cardViewer.getPanel().getSize();
-      // The rescale applies only when both width and height differ from the reference card size;
-      // if just one differs the ratio stays 1.
-      if (cardSize.x != m_cachedRefSize.x && cardSize.y != m_cachedRefSize.y) {
+      // The rescale applies when the width or the height differs from the reference card size.
+      if (cardSize.x != m_cachedRefSize.x || cardSize.y != m_cachedRefSize.y) {
         ratio = cardSize.x / m_cachedRefSize.x;
         ratioY = cardSize.y / m_cachedRefSize.y;
       }

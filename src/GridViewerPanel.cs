@@ -2806,10 +2806,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
                 CardZoom zoomer = viewer.getPanel().transform.GetComponentInParent<CardZoom>();
                 if ( null != zoomer )
                 {
-                    // invalidRect accumulates the bounds of every animation scanned so far, plus
-                    // the dragged card. A zoomed card therefore follows the union of those bounds,
-                    // not only its own.
-                    zoomer.UpdateTarget(new Rect((float)invalidRect.getX(), (float)invalidRect.getY(), (float)invalidRect.getWidth(), (float)invalidRect.getHeight()));
+                    zoomer.UpdateTarget(anim.getCardBounds());
                 }
             }
         }

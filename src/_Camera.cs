@@ -74,6 +74,7 @@ public struct _Camera
 	{
 		Vector3 result = DEFAULT_LOOK_VECTOR;
 		getCumulativeTransform().transform(ref result);
+		result -= getGlobalPosition();
 		result.Normalize();
 
 		return result;
