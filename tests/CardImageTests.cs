@@ -9,7 +9,8 @@ using UnityEngine.UI;
 using Xunit;
 
 // What a card draws: the pooled image records, the layered image and sprite sheet forms the
-// project and the animations are written in, and the shapes the border and grid painters draw.
+// project and the animations are written in, the shapes the border and grid painters draw, the
+// locations a card shows, and its viewer and panel in the game as the start builds it.
 [Collection("Game")]
 public class CardImageTests
 {
