@@ -1,12 +1,16 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Xml;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
 // What a card draws: the pooled image records, the layered image and sprite sheet forms the
-// project and the animations are written in, and the shapes the border and grid painters draw.
+// project and the animations are written in, the shapes the border and grid painters draw, the
+// locations a card shows, and its viewer and panel in the game as the start builds it.
 [Collection("Game")]
 public class CardImageTests
 {
@@ -106,5 +110,129 @@ public class CardImageTests
     }
     // No part covers the middle.
     Assert.DoesNotContain(outline, p => p.x > 12f && p.x < 38f && p.y > 22f && p.y < 58f);
+  }
+
+  // A location shows the layers of the locations it names, and theirs in turn; two locations that
+  // show each other each show both.
+  [Fact]
+  public void LocationsThatShowEachOtherShowBoth()
+  {
+    string xml = File.ReadAllText(Path.Combine(HostRun.ResourcesDir(), "project.xml"))
+      .Replace("id=\"locA1\" otherLocations=\"\"", "id=\"locA1\" otherLocations=\"gA_L2\"")
+      .Replace("id=\"locA2\" otherLocations=\"\"", "id=\"locA2\" otherLocations=\"gA_L1\"");
+    PatchworkProject project = XmlImporter.Import(new StringReader(xml));
+    Card card = project.getStartingCard();
+    List<SceneLocation> locations = card.getScenes()[0].getLocations();
+    CardViewerRenderer renderer = new CardViewerRenderer(new Vector2(350, 350), card);
+    renderer.setRenderTarget(locations[0]);
+    Assert.Equal(new[] { "layerA1", "layerA2" }, renderer.getVisibleLocationLayers().Select(l => l.getID()).OrderBy(id => id));
+  }
+
+  // The game as the start builds it, played up to the starting card on the grid; body gets the
+  // console and the grid.
+  static void Playing(System.Action<HostConsole, GridViewerPanel> body)
+  {
+    string saves = Path.Combine(Path.GetTempPath(), "patchwork-test-" + System.Guid.NewGuid().ToString("N"));
+    try
+    {
+      StandIn.Reset();
+      StandIn.PersistentDataPath = saves;
+      StandIn.ResourcesPath = HostRun.ResourcesDir();
+      Startup startup = GameScene.Build(new SceneOptions());
+      HostConsole console = new HostConsole(TextWriter.Null);
+      foreach (string command in new[] { "wait 10", "press ENGLISH", "wait 4" })
+      {
+        console.Execute(command);
+      }
+      body(console, startup.m_grid.GetComponent<GridViewerPanel>());
+    }
+    finally
+    {
+      StandIn.Reset();
+      if (Directory.Exists(saves))
+      {
+        Directory.Delete(saves, true);
+      }
+    }
+  }
+
+  // In the chapters, cardB pulled out to (0,1), then cardA dropped on it: they swap, both flying
+  // with their card shadow, each rendered through an off-screen camera of its own panel, apart
+  // from the other's.
+  [Fact]
+  public void CardsCastingShadowsTogetherRenderThemApart()
+  {
+    Playing((console, grid) =>
+    {
+      foreach (string command in new[] { "click 640 360", "wait 3", "drag 465 535 815 535", "wait 2", "drag 465 535 815 535", "frames 2" })
+      {
+        console.Execute(command);
+      }
+      Vector3[] cameras = StandIn.AllGameObjects.Where(g => g.activeInHierarchy && g.GetComponent<Camera>() != null && g.GetComponent<Camera>().targetTexture != null)
+        .Select(g => g.transform.position).ToArray();
+      Assert.Equal(2, cameras.Length);
+      Assert.NotEqual(cameras[0], cameras[1]);
+    });
+  }
+
+  // The starting location shows still graphics; the gallery that its top-left hotspot leads to
+  // animates.
+  [Fact]
+  public void ACardsDisplayChangesWhileItsGraphicsAnimate()
+  {
+    Playing((console, grid) =>
+    {
+      CardViewer cardA = grid.getCardViewers().Single(v => v.getCard().getID() == "cardA");
+      Assert.False(cardA.isDisplayChanging());
+      console.Execute("click 480 520");
+      console.Execute("wait 1.25");
+      Assert.True(cardA.isDisplayChanging());
+    });
+  }
+
+  // A new game from the menu makes new card viewers; the old ones leave the game's clock.
+  [Fact]
+  public void ANewGameLeavesNoOldCardViewerOnTheClock()
+  {
+    Playing((console, grid) =>
+    {
+      FieldInfo listeners = typeof(SimulationClock).GetField("m_listeners", BindingFlags.Instance | BindingFlags.NonPublic);
+      int before = ((ICollection)listeners.GetValue(grid.getSimulationClock())).Count;
+      CardViewer old = grid.getCardViewers()[0];
+      foreach (string command in new[] { "press PauseButton", "wait 1", "press NewGame", "press Confirm/Yes", "wait 1" })
+      {
+        console.Execute(command);
+      }
+      Assert.NotSame(old, grid.getCardViewers()[0]);
+      Assert.Equal(before, ((ICollection)listeners.GetValue(grid.getSimulationClock())).Count);
+    });
+  }
+
+  // The epilogue fades the grid out through its alpha: the lines between the cells (grey, 2x2
+  // in the chapters) fade with it.
+  [Fact]
+  public void GridLinesFadeWithTheGrid()
+  {
+    Playing((console, grid) =>
+    {
+      console.Execute("click 640 360");
+      console.Execute("wait 3");
+      PlayingGridPainter painter = grid.GetComponentInChildren<PlayingGridPainter>();
+      painter.setGridAlpha(0.5f);
+      VertexHelper vbo = new VertexHelper();
+      typeof(PlayingGridPainter).GetMethod("OnPopulateMesh", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(painter, new object[] { vbo });
+      List<Color32> lines = new List<Color32>();
+      UIVertex vertex = UIVertex.simpleVert;
+      for (int i = 0; i < vbo.currentVertCount; i++)
+      {
+        vbo.PopulateUIVertex(ref vertex, i);
+        if (vertex.color.r == 200)
+        {
+          lines.Add(vertex.color);
+        }
+      }
+      Assert.Equal(8, lines.Count);
+      Assert.All(lines, c => Assert.InRange(c.a, 127, 128));
+    });
   }
 }
