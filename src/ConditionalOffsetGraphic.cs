@@ -43,9 +43,9 @@ public class ConditionalOffsetGraphic : LocationLayerGraphic
         
         _Component.GetAttribute<LocationLayerGraphic>( attributes, ATTR_TARGET_GRAPHIC, this, out m_targetGraphic );
         Vector2[] offsetValues;
-        // A failed parse may leave offsetValues null, and the List constructor below then throws.
+        // A missing attribute leaves offsetValues null and fails the import with no offsets.
         result &= _Component.GetAttribute( attributes, ATTR_OFFSET_VALUES, out offsetValues, ";" );
-        this.m_offsetValues = new List<Vector2>( offsetValues );
+        this.m_offsetValues = ( offsetValues != null ) ? new List<Vector2>( offsetValues ) : new List<Vector2>();
 
         return result;
     }
@@ -123,12 +123,12 @@ public class ConditionalOffsetGraphic : LocationLayerGraphic
             // ignored.
             foreach( Vector2 offsetValue in m_offsetValues )
             {
+                if ( i >= m_predicates.Count ) break;
                 result.Add( 
                     new KeyValuePair<Vector2, Predicate>(
                         offsetValue, 
                         m_predicates[i]) );
                 ++i;
-                if ( i >= m_predicates.Count ) break;
             }
         }
 

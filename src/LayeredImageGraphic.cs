@@ -86,9 +86,8 @@ public class LayeredImageGraphic : LocationLayerGraphic
         { 
             return false;
         }
-        // Throws if no layeredImage element was imported, unlike GetTextures, which tolerates a
-        // null image.
-        return m_layeredImage.IsReallyEmpty();
+        // With no layeredImage element imported the graphic is empty, as GetTextures treats it.
+        return m_layeredImage == null || m_layeredImage.IsReallyEmpty();
     }
 
     public override bool isAnimated()
@@ -121,6 +120,10 @@ public class LayeredImageGraphic : LocationLayerGraphic
     /// </summary>
     protected override List<ActiveGraphicImage> GetGraphicsImpl(float elapsedFraction, bool doScale, GridCoords gridCoords, Matrix4x4 mat)
     {
+        if (m_layeredImage == null)
+        {
+            return ActiveGraphicImage.GetList();
+        }
         var viewport = getOutputBounds();
         // Always zero here, so the translation is just the viewport origin.
         Vector2 precropOffset = Vector2.zero;

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
 using UnityEngine;
@@ -369,6 +370,8 @@ public class MotionKeyframesGraphic : LocationLayerGraphic {
             }
             catch {}
         }
+        // Stable, so parts at the same depth keep their keyframe-list order.
+        m_nodeIDsOrderedByDistance = m_nodeIDsOrderedByDistance.OrderBy(id => id, new _Comparer(this)).ToList();
 
         m_transientStateNeedsUpdate = false;
     }
@@ -714,9 +717,8 @@ public class MotionKeyframesGraphic : LocationLayerGraphic {
             return images;
         }
 
-        // Iterates in the cached order that updateTransientState filled. _Comparer sorts by
-        // descending shape-origin z, but nothing shown here applies it, so the list stays in
-        // keyframe-list order.
+        // Iterates in the cached order that updateTransientState filled, by descending
+        // shape-origin z (_Comparer).
         foreach (String name in m_nodeIDsOrderedByDistance) {
 
             MotionKeyframes keyframes;
@@ -899,7 +901,7 @@ public class MotionKeyframesGraphic : LocationLayerGraphic {
 
         // The pivot is the centre of the unclipped rect, expressed as a fraction of the clipped
         // rect, so parts rotate about the same point whether or not they were clipped.
-        Vector2 pivot = new Vector2((rect.width / 2f - crect.x) / crect.width, (rect.height / 2f - crect.y) / crect.height);
+        Vector2 pivot = new Vector2((rect.x + rect.width / 2f - crect.x) / crect.width, (rect.y + rect.height / 2f - crect.y) / crect.height);
         Rect spriteRect = crect;
 
         // compensate for stomping on the original sprite sheet rect

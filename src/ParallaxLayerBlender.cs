@@ -134,6 +134,7 @@ public class ParallaxLayerBlender : System.Object {
 						cLayer = null;
 					}
 					layerNdx++;
+					layerInnerNdx = 0;
 				}
 			}
 			// Matching only counts if every existing parallax layer was consumed, so extra layers
@@ -150,8 +151,9 @@ public class ParallaxLayerBlender : System.Object {
 		}
 		m_graphicsByLocLayer[ locationLayer ].Clear();
 
-		// A null list just clears the layer, and the blend layers are not recomputed here.
+		// A null list just clears the layer; the blend layers are recomputed without it.
 		if ( graphics == null ) {
+			this.updateBlendLayers();
 			return;
 		}
 
@@ -604,9 +606,7 @@ public class ParallaxLayerBlender : System.Object {
 					}
 				}
 				result.Add( gi0 );
-				// A match at index 0 is not merged here; those images are only added by the tail
-				// loop.
-				if ( ndx1 > 0 ) {
+				if ( ndx1 >= 0 ) {
 					for ( int j = j0; j <= ndx1; j++ ) {
 						result.Add( graphics1[j] );
 					}

@@ -61,6 +61,7 @@ public struct ParallaxTransform {
 	}
 
 	public void setToTranslation(double x, double y) {
+		m_matrix = Matrix4x4.identity;
 		m_matrix.m03 = (float)x;
 		m_matrix.m13 = (float)y;
 	}

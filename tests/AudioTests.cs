@@ -107,7 +107,7 @@ public class AudioTests
 
   // ------------------------------------------------------------------ the rules they rest on
 
-  static void WithScene(System.Action body)
+  internal static void WithScene(System.Action body)
   {
     string saves = Path.Combine(Path.GetTempPath(), "patchwork-test-" + System.Guid.NewGuid().ToString("N"));
     try

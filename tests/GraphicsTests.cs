@@ -1,5 +1,9 @@
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Xml;
+using UnityEngine;
 using Xunit;
 
 // Job: every kind of graphic, script and viewpoint a location can hold draws. From the start, the
@@ -84,5 +88,81 @@ public class GraphicsTests
       Assert.NotEqual("", Line(l[5], "Game/MarginTOP"));
       Assert.NotEqual("", Line(l[5], "Game/MarginBOTTOM"));
     }
+  }
+
+  static bool Import(_Component component, string xml)
+  {
+    using (XmlTextReader reader = new XmlTextReader(new StringReader(xml)))
+    {
+      reader.MoveToContent();
+      return component.Import(reader);
+    }
+  }
+
+  const string Graphic = "lastModified=\"0\" id=\"g\" enabled=\"true\" attrGraphicTrackingMode=\"TRACK_TILE\" preferredCachePolicy=\"CACHE_CROPPED\" interpFunction=\"NONE\"";
+
+  static string Part(string id, string shapeOrigin, string cutoutBounds)
+  {
+    return "<MotionKeyframes guid=\"t_" + id + "\" lastModified=\"0\" id=\"" + id + "\" inputMode=\"MANUAL\" baseScale=\"1,1,1\" baseTranslation=\"0,0,0\""
+      + " overrideDuration=\"false\" overrideDurationValue=\"0\" overrideShapeSettings=\"false\" translationValueMode=\"RELATIVE_TO_CARD\" shapeOriginValueMode=\"RELATIVE_TO_CARD\""
+      + " shapeOrigin=\"" + shapeOrigin + "\" cutoutBounds=\"" + cutoutBounds + "\"><positionByKeyframe><map><entry key=\"0\" value=\"0,0,0\"/><entry key=\"2\" value=\"0,0,0\"/></map></positionByKeyframe>"
+      + "<scaleByKeyframe><map><entry key=\"0\" value=\"1,1,1\"/><entry key=\"2\" value=\"1,1,1\"/></map></scaleByKeyframe><rotationByKeyframe><map/></rotationByKeyframe><elapsedFractionByKeyframe><map/></elapsedFractionByKeyframe></MotionKeyframes>";
+  }
+
+  static ActiveGraphic Active(string guid, int displayIndex)
+  {
+    return new ActiveGraphic((LocationLayerGraphic)ProjectComponent.Find(guid), displayIndex, null, 20);
+  }
+
+  // The names and alphas of what a blender draws.
+  static string Drawn(ParallaxLayerBlender blender)
+  {
+    return string.Join(" ", blender.GetGraphics(Matrix4x4.identity).Select(g => g.m_name + "@" + g.m_alpha));
+  }
+
+  // Graphics read from their own elements and drawn in-process once the scene has loaded the
+  // packed textures: a part of a motion graphic is cut out of its graphic's image and turns about
+  // the cutout's centre, parts are drawn farthest (larger shape-origin z) first, a graphic missing
+  // its image or its offsets or predicates draws nothing, and the blender of a scene layer merges
+  // two locations' images by name, each after its counterpart.
+  [Fact]
+  public void GraphicsDrawTheirPartsInDepthOrderAndTheBlenderMergesTwoLocationsInDrawOrder()
+  {
+    AudioTests.WithScene(() =>
+    {
+      HostConsole.RunSeconds(2);
+
+      MotionKeyframesGraphic motion = new MotionKeyframesGraphic();
+      Assert.True(Import(motion, "<MotionKeyframesGraphic guid=\"t_motion\" " + Graphic + " graphic=\"gA_L3_G0\" rotationKeyframeMode=\"ABSOLUTE\""
+        + " translationKeyframeMode=\"ABSOLUTE\" durationMode=\"FROM_KEYFRAMES\" pixelSnapEnabled=\"false\" scaleToOtuput=\"false\"><motionKeyframes>"
+        + Part("near", "0,0,0", "0,0,0.5,0.5") + Part("far", "0,0,1", "0.5,0,0.5,0.5") + "</motionKeyframes></MotionKeyframesGraphic>"));
+      motion.getDurationInMillis();
+      List<ActiveGraphicImage> parts = motion.GetGraphics(0f, new GridCoords(0, 0), Matrix4x4.identity);
+      // location.png is 32x32: "far" is its top-right quarter, then "near" its top-left one.
+      Assert.Equal(new Rect(16, 16, 16, 16), parts[0].m_sprite.rect);
+      Assert.Equal(new Vector2(8, 8), parts[0].m_sprite.pivot);
+      Assert.Equal(new Rect(0, 16, 16, 16), parts[1].m_sprite.rect);
+
+      LayeredImageGraphic noImage = new LayeredImageGraphic();
+      Assert.True(Import(noImage, "<LayeredImageGraphic guid=\"t_noimage\" " + Graphic + " isSourcePreCropped=\"true\"/>"));
+      Assert.True(noImage.isEmpty());
+      Assert.Empty(noImage.GetGraphics(0f, new GridCoords(0, 0), Matrix4x4.identity));
+      Assert.False(Import(new ConditionalOffsetGraphic(), "<ConditionalOffsetGraphic guid=\"t_nooffsets\" " + Graphic + " targetGraphic=\"gA_G_offset\"/>"));
+      ConditionalOffsetGraphic noPredicates = new ConditionalOffsetGraphic();
+      Assert.True(Import(noPredicates, "<ConditionalOffsetGraphic guid=\"t_nopredicates\" " + Graphic + " targetGraphic=\"gA_G_offset\" offsetValues=\"0,0.1\"><predicates/></ConditionalOffsetGraphic>"));
+      Assert.Empty(noPredicates.getEntries());
+
+      // The background layers of locA3 and locA4, seen from locA5 half way between them, each
+      // holding the location and the tree images.
+      SceneLocationLayer back3 = (SceneLocationLayer)ProjectComponent.Find("gA_L3_LL0"), back4 = (SceneLocationLayer)ProjectComponent.Find("gA_L4_LL0");
+      SceneLocation locA5 = (SceneLocation)ProjectComponent.Find("gA_L5");
+      ParallaxLayerBlender blender = new ParallaxLayerBlender(back3.getSceneLayer(), PatchworkProject.CARD_DIMENSION, new Transform3D(true));
+      blender.addLocationLayer(back3);
+      blender.addLocationLayer(back4);
+      blender.setLayerGraphics(back3, new List<ActiveGraphic> { Active("gA_L3_G0", 0), Active("gA_L3_G2", 1) });
+      blender.setLayerGraphics(back4, new List<ActiveGraphic> { Active("gA_L4_G0", 0), Active("gA_L4_G2", 1) });
+      blender.setCurrentViewpoint(locA5.getCamera(), locA5.getViewpoint().getViewport());
+      Assert.Equal("location.png@0.5 location.png@1 parallax.png@0.5 parallax.png@1", Drawn(blender));
+    });
   }
 }
