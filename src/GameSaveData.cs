@@ -153,9 +153,8 @@ public class GameSaveData : _Component {
         // Digits are compared most significant nibble first, e.g. a hash of 0x1F gives
         // "000000000000001f".
         for (int ih = 0; ih < 16; ih ++) {
-                // A string shorter than 59 characters throws IndexOutOfRangeException here,
-                // outside the try below, so it reaches the caller instead of returning null.
-                char ch = save[commentOffset];
+                // A string shorter than 59 characters has no hash to read, so it fails the check.
+                char ch = (commentOffset < save.Length) ? save[commentOffset] : '\0';
                 int hexValue = (int)((hash >> ((15 - ih)*4)) & 0xf);
                 char correctChar = (hexValue > 9 ? (char)('a'+hexValue-10) : (char)('0'+hexValue));
                 if (ch != correctChar) {

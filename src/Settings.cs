@@ -85,7 +85,14 @@ public class Settings
 				StreamReader	reader = new StreamReader( stream, Encoding.UTF8, true );
 
 				XmlSerializer xml = new XmlSerializer( typeof( Data ) );
-				s_data = xml.Deserialize( reader ) as Data;
+				try
+				{
+					s_data = xml.Deserialize( reader ) as Data;
+				}
+				catch ( System.InvalidOperationException )
+				{
+					// A corrupt or truncated file keeps the defaults.
+				}
 				// An older or edited file may lack volumes, so missing or short arrays are reset
 				// to full volume.
 				if ( ( s_data.volume == null ) || ( s_data.volume.Length < 2 ) )
@@ -132,6 +139,7 @@ public class Settings
 	/// </summary>
 	private static void _Save()
 	{
+		_Load();
 		Startup startup = Startup.Get();
 		// Without a Startup instance nothing is saved.
 		if ( null != startup )
@@ -151,11 +159,12 @@ public class Settings
 	}
 
 	/// <summary>
-	/// Setters do not call _Load first, so a change made before any Get can be overwritten by the
-	/// later load.
+	/// Setters call _Load first, so a change made before any Get is neither overwritten by the
+	/// later load nor saved over the stored settings.
 	/// </summary>
 	public static void SetMaxMilestone( int milestone )
 	{
+		_Load();
 		s_data.maxMilestone = milestone;
 		_Save();
 	}
@@ -168,6 +177,7 @@ public class Settings
 
 	public static void SetVolume( VolumeCategory category, float volume )
 	{
+		_Load();
 		s_data.volume[ (int)category ] = volume;
 		// The mixer parameter name comes from s_volumeNames at the same index as the category.
 		Startup.Get().m_masterMixer.audioMixer.SetFloat( s_volumeNames[ (int)category ], Linear2Decibel( volume ) );
@@ -183,6 +193,7 @@ public class Settings
 
 	public static void SetIsPingEnabled( bool enable )
 	{
+		_Load();
 		s_data.pingEnable = enable;
  		_Save();
 	}
@@ -277,6 +288,7 @@ public class Settings
 
 	public static void SetLanguage( TextTable.Language lang )
 	{
+		_Load();
 		s_data.language = lang;
  		_Save();
 	}

@@ -79,6 +79,11 @@ public class MenuTests
       Assert.Contains("volume_SFX: -6.02 dB", log);
       Assert.Contains("Canvas/Menu/Options/Ping off", log);
       Assert.Contains("Canvas/Menu/Options/SFXVolume 0.5", log);
+
+      // A cut-off settings file leaves the defaults: the start asks for the language again.
+      File.WriteAllText(run.SaveFile("settings.xml"), settings.Substring(0, settings.Length / 2));
+      log = run.Play("wait 10", "controls");
+      Assert.Contains("Canvas/LanguageSelect/ENGLISH", log);
     }
   }
 
@@ -189,6 +194,14 @@ public class MenuTests
         "wait 1", "mark after", "screen"));
       Assert.Contains("GameSave Data Wrong hash", log);
       Assert.Contains(Opened, Section(log, "after"));
+
+      // An empty slot file is refused the same way, and the game plays on from the menu.
+      File.WriteAllText(file, "");
+      log = run.Play(Then("click 640 360", "wait 1", "key Escape", "wait 0.5", "press LoadTab", "press Slots/manual2",
+        "wait 1", "mark empty", "screen"));
+      Assert.DoesNotContain("exception", log);
+      Assert.DoesNotContain("Canvas/PauseOverlay", Section(log, "empty"));
+      Assert.Contains(Opened, Section(log, "empty"));
     }
   }
 
