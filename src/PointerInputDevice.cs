@@ -332,10 +332,10 @@ using UnityEngine.EventSystems;
             float timeSinceLastClick = Startup.GameTime() - m_lastMouseDown;
             int framesSinceLastClick = Startup.GameFrames() - m_lastMouseDownFrame;
 
-            // Inside the double-click window, a release defers the click, and a second press turns
-            // the gesture into a pending double click.
+            // Inside the double-click window, a release that ends no drag defers the click, and a
+            // second press turns the gesture into a pending double click.
             if (GridViewerPanel.CanDoZoom() && timeSinceLastClick < kDoubleClickTime) {
-                if (currentButtonReleased && !m_pendingDoubleClick) {
+                if (currentButtonReleased && !m_pendingDoubleClick && !m_dragInProgress) {
                     m_pendingClick = true;
                     m_clickTime = timeSinceLastClick;
                     m_clickFrames = framesSinceLastClick;
@@ -432,10 +432,10 @@ using UnityEngine.EventSystems;
                         }
                     }
                 }
-                else if (currentButtonDoubleClicked) {
+                else if (currentButtonDoubleClicked && isClickEnabled()) {
                     fireEvent(PointerInputEvent.Type.DOUBLE_CLICKED, currentMousePosition, new Vector2(0, 0));
                 }
-                else if (currentButtonClicked)
+                else if (currentButtonClicked && isClickEnabled())
                 {
                     // A click reports where the button went down, not the current position.
                     fireEvent(PointerInputEvent.Type.CLICKED, m_lastMouseDownPos, new Vector2(0, 0));

@@ -49,6 +49,8 @@ public class SimulationClock
 
 			m_elapsedMillis = 0;
 			m_elapsedTicks = 0;
+		} else {
+			setPaused(false);
 		}
 		m_paused = false;
 	}
@@ -74,7 +76,9 @@ public class SimulationClock
 				m_running = false;
 			} else {
 				//end pausing
-				m_totalPausedTime += (long) (Startup.GameTime() * 1000) - m_lastPauseTime;
+				long pausedTime = (long) (Startup.GameTime() * 1000) - m_lastPauseTime;
+				m_totalPausedTime += pausedTime;
+				m_lastTickTime += pausedTime;
 				m_running = true;
 			}
 			m_paused = paused;
@@ -118,7 +122,7 @@ public class SimulationClock
 		m_forceRegularTicks = regularTicks;
 		if (regularTicks) {
 			m_regularElapsedTicks = m_elapsedTicks;
-			m_regularStartTime = m_elapsedMillis;
+			m_regularStartTime = m_elapsedMillis - (m_elapsedTicks * m_millisPerTick);
 		}
 	}
 
@@ -127,15 +131,14 @@ public class SimulationClock
 			gameMillis = (long) (Startup.GameTime() * 1000);
 		long
 			deltaMillis = gameMillis - m_lastTickTime;
-		// Ticks are worked out from total game time, not from the time since the last tick, and
-		// added every update.
+		// Whole ticks since the last tick are added; the rest carries over to the next update.
 		int
-			ticks = (int) (gameMillis / m_millisPerTick);
+			ticks = (int) (deltaMillis / m_millisPerTick);
 		tick(ticks);
 
 		if (m_forceRegularTicks) {
 			// In regular mode at most one tick is added per update, when a full tick period has
-			// passed since the last update, so time cannot jump ahead.
+			// passed since the last tick, so time cannot jump ahead.
 			if (deltaMillis >= m_millisPerTick) {
 				m_regularElapsedTicks++;
 				foreach (SimulationClockListener listener in m_listeners) {
@@ -148,8 +151,8 @@ public class SimulationClock
 
 	private void tick(int ticks) {
 		m_elapsedTicks += ticks;
-		m_lastTickTime = (long) (Startup.GameTime() * 1000);
-		m_elapsedMillis = (m_lastTickTime - m_startTime) - m_totalPausedTime;
+		m_lastTickTime += ticks * m_millisPerTick;
+		m_elapsedMillis = ((long) (Startup.GameTime() * 1000) - m_startTime) - m_totalPausedTime;
 
 		if (!m_forceRegularTicks) {
 			foreach (SimulationClockListener listener in m_listeners) {

@@ -90,6 +90,60 @@ public class PointerInputTests
     Assert.Equal(new Vector2(40, 0), recorder.m_events[1].getDelta());
     Assert.Equal(new Vector2(100, 20), recorder.m_events[2].getDelta());
     Assert.Equal(new Vector2(400, 320), recorder.m_events[3].getPointerLocation());
+
+    // Where a double click zooms (phone mode), a quick drag is still no click once the double-click
+    // window has passed.
+    TweakerMenu.s_forcePhone = true;
+    try
+    {
+      StandIn.RunFrames(30);
+      recorder.m_events.Clear();
+      Button(true);
+      Mouse(500, 420);
+      Button(false);
+      StandIn.RunFrames(30);
+      Assert.Equal(new[] { Type.DRAG_STARTED, Type.DRAG_UPDATED, Type.DRAG_ENDED }, recorder.Types());
+    }
+    finally
+    {
+      TweakerMenu.s_forcePhone = false;
+    }
+  }
+
+  // The grid's clock, updated each frame, counts ticks of 20 ms and milliseconds of game time,
+  // leaving out a pause, and its regular ticks carry on from the same time.
+  [Fact]
+  public void TheSimulationClockCountsGameTimeWithoutPausesInTicksAndMillis()
+  {
+    StandIn.Reset();
+    SimulationClock clock = new SimulationClock(GridViewerPanel.MILLIS_PER_TICK);
+    clock.start();
+    for (int i = 0; i < 60; ++i)
+    {
+      StandIn.Frame();
+      clock.update();
+    }
+    Assert.InRange(clock.getElapsedTicks(), 49, 50);
+    Assert.InRange(clock.getElapsedMillis(), 999, 1000);
+
+    // A second paused, then resumed by start, adds nothing.
+    clock.setPaused(true);
+    StandIn.RunFrames(60);
+    clock.start();
+    clock.update();
+    Assert.InRange(clock.getElapsedTicks(), 49, 50);
+    Assert.InRange(clock.getElapsedMillis(), 999, 1000);
+
+    // Regular ticks keep the time where it was, then count on at one tick a period.
+    clock.setForceRegularTicks(true);
+    Assert.InRange(clock.getElapsedMillis(), 999, 1000);
+    for (int i = 0; i < 60; ++i)
+    {
+      StandIn.Frame();
+      clock.update();
+    }
+    Assert.InRange(clock.getElapsedTicks(), 99, 100);
+    Assert.InRange(clock.getElapsedMillis(), 1980, 2000);
   }
 
   [Fact]
