@@ -212,9 +212,9 @@ public class SlideShow : MonoBehaviour
 	private void FadeInSequence( float fadeTime, float holdTime )
 	{
 		gameObject.SetActive(true);
-		m_index = 0;
-		// Turns a running fade into a fade-out of matching remaining length; the sequence then
-		// restarts at index 0 after it.
+		m_index = -1;
+		// Turns a running fade into a fade-out of matching remaining length; its end then steps
+		// the index from -1 to 0, restarting the sequence at its first image.
 		if ( m_state == STATE.FADEIN )
 		{
 			float used = Time.time - m_startTime;
@@ -238,6 +238,7 @@ public class SlideShow : MonoBehaviour
 		}
 		else
 		{
+			m_index     = 0;
 			m_startTime = Time.time;
 			m_state     = STATE.FADEIN;
 		}

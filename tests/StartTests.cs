@@ -32,6 +32,28 @@ public class StartTests
     }
   }
 
+  // A slide show started over another one's held image fades that out, then shows its own first
+  // image: the splash after the ending.
+  [Fact]
+  public void ASplashStartedOverTheHeldEndingShowsItsFirstImage()
+  {
+    StandIn.Reset();
+    StandIn.ResourcesPath = HostRun.ResourcesDir();
+    GameObject go = new GameObject("Splash");
+    go.AddComponent<RectTransform>();
+    Image image = go.AddComponent<Image>();
+    SplashController splash = go.AddComponent<SplashController>();
+    splash.m_splashFile = new[] { "splash/logo" };
+    splash.m_endFile = new[] { "splash/end" };
+    splash.StartEndGame(0.5f, 1f);
+    StandIn.RunSeconds(1f);
+    Assert.True(splash.ready);
+    splash.StartSplash(0.5f, 1f);
+    StandIn.RunSeconds(1.5f);
+    Assert.True(splash.ready);
+    Assert.Equal("logo", image.sprite.texture.name);
+  }
+
   // Job: a card shows its graphics. The grid built by the scene holds the starting card's panel,
   // and the location's layered image is among its active UI images, covering the card's place.
   [Fact]
