@@ -260,6 +260,8 @@ public class CreditsController : MenuController
             {
                 for (int i = 0; i < m_text.Length; i++)
                 {
+                    // Each line's own material, made in UpdateSize, goes with it.
+                    GameObject.Destroy(m_text[i].material);
                     GameObject.Destroy(m_text[i].gameObject);
                 }
 

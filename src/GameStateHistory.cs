@@ -28,9 +28,10 @@ public class GameStateHistory {
 		m_futureStates.Clear();
 		
 		if (m_currentState != null) {		
-			// Only the redo and forward-step paths trim to m_maxSize; this path lets the past list
-			// grow past it.
 			m_pastStates.Add(m_currentState);
+			if (m_pastStates.Count > m_maxSize) {
+				m_pastStates.RemoveAt(0);
+			}
 		}
 		m_currentState = possCurrentState;
 		fireStateChanged();

@@ -166,8 +166,8 @@ public class InstructionAnimation : AbstractAnimation {
 		int y = (int)MathUtils.interpolate(interpFraction, yFrom, yTo);
 		if(phase == Phase.MOVE_CARD) {
 			// The drag path arcs by getYDip, matching the card's own offset in getDragCardPosition
-			// so the pointer stays on the card.
-			y -= getYDip(interpFraction, gridRect);
+			// so the pointer stays on the card. y is down here, so the dip is added.
+			y += getYDip(interpFraction, gridRect);
 		}
 		return new Vector2(x, y);
 	}

@@ -120,6 +120,10 @@ public class Rumble : MonoBehaviour
         {
             // Overlapping events add up. Two 0.1 events give 0.2 together.
             intensity += e.Update(dt);
+            if (e.IsDone())
+            {
+                done.Add(e);
+            }
         }
         foreach (Event e in done)
         {

@@ -697,7 +697,7 @@ public class Startup : MonoBehaviour
       EnableButtons(false);
       m_movieBG.color = new Color(1f, 1f, 1f, 1f);
       m_movieBG.gameObject.SetActive(true);
-      m_splashController.StartSplash(kFadeSplashTime, kFadeSplashTime);
+      m_splashController.StartSplash(kFadeSplashTime, kShowSplashTime);
       m_splashController.gameObject.SetActive(true);
       m_gameState = GameState.SHOWING_SPLASH;
     }

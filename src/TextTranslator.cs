@@ -30,6 +30,11 @@ public class TextTranslator: MonoBehaviour
 
     public void OnLanguageChanged()
     {
+        // A destroyed label stays registered with the table; it is skipped.
+        if( null == m_text )
+        {
+            return;
+        }
         m_text.text = TextTable.Translate( m_key );
         m_text.font = TextTable.GetFont();
     }
