@@ -281,6 +281,8 @@ public class AudioPlayer
 
         private bool m_isStarted = false;
 
+        private bool m_parked = false;
+
         private Track()
         {
             m_audioSource = Startup.GetAudioSource();
@@ -346,6 +348,8 @@ public class AudioPlayer
             this.m_startOffsetMillis = startOffsetMillis;
 
             m_stopAfterFade = false;
+            m_stopped = false;
+            m_parked = false;
 
             setLoopsRemaining(loopsRemaining);
 
@@ -385,12 +389,12 @@ public class AudioPlayer
         }
         
         /// <summary>
-        /// A zero fade stops at once; otherwise the track fades to silence and updateVolumeFade
-        /// stops it when the fade completes.
+        /// A zero fade, or a track already silent, stops at once; otherwise the track fades to
+        /// silence and updateVolumeFade stops it when the fade completes.
         /// </summary>
         public void stop(int fadeOutMillis)
         {
-            if (0 == fadeOutMillis)
+            if (0 == fadeOutMillis || 0 == m_volume)
             {
                 m_audioSource.Stop();
                 m_stopped = true;
@@ -408,6 +412,7 @@ public class AudioPlayer
             m_lastTime = 0;
             m_audioSource.volume = 0;
             m_audioSource.Pause();
+            m_parked = true;
         }
 
         public void pause(bool pause)
@@ -590,9 +595,9 @@ public class AudioPlayer
                     m_isStarted = true;
                 }
 
-                // Pause state is reapplied every tick, so a global pause or a player pause
-                // overrides any earlier per-track unpause.
-                if (Startup.Paused() || paused)
+                // Pause state is reapplied every tick, so a global pause, a player pause or a
+                // warm-up park overrides any earlier per-track unpause.
+                if (Startup.Paused() || paused || m_parked)
                 {
                     m_audioSource.Pause();
                 } else

@@ -415,7 +415,9 @@ public class LayeredAudioPlayer
             LOGGER.debug("Scheduling entry \"" + settings.getClipID() + "\" on layer " + layerID);
         }
         // A zero delay plays at once and replaces any clip pending on the layer; otherwise the
-        // clip waits for update().
+        // clip waits for update(). Either way the pending clip's first-seen time is dropped, so a
+        // new delay counts from the next tick.
+        m_transitionTimesByLayer.Remove(layerID);
         if (settings.getStartDelayMillis() == 0)
         {
             m_scheduledClipsByLayer.Remove(layerID);

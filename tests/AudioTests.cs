@@ -129,6 +129,66 @@ public class AudioTests
     }
   }
 
+  // The grid's panel once play has begun, cardA at locA1. The players' pool of tracks is static, as
+  // in a fresh start it begins empty: tracks pooled by an earlier scene of this process hold that
+  // scene's destroyed sources.
+  static GridViewerPanel InPlay()
+  {
+    ((System.Collections.IList)typeof(AudioPlayer).GetNestedType("Track", System.Reflection.BindingFlags.NonPublic)
+      .GetField("s_tracks", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null)).Clear();
+    HostConsole.RunSeconds(10);
+    new HostConsole(TextWriter.Null).Execute("press ENGLISH");
+    HostConsole.RunSeconds(4);
+    return Startup.Get().m_grid.GetComponent<GridViewerPanel>();
+  }
+
+  static SoundClipSettings Clip(string name)
+  {
+    return new SoundClipSettings(name, new AudioInputStream(Resources.Load<AudioClip>("sound/music/" + name)), 1, 0.5f, true);
+  }
+
+  static int Playing(string clip)
+  {
+    return Startup.Get().GetComponents<AudioSource>().Count(s => s.isPlaying && s.clip != null && s.clip.name == clip);
+  }
+
+  // A layer plays the clip it was given last: one stopped at once and given again before the next
+  // tick plays on; one stopped with a fade while still silent stops; a delayed clip waits its own
+  // delay, counted from the tick after it was scheduled.
+  [Fact]
+  public void ALayerPlaysWhatItWasGivenLast()
+  {
+    WithScene(() =>
+    {
+      GridViewerPanel panel = InPlay();
+      LayeredAudioPlayer player = panel.getAudioPlayer();
+
+      SoundtrackManager soundtrack = panel.getSoundtrackManager();
+      soundtrack.playInterfaceSound(SoundtrackEntry.SoundType.int_lift_card);
+      soundtrack.playInterfaceSound(SoundtrackEntry.SoundType.int_drop_card);
+      soundtrack.playInterfaceSound(SoundtrackEntry.SoundType.int_lift_card);
+      HostConsole.RunFrames(3);
+      Assert.True(player.isPlaying("Interface", "lift"));
+
+      player.playClip("Ambient2", Clip("opening"), 1000);
+      player.playClip("Ambient2", null, 1000);
+      HostConsole.RunSeconds(2);
+      Assert.Equal(0, Playing("opening"));
+
+      SoundClipSettings later = Clip("theme");
+      later.setStartDelayMillis(1000);
+      player.scheduleClip("Score Local1", later, true);
+      HostConsole.RunSeconds(0.5f);
+      player.scheduleClip("Score Local1", Clip("opening"), true);
+      HostConsole.RunSeconds(0.5f);
+      player.scheduleClip("Score Local1", later, true);
+      HostConsole.RunSeconds(0.5f);
+      Assert.True(player.isScheduled("Score Local1", "theme"));
+      HostConsole.RunSeconds(0.6f);
+      Assert.True(player.isPlaying("Score Local1", "theme"));
+    });
+  }
+
   // A track goes to the first group that prefixes its id ("SFX_Master" before "SFX"); that group
   // says whether it pauses, and whether after a delay; an id no group prefixes is logged.
   [Fact]
