@@ -95,10 +95,10 @@ public class SoundtrackManager
 			onViewerTargetChanged(m_audioFocusCardViewer, true);
 		}
 
-		updateGridContents();
-		// Clears one-shot history last, so entries already recorded by the updates just above can
-		// play again later.
+		// Clears one-shot history before the update below, so the entries it plays stay recorded
+		// as played.
 		resetTrackHistory();
+		updateGridContents();
 	}
 
 	public void resetTrackHistory()
@@ -306,12 +306,20 @@ public class SoundtrackManager
 		}
 
 		// A non-looping entry plays once per track history, and is recorded as soon as it is
-		// picked.
+		// picked; once played it counts as absent, unless it still plays or waits on the card's
+		// layer, where schedule() leaves it be.
 		if (entry != null && !entry.isLoop())
 		{
 			if (m_playedOneTimeEntryIds.Contains(entry.getID()))
 			{
-				entry = null;
+				string playedLayer;
+				SoundClipSettings played = entry.getSoundClipSettings();
+				LayeredAudioPlayer audioPlayer = m_gridViewer.getAudioPlayer();
+				if (played == null || !m_localScoreLayerByCard.TryGetValue(card, out playedLayer)
+					|| !(audioPlayer.isPlaying(playedLayer, played.getClipID()) || audioPlayer.isScheduled(playedLayer, played.getClipID())))
+				{
+					entry = null;
+				}
 			}
 			else
 			{

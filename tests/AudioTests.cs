@@ -189,6 +189,28 @@ public class AudioTests
     });
   }
 
+  // A soundtrack set while a card is in play plays the one-shot score of the card's location once:
+  // leaving the location and coming back (s_drag) does not play it again.
+  [Fact]
+  public void AOneShotScorePlaysOnceAfterTheSoundtrackIsSet()
+  {
+    WithScene(() =>
+    {
+      GridViewerPanel panel = InPlay();
+      panel.getProject().LoadAudio(new[] { new TextAsset("<Soundtrack><SoundtrackEntry id=\"once\" type=\"music\" locPath=\"cardA/sceneA/locA1\" soundFile=\"music/theme.wav\" volume=\"1\" pan=\"0.5\" loop=\"false\"/></Soundtrack>") });
+      panel.getProject().LoadClips();
+      panel.updateSoundtrack();
+      HostConsole.RunFrames(2);
+      Assert.Equal(1, Playing("theme"));
+      HostConsole console = new HostConsole(TextWriter.Null);
+      foreach (string command in s_drag)
+      {
+        console.Execute(command);
+      }
+      Assert.Equal(0, Playing("theme"));
+    });
+  }
+
   // A track goes to the first group that prefixes its id ("SFX_Master" before "SFX"); that group
   // says whether it pauses, and whether after a delay; an id no group prefixes is logged.
   [Fact]
