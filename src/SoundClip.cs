@@ -108,9 +108,8 @@ public class SoundClip : SoundComponent
 
         if (this.m_settings == null)
         {
-            // Settings capture m_clip as it is at this moment, so getAudioInputStream must run
-            // first or the settings hold a null clip.
-            this.m_settings = new SoundClipSettings(this.m_name, this.m_clip, this.getBaseVolume(), this.getBasePan(), false);
+            // Settings take the clip's stream, loading it here if it has not been loaded yet.
+            this.m_settings = new SoundClipSettings(this.m_name, this.getAudioInputStream(), this.getBaseVolume(), this.getBasePan(), false);
         }
 
         return this.m_settings;
