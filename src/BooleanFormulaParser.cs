@@ -81,14 +81,17 @@ public class BooleanFormulaParser
         private const char NOT = '!'; // Logical NOT operator.
 
         private part m_expression;
+        private bool m_isNull;
 
         /// <summary>
         /// Parsing happens once here so repeated Evaluate calls only walk the tree; a null or empty
-        /// expression leaves a null root.
+        /// expression leaves a null root, which evaluates as in the one-off evaluate: false for a
+        /// null expression, true for an empty one.
         /// </summary>
         public Formula(string expression)
         {
             m_expression = process(expression);
+            m_isNull = expression == null;
         }
 
         /// <summary>
@@ -244,7 +247,7 @@ public class BooleanFormulaParser
 
         public bool Evaluate(Dictionary<string, bool> varValues)
         {
-            return part.Evaluate(m_expression, varValues);
+            return !m_isNull && part.Evaluate(m_expression, varValues);
         }
     }
 

@@ -153,13 +153,13 @@ public class LocationLayerGraphic : ProjectComponent {
 	}
 
 	/// <summary>
-	/// Builds the subclass matching the element name. It returns null for an unknown name or a
-	/// failed import, and exits the process if the reader is not positioned on an element.
+	/// Builds the subclass matching the element name. It returns null for an unknown name, a
+	/// failed import, or a reader that is not positioned on an element.
 	/// </summary>
 	public static LocationLayerGraphic LocationLayerGraphicFactory(XmlTextReader reader) {
 		if (reader.NodeType != XmlNodeType.Element) {
 			Debug.Log("Using LocationLayerGraphicFactory to parse "+reader.NodeType.ToString() + " : " + reader.Name);
-			System.Environment.Exit(1);
+			return null;
 		}
 	
 		LocationLayerGraphic result = null;

@@ -5,8 +5,8 @@ using UnityEngine;
 public class Predicate : ProjectComponent
 {
     /// <summary>
-    /// Builds an atomic or compound predicate from the current element; returns null when the type
-    /// is unknown or import fails.
+    /// Builds an atomic or compound predicate from the current element; returns null for a node that
+    /// is not an element, when the type is unknown or import fails.
     /// </summary>
     public static Predicate PredicateFactory(XmlTextReader reader)
     {
@@ -14,8 +14,7 @@ public class Predicate : ProjectComponent
         {
             Debug.Log("Using ViewpointFactory to parse " + reader.NodeType + " : "
                       + reader.Name);
-            // A non-element node ends the whole process rather than returning null.
-            Environment.Exit(1);
+            return null;
         }
         Predicate ret = null;
         switch (reader.Name)

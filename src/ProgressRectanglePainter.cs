@@ -45,6 +45,12 @@ public class ProgressRectanglePainter
 	/// percent, sides 0 and 1 are full and side 2 is drawn 40 percent of the way.
 	/// </summary>
 	public void PopulateMesh(Vertex vbo, float alpha) {
+		// The fill and the outline fade with the alpha passed in.
+		Color
+			fillColor = m_fillColor,
+			outlineColor = m_outlineColor;
+		fillColor.a *= alpha;
+		outlineColor.a *= alpha;
 
 		int
 			side0 = (int) m_percentComplete / 25;
@@ -105,22 +111,22 @@ public class ProgressRectanglePainter
 				v1corner = b + v0,
 				v2corner = c + v0;
 
-			VBOUtil.DrawQuad(vbo, c, a, v0corner, v2corner, m_fillColor);
+			VBOUtil.DrawQuad(vbo, c, a, v0corner, v2corner, fillColor);
 
 
-			VBOUtil.DrawLine(vbo, v0corner, a, m_outlineColor, perpendiculars[i]);
-			VBOUtil.DrawLine(vbo, a, c, m_outlineColor, perpendiculars[(i + 1) % 4]);
+			VBOUtil.DrawLine(vbo, v0corner, a, outlineColor, perpendiculars[i]);
+			VBOUtil.DrawLine(vbo, a, c, outlineColor, perpendiculars[(i + 1) % 4]);
 			// While incomplete, the first side's inner edge ends at its own corner, since the last
 			// side is not yet there to meet it.
 			if (i == 0 && m_percentComplete < 100) {
-				VBOUtil.DrawLine(vbo, v0corner, v2corner, m_outlineColor, perpendiculars[(i + 2) % 4]);
+				VBOUtil.DrawLine(vbo, v0corner, v2corner, outlineColor, perpendiculars[(i + 2) % 4]);
 			} else {
-				VBOUtil.DrawLine(vbo, v1corner, v2corner, m_outlineColor, perpendiculars[(i + 2) % 4]);
+				VBOUtil.DrawLine(vbo, v1corner, v2corner, outlineColor, perpendiculars[(i + 2) % 4]);
 			}
 
 			// A closing cap is drawn only at the moving end of the side in progress.
 			if (side0 == i) {
-				VBOUtil.DrawLine(vbo, v2corner, c, m_outlineColor, perpendiculars[(i + 3) % 4]);
+				VBOUtil.DrawLine(vbo, v2corner, c, outlineColor, perpendiculars[(i + 3) % 4]);
 			}
 		}
 	}

@@ -219,9 +219,8 @@ public class SoundtrackEntry : ProjectComponent
 
         if (this.m_settings == null)
         {
-            // The clip is captured as it is now, so the audio stream should be loaded before this
-            // first call.
-            this.m_settings = new SoundClipSettings(this.m_name, this.m_clip, this.getBaseVolume(), this.getBasePan(), isLoop());
+            // Settings take the clip's stream, loading it here if it has not been loaded yet.
+            this.m_settings = new SoundClipSettings(this.m_name, this.getAudioInputStream(), this.getBaseVolume(), this.getBasePan(), isLoop());
             m_settings.setMaxLoopCount(m_maxLoopCount);
             // Seconds become whole milliseconds, truncated, e.g. 1.25 s gives 1250 ms.
             m_settings.setStartDelayMillis((int)(m_startDelaySeconds * 1000.0f));

@@ -132,7 +132,7 @@ public class AudioTests
   // The grid's panel once play has begun, cardA at locA1. The players' pool of tracks is static, as
   // in a fresh start it begins empty: tracks pooled by an earlier scene of this process hold that
   // scene's destroyed sources.
-  static GridViewerPanel InPlay()
+  internal static GridViewerPanel InPlay()
   {
     ((System.Collections.IList)typeof(AudioPlayer).GetNestedType("Track", System.Reflection.BindingFlags.NonPublic)
       .GetField("s_tracks", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null)).Clear();

@@ -132,28 +132,7 @@ public class CardImageTests
   // console and the grid.
   static void Playing(System.Action<HostConsole, GridViewerPanel> body)
   {
-    string saves = Path.Combine(Path.GetTempPath(), "patchwork-test-" + System.Guid.NewGuid().ToString("N"));
-    try
-    {
-      StandIn.Reset();
-      StandIn.PersistentDataPath = saves;
-      StandIn.ResourcesPath = HostRun.ResourcesDir();
-      Startup startup = GameScene.Build(new SceneOptions());
-      HostConsole console = new HostConsole(TextWriter.Null);
-      foreach (string command in new[] { "wait 10", "press ENGLISH", "wait 4" })
-      {
-        console.Execute(command);
-      }
-      body(console, startup.m_grid.GetComponent<GridViewerPanel>());
-    }
-    finally
-    {
-      StandIn.Reset();
-      if (Directory.Exists(saves))
-      {
-        Directory.Delete(saves, true);
-      }
-    }
+    AudioTests.WithScene(() => body(new HostConsole(TextWriter.Null), AudioTests.InPlay()));
   }
 
   // In the chapters, cardB pulled out to (0,1), then cardA dropped on it: they swap, both flying
@@ -209,7 +188,7 @@ public class CardImageTests
   }
 
   // The epilogue fades the grid out through its alpha: the lines between the cells (grey, 2x2
-  // in the chapters) fade with it.
+  // in the chapters) and the border around them fade with it.
   [Fact]
   public void GridLinesFadeWithTheGrid()
   {
@@ -221,18 +200,15 @@ public class CardImageTests
       painter.setGridAlpha(0.5f);
       VertexHelper vbo = new VertexHelper();
       typeof(PlayingGridPainter).GetMethod("OnPopulateMesh", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(painter, new object[] { vbo });
-      List<Color32> lines = new List<Color32>();
+      List<Color32> colors = new List<Color32>();
       UIVertex vertex = UIVertex.simpleVert;
       for (int i = 0; i < vbo.currentVertCount; i++)
       {
         vbo.PopulateUIVertex(ref vertex, i);
-        if (vertex.color.r == 200)
-        {
-          lines.Add(vertex.color);
-        }
+        colors.Add(vertex.color);
       }
-      Assert.Equal(8, lines.Count);
-      Assert.All(lines, c => Assert.InRange(c.a, 127, 128));
+      Assert.Equal(8, colors.Count(c => c.r == 200));
+      Assert.All(colors, c => Assert.InRange(c.a, 127, 128));
     });
   }
 }

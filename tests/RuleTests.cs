@@ -32,8 +32,9 @@ public class RuleTests
     // A name the state does not hold is false.
     Assert.False(Eval("missing"));
     Assert.True(Eval("!missing"));
-    // An empty formula holds, as in the one-off evaluate.
+    // An empty formula holds and a missing one does not, as in the one-off evaluate.
     Assert.True(Eval(" "));
+    Assert.False(Eval(null));
   }
 
   [Fact]
