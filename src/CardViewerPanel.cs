@@ -10,8 +10,6 @@ public class CardViewerPanel : JPanel {
 
     private CardViewer				m_target;
 
-    private SimulationClock			m_simClock;
-
     private SimulationClockListener	m_clockListener;
 
     private CardBorder				m_border;
@@ -642,7 +640,6 @@ public class CardViewerPanel : JPanel {
         m_borderShadow.rectTransform.anchoredPosition3D = Vector3.zero;
         m_borderShadow.gameObject.SetActive(false);
 
-        m_simClock = simClock;
         m_clockListener = new _SimulationClockListener(this);
         simClock.addListener(m_clockListener);
     }
@@ -1131,7 +1128,7 @@ public class CardViewerPanel : JPanel {
     }
 
     public void CleanUp() {
-        m_simClock.removeListener(m_clockListener);
+        m_target.getGridViewerPanel().getSimulationClock().removeListener(m_clockListener);
         m_imagePool.Cleanup(transform);
         m_meshPool.Cleanup(transform);
         // Raw images may be parented under the shadow parent, so it is passed to the cleanup as
