@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Xml;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -48,11 +47,7 @@ public class CardImageTests
   static bool ImportLayeredImage(string xml, out LayeredImage image)
   {
     image = new LayeredImage();
-    using (XmlTextReader reader = new XmlTextReader(new StringReader(xml)))
-    {
-      reader.MoveToContent();
-      return image.Import(reader);
-    }
+    return ProjectImportTests.Import(image, xml);
   }
 
   [Fact]

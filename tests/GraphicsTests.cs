@@ -1,8 +1,6 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Xml;
 using UnityEngine;
 using Xunit;
 
@@ -90,15 +88,6 @@ public class GraphicsTests
     }
   }
 
-  static bool Import(_Component component, string xml)
-  {
-    using (XmlTextReader reader = new XmlTextReader(new StringReader(xml)))
-    {
-      reader.MoveToContent();
-      return component.Import(reader);
-    }
-  }
-
   const string Graphic = "lastModified=\"0\" id=\"g\" enabled=\"true\" attrGraphicTrackingMode=\"TRACK_TILE\" preferredCachePolicy=\"CACHE_CROPPED\" interpFunction=\"NONE\"";
 
   static string Part(string id, string shapeOrigin, string cutoutBounds)
@@ -133,7 +122,7 @@ public class GraphicsTests
       HostConsole.RunSeconds(2);
 
       MotionKeyframesGraphic motion = new MotionKeyframesGraphic();
-      Assert.True(Import(motion, "<MotionKeyframesGraphic guid=\"t_motion\" " + Graphic + " graphic=\"gA_L3_G0\" rotationKeyframeMode=\"ABSOLUTE\""
+      Assert.True(ProjectImportTests.Import(motion, "<MotionKeyframesGraphic guid=\"t_motion\" " + Graphic + " graphic=\"gA_L3_G0\" rotationKeyframeMode=\"ABSOLUTE\""
         + " translationKeyframeMode=\"ABSOLUTE\" durationMode=\"FROM_KEYFRAMES\" pixelSnapEnabled=\"false\" scaleToOtuput=\"false\"><motionKeyframes>"
         + Part("near", "0,0,0", "0,0,0.5,0.5") + Part("far", "0,0,1", "0.5,0,0.5,0.5") + "</motionKeyframes></MotionKeyframesGraphic>"));
       motion.getDurationInMillis();
@@ -144,12 +133,12 @@ public class GraphicsTests
       Assert.Equal(new Rect(0, 16, 16, 16), parts[1].m_sprite.rect);
 
       LayeredImageGraphic noImage = new LayeredImageGraphic();
-      Assert.True(Import(noImage, "<LayeredImageGraphic guid=\"t_noimage\" " + Graphic + " isSourcePreCropped=\"true\"/>"));
+      Assert.True(ProjectImportTests.Import(noImage, "<LayeredImageGraphic guid=\"t_noimage\" " + Graphic + " isSourcePreCropped=\"true\"/>"));
       Assert.True(noImage.isEmpty());
       Assert.Empty(noImage.GetGraphics(0f, new GridCoords(0, 0), Matrix4x4.identity));
-      Assert.False(Import(new ConditionalOffsetGraphic(), "<ConditionalOffsetGraphic guid=\"t_nooffsets\" " + Graphic + " targetGraphic=\"gA_G_offset\"/>"));
+      Assert.False(ProjectImportTests.Import(new ConditionalOffsetGraphic(), "<ConditionalOffsetGraphic guid=\"t_nooffsets\" " + Graphic + " targetGraphic=\"gA_G_offset\"/>"));
       ConditionalOffsetGraphic noPredicates = new ConditionalOffsetGraphic();
-      Assert.True(Import(noPredicates, "<ConditionalOffsetGraphic guid=\"t_nopredicates\" " + Graphic + " targetGraphic=\"gA_G_offset\" offsetValues=\"0,0.1\"><predicates/></ConditionalOffsetGraphic>"));
+      Assert.True(ProjectImportTests.Import(noPredicates, "<ConditionalOffsetGraphic guid=\"t_nopredicates\" " + Graphic + " targetGraphic=\"gA_G_offset\" offsetValues=\"0,0.1\"><predicates/></ConditionalOffsetGraphic>"));
       Assert.Empty(noPredicates.getEntries());
 
       // The background layers of locA3 and locA4, seen from locA5 half way between them, each

@@ -19,7 +19,7 @@ public class ProjectImportTests
   }
 
   // One component read from its own element, as a list field reads each child.
-  static bool Import(_Component component, string xml)
+  internal static bool Import(_Component component, string xml)
   {
     using (XmlTextReader reader = new XmlTextReader(new StringReader(xml)))
     {
