@@ -29,13 +29,13 @@ public class Reference<T> : Reference where T : ProjectComponent
 
 		if ( m_failedToResolve )
 		{
-			return (T)null;
+			return null;
 		}
 
 		// A blank or whitespace-only identifier never triggers a lookup.
 		if ( m_guid == null || m_guid.Trim().Length == 0 )
 		{
-			return (T)null;
+			return null;
 		}
 
 		m_referent = ProjectComponent.Find( m_guid ) as T;
