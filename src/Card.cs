@@ -109,7 +109,7 @@ public class Card : ProjectComponent
             List<SceneLocation> locations = this.getDescendantsByType<SceneLocation>(new List<SceneLocation>());
             if (locations.Count > 0)
             {
-                startingLocation = (SceneLocation)locations[0];
+                startingLocation = locations[0];
             }
         }
         return startingLocation;

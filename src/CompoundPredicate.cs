@@ -40,9 +40,9 @@ public class CompoundPredicate : Predicate
     {
         bool worked = base._ImportAttributes(attributes);
         worked &= GetAttribute(attributes, ATTR_PREDICATE_OPERATOR, out m_predicateOperator);
-        // The formula is optional; the cast runs even when it is absent.
+        // The formula is optional; the conversion runs even when it is absent.
         GetAttribute(attributes, ATTR_PREDICATE_FORMULA, out m_predicateFormula);
-        _m_predicateFormula = (BooleanFormulaParser.Formula)m_predicateFormula;
+        _m_predicateFormula = m_predicateFormula;
         return worked;
     }
 

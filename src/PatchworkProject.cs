@@ -19,7 +19,7 @@ public class PatchworkProject : ProjectComponent
 
 	public static Icon PROJECT_ICON = null;
 
-	public static Color32 GRID_BG_COLOR = new Color32((byte)242, (byte)242, (byte)240, (byte)255);
+	public static Color32 GRID_BG_COLOR = new Color32(242, 242, 240, 255);
 
 	// Adjust to handle the scale from the project browser card icons
 	// to the actual card grid.

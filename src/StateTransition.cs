@@ -49,10 +49,10 @@ public class StateTransition : ProjectComponent
         ok &= _Component.GetAttribute(attributes, ATTR_INTERRUPT_ANIMATION, out m_interruptAnimation);
         ok &= _Component.GetAttribute<CompoundPredicate.Operator>(attributes, ATTR_PREDICATE_OPERATOR, out m_predicateOperator);
 
-        // The formula is optional and does not affect the result; the cast converts the raw
+        // The formula is optional and does not affect the result; the conversion parses the raw
         // string, which may be null.
         _Component.GetAttribute(attributes, ATTR_PREDICATE_FORMULA, out m_predicateFormula);
-        _m_predicateFormula = (BooleanFormulaParser.Formula)m_predicateFormula;
+        _m_predicateFormula = m_predicateFormula;
 
         return ok;
     }
