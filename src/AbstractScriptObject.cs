@@ -272,8 +272,7 @@ public abstract class AbstractScriptObject : ScriptObject, PredicateEvaluator
             UnityEngine.Debug.Log("AbstractScriptObject.GetGraphicsImpl not implemented");
             m_showNotImplemented = false;
         }
-        List<ActiveGraphicImage> graphics = ActiveGraphicImage.GetList();
-        return graphics;
+        return ActiveGraphicImage.GetList();
     }
 
     private static List<LocationLayerGraphic> s_empty = new List<LocationLayerGraphic>();

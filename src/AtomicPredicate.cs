@@ -79,8 +79,7 @@ public class AtomicPredicate : Predicate
 
     public override bool _Import(XmlTextReader reader)
     {
-        bool worked = base._Import(reader);
-        return worked;
+        return base._Import(reader);
     }
 
     // ----------------------------------------------------

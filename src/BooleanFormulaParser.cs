@@ -126,8 +126,7 @@ public class BooleanFormulaParser
                 if (leadingChar == NOT)
                 {
                     right = process(expression);
-                    part node = new part(part.Type.NOT, null, null, right);
-                    return node;
+                    return new part(part.Type.NOT, null, null, right);
                 }
             }
 

@@ -62,8 +62,7 @@ public struct GridCoords {
 	
 	public bool Equals(GridCoords obj) {
 		// NaN never equals itself, so INVALID is not Equal even to INVALID.
-		bool result = m_col == obj.m_col && m_row == obj.m_row;
-		return result;
+		return m_col == obj.m_col && m_row == obj.m_row;
 	}
 
 	public bool Invalid() {

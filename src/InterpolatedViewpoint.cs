@@ -31,8 +31,7 @@ public class InterpolatedViewpoint : AbstractViewpoint
     }
 
     public override bool _Import(XmlTextReader reader) {
-        bool ok = base._Import(reader);
-        return ok;
+        return base._Import(reader);
     }
 
     public override string Type() {
@@ -67,8 +66,7 @@ public class InterpolatedViewpoint : AbstractViewpoint
         // camera moves 1 unit from the "from" camera, keeping its orientation. Fractions outside
         // 0..1 extrapolate.
         Vector3 offset = (toCam.getGlobalPosition() - fromCam.getGlobalPosition()) * (float)m_interpFraction;
-        _Camera offCam = fromCam.createOffsetCamera(offset, false);
-        return offCam;
+        return fromCam.createOffsetCamera(offset, false);
     }
 
     public override Rectangle4d getViewport() {

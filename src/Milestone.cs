@@ -18,9 +18,7 @@ public class Milestone : ProjectComponent
 
     public override bool _ImportAttributes(Dictionary<string, string> attributes)
     {
-        bool result = base._ImportAttributes(attributes);
-
-        return result;
+        return base._ImportAttributes(attributes);
     }
 
     public override bool _Import(XmlTextReader reader)

@@ -20,9 +20,7 @@ public class MilestoneSequence : ProjectComponent
 
     public override bool _ImportAttributes(Dictionary<string, string> attributes)
     {
-        bool result = base._ImportAttributes(attributes);
-
-        return result;
+        return base._ImportAttributes(attributes);
     }
 
     public override bool _Import(XmlTextReader reader)

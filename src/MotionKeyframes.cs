@@ -386,8 +386,7 @@ public partial class MotionKeyframes : ProjectComponent
 					break;
 			}
 		}
-		Vector3 _shapeOrigin = m_shapeOrigin;
-		return _shapeOrigin;
+		return m_shapeOrigin;
 	}
 
 	public Vector2 getShapeOrigin2D()
@@ -623,8 +622,7 @@ public partial class MotionKeyframes : ProjectComponent
 	{
 		public Vector3 interpolate(Vector3 from, Vector3 to, double intervalFraction)
 		{
-			Vector3 result = (to - from) * (float)intervalFraction + from;
-			return result;
+			return (to - from) * (float)intervalFraction + from;
 		}
 	}
 

@@ -36,8 +36,7 @@ public class OffsetViewpoint : AbstractViewpoint
     }
 
     public override bool _Import(XmlTextReader reader) {
-       bool ok = base._Import(reader);
-        return ok;
+        return base._Import(reader);
     }
 
     public override string Type() {
@@ -68,8 +67,7 @@ public class OffsetViewpoint : AbstractViewpoint
         // Unlike the interpolated viewpoint, an invalid camera here is not checked before
         // offsetting.
         _Camera noCam = from.getCamera();
-        _Camera offCam = noCam.createOffsetCamera(m_cameraOffset, false);
-        return offCam;
+        return noCam.createOffsetCamera(m_cameraOffset, false);
     }
 
     public override Rectangle4d getViewport() {

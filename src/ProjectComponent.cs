@@ -250,8 +250,7 @@ public abstract class ProjectComponent : _Component
             return -1;
         }
 
-        int result = getID().CompareTo(other.getID());
-        return result;
+        return getID().CompareTo(other.getID());
     }
 
     public bool Equals(ProjectComponent other)

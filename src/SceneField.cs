@@ -14,13 +14,11 @@ public class SceneField : StateContainer {
     //
 
     public override bool _ImportAttributes(Dictionary<string, string> attributes) {
-        bool worked = base._ImportAttributes(attributes);
-        return worked;
+        return base._ImportAttributes(attributes);
     }
 
     public override bool _Import(XmlTextReader reader) {
-        bool worked = base._Import(reader);
-        return worked;
+        return base._Import(reader);
     }
 
     //

@@ -79,8 +79,7 @@ public class SceneLayer : StateContainer
 
     public override bool _Import(XmlTextReader reader)
     {
-        bool shallSucceed = base._Import(reader);
-        return shallSucceed;
+        return base._Import(reader);
     }
 
     public override string Type()

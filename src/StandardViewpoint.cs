@@ -45,8 +45,7 @@ public class StandardViewpoint : AbstractViewpoint
     }
 
     public override bool _Import(XmlTextReader reader) {
-       bool ok = base._Import(reader);
-        return ok;
+        return base._Import(reader);
     }
 
     public override string Type() {

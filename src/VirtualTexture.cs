@@ -135,8 +135,7 @@ public class VirtualTexture
 
     public static Texture2D LoadTexture(string resourceName)
     {
-        Texture2D tex = Resources.Load<Texture2D>(resourceName);
-        return tex;
+        return Resources.Load<Texture2D>(resourceName);
     }
 
     public static void BeginTextureLog( string filename )
