@@ -132,10 +132,9 @@ public abstract class AbstractScriptObject : ScriptObject, PredicateEvaluator
         HashSet<SceneLocationLayer> layers = new HashSet<SceneLocationLayer>();
         foreach (SceneLocationLayer layer in m_changedLocationLayers)
         {
-            SceneLocationLayer location = layer;
-            if (scene.Equals(location.getAncestorByType<Scene>()))
+            if (scene.Equals(layer.getAncestorByType<Scene>()))
             {
-                layers.Add(location);
+                layers.Add(layer);
             }
         }
         // Removal is done in a second pass because the set cannot be changed while it is being
