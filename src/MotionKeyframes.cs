@@ -161,7 +161,6 @@ public partial class MotionKeyframes : ProjectComponent
 							m_anglesByKeyframe = new CheapSortedList(angles[0].getDictionary());
 						}
 						ok = true;
-						ok = true;
 						break;
 					case FIELD_SCALE_BY_KEYFRAME:
 						List<XmlMap<double, Vector3> > scales = ComponentList<XmlMap<double, Vector3> >.Import(reader, null);
@@ -170,7 +169,6 @@ public partial class MotionKeyframes : ProjectComponent
 							m_scaleByKeyframe = new CheapSortedList(scales[0].getDictionary());
 						}
 						ok = true;
-						ok = true;
 						break;
 					case FIELD_ELAPSED_FRACTION_BY_KEYFRAME:
 						List<XmlMap<double, Vector3>> elapsedFractions = ComponentList<XmlMap<double, Vector3>>.Import(reader, null);
@@ -178,7 +176,6 @@ public partial class MotionKeyframes : ProjectComponent
 						{
 							m_elapsedFractionByKeyframe = new CheapSortedList(elapsedFractions[0].getDictionary());
 						}
-						ok = true;
 						ok = true;
 						break;
 					// Unknown elements are logged and reported as failed imports.
