@@ -128,7 +128,7 @@ public class ComponentPool<T> where T : Behaviour
 
 	private int m_poolTop;
 
-	private static T[] s_pool = new T[1000];
+	private static T[] s_pool = new T[ComponentPool<T>.kCapacity];
 
 	private static int s_poolIndex = 0;
 }

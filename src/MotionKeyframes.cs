@@ -582,18 +582,16 @@ public partial class MotionKeyframes : ProjectComponent
 	{
 		public double interpolate(double from, double to, double intervalFraction)
 		{
-			double TWO_PI = 2 * Math.PI;
-
 			// Avoid interpolating the wrong way around the circle
 			if (Math.Abs(to - from) > Math.PI)
 			{
 				if (from < to)
 				{
-					to = to - TWO_PI;
+					to = to - MathUtils.TWO_PI;
 				}
 				else
 				{
-					from = from - TWO_PI;
+					from = from - MathUtils.TWO_PI;
 				}
 			}
 
