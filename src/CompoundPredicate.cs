@@ -23,7 +23,7 @@ public class CompoundPredicate : Predicate
     private Operator m_predicateOperator = Operator.ALL;
      /** Formula to use when testing predicates list. */
     private string m_predicateFormula;
-    private BooleanFormulaParser.Formula _m_predicateFormula;
+    private BooleanFormulaParser.Formula m_parsedPredicateFormula;
     /** Predicates to test. */
     private List<Predicate> m_predicates;
     private Dictionary<string, bool> m_varValues;
@@ -42,7 +42,7 @@ public class CompoundPredicate : Predicate
         worked &= GetAttribute(attributes, ATTR_PREDICATE_OPERATOR, out m_predicateOperator);
         // The formula is optional; the conversion runs even when it is absent.
         GetAttribute(attributes, ATTR_PREDICATE_FORMULA, out m_predicateFormula);
-        _m_predicateFormula = m_predicateFormula;
+        m_parsedPredicateFormula = m_predicateFormula;
         return worked;
     }
 
@@ -115,7 +115,7 @@ public class CompoundPredicate : Predicate
 
     public BooleanFormulaParser.Formula getFormula()
     {
-        return _m_predicateFormula;
+        return m_parsedPredicateFormula;
     }
 	
 	// ----------------------------------------------------

@@ -29,7 +29,7 @@ public class StateTransition : ProjectComponent
     /// </summary>
     private CompoundPredicate.Operator m_predicateOperator = CompoundPredicate.Operator.ALL;
     private string m_predicateFormula;
-    private BooleanFormulaParser.Formula _m_predicateFormula;
+    private BooleanFormulaParser.Formula m_parsedPredicateFormula;
     private List<Predicate> m_predicates;
     private Dictionary<string, bool> m_varValues;
 
@@ -52,7 +52,7 @@ public class StateTransition : ProjectComponent
         // The formula is optional and does not affect the result; the conversion parses the raw
         // string, which may be null.
         _Component.GetAttribute(attributes, ATTR_PREDICATE_FORMULA, out m_predicateFormula);
-        _m_predicateFormula = m_predicateFormula;
+        m_parsedPredicateFormula = m_predicateFormula;
 
         return ok;
     }
@@ -143,7 +143,7 @@ public class StateTransition : ProjectComponent
 
     public BooleanFormulaParser.Formula getPredicateFormula()
     {
-        return _m_predicateFormula;
+        return m_parsedPredicateFormula;
     }
 
     public override string getDisplayName(bool htmlOK)
