@@ -66,8 +66,8 @@ public class OffsetViewpoint : AbstractViewpoint
 
         // Unlike the interpolated viewpoint, an invalid camera here is not checked before
         // offsetting.
-        _Camera noCam = from.getCamera();
-        return noCam.createOffsetCamera(m_cameraOffset, false);
+        _Camera fromCam = from.getCamera();
+        return fromCam.createOffsetCamera(m_cameraOffset, false);
     }
 
     public override Rectangle4d getViewport() {

@@ -109,23 +109,23 @@ public abstract class ProjectComponent : _Component
     {
         if (index < path.Length)
         {
-            foreach (ProjectComponent Child in getChildComponents())
+            foreach (ProjectComponent child in getChildComponents())
             {
-                if (Child.getID().Equals(path[index]))
+                if (child.getID().Equals(path[index]))
                 {
                     index++;
                     if (path.Length == index)
-                        return Child;
+                        return child;
                     else
-                        return Child.getDescendantByIDPath(path, index);
+                        return child.getDescendantByIDPath(path, index);
                 }
             }
         }
         return null;
     }
-    public ProjectComponent getDescendantByIDPath(String _path, string separator)
+    public ProjectComponent getDescendantByIDPath(String idPath, string separator)
     {
-        String[] path = _path.Split(new string[] { separator }, StringSplitOptions.None);
+        String[] path = idPath.Split(new string[] { separator }, StringSplitOptions.None);
         return getDescendantByIDPath(path, 0);
     }
 

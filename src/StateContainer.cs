@@ -159,9 +159,9 @@ public abstract class StateContainer : ProjectComponent
         List<SceneLayerState> predecessors;
         if (reverseTransitions.TryGetValue(state, out predecessors))
         {
-            foreach (SceneLayerState succ in predecessors)
+            foreach (SceneLayerState predecessor in predecessors)
             {
-                addWithAllPrecedingStates(succ, result, reverseTransitions, visited);
+                addWithAllPrecedingStates(predecessor, result, reverseTransitions, visited);
             }
         }
 

@@ -325,9 +325,9 @@ public class _Component
         if (attributes.Count > 0)
             {
                 string key = "?";
-                foreach (string str2 in attributes.Keys)
+                foreach (string attributeName in attributes.Keys)
                 {
-                    key = str2;
+                    key = attributeName;
                     break;
                 }
                 Debug.Log(base.GetType().ToString() + "|" + this.getGUID() + " has unused attributes: " + attributes.Count + " [" + key + "]");
