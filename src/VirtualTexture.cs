@@ -159,7 +159,6 @@ public class VirtualTexture
         s_pathToTexture.TryGetValue(path, out tex);
         if (tex == null)
         {
-            float startTime = Time.realtimeSinceStartup;
             tex = Resources.Load<Texture2D>(path);
             if (tex != null)
             {
@@ -174,7 +173,6 @@ public class VirtualTexture
                 s_originalPathToVirtualTexture[path] = null;
                 UnityEngine.Debug.Log("Could not load raw texture " + path);
             }
-            float totalTime = Time.realtimeSinceStartup - startTime;
         }
         return tex;
     }
