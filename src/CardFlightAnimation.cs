@@ -39,17 +39,17 @@ public class CardFlightAnimation : SimulationClockAnimation {
     long millis = 0;
     switch (mode) {
       case GridViewerPanel.CardAnimationType.BOUNCE:
-        millis = 200;
+        millis = GridViewerPanel.BOUNCE_ANIM_DURATION;
         break;
       case GridViewerPanel.CardAnimationType.DROP:
       case GridViewerPanel.CardAnimationType.SHUFFLE:
-        millis = MathUtils.clamp((int) (distPx * 2), 100, 350);
+        millis = MathUtils.clamp((int) (distPx * 2), GridViewerPanel.DROP_ANIM_MIN_DURATION, GridViewerPanel.DROP_ANIM_MAX_DURATION);
         break;
       case GridViewerPanel.CardAnimationType.PROLOGUE_TRANSITION:
-        millis = 2000;
+        millis = GridViewerPanel.PROLOGUE_ANIM_DURATION;
         break;
       case GridViewerPanel.CardAnimationType.EPILOGUE_TRANSITION:
-        millis = 3000;
+        millis = GridViewerPanel.EPILOGUE_ANIM_DURATION;
         break;
       case GridViewerPanel.CardAnimationType.NEW_GAME:
         millis = 3000;
@@ -88,10 +88,10 @@ public class CardFlightAnimation : SimulationClockAnimation {
     // The prologue holds the card in place for the first 60% and moves it over the last 40%,
     // remapped to 0..1.
     if (m_mode == GridViewerPanel.CardAnimationType.PROLOGUE_TRANSITION) {
-      if (elapsedFraction < 0.6f) {
+      if (elapsedFraction < GridViewerPanel.PROLOGUE_DROP_START) {
         bounds = m_startBounds;
       } else {
-        elapsedFraction = MathUtils.rangeFraction(elapsedFraction, 0.6f, 1.0f);
+        elapsedFraction = MathUtils.rangeFraction(elapsedFraction, GridViewerPanel.PROLOGUE_DROP_START, 1.0f);
         bounds = getBounds(m_startBounds, m_endBounds, elapsedFraction);
       }
     } else {
@@ -173,23 +173,23 @@ public class CardFlightAnimation : SimulationClockAnimation {
         float radians = MathUtils.interpolate(elapsedFraction, 0, Mathf.PI);
         return (float) (Mathf.Sin(radians) * 0.5 * m_maxHeight);
       case GridViewerPanel.CardAnimationType.PROLOGUE_TRANSITION:
-        if (elapsedFraction <= 0.2f) {
-          elapsedFraction = MathUtils.rangeFraction(elapsedFraction, 0, 0.2f);
+        if (elapsedFraction <= GridViewerPanel.PROLOGUE_LIFT_END) {
+          elapsedFraction = MathUtils.rangeFraction(elapsedFraction, 0, GridViewerPanel.PROLOGUE_LIFT_END);
           return EASE_THROUGH_FUNC.getInterpFraction(elapsedFraction) * m_maxHeight;
-        } else if (elapsedFraction < 0.6f) {
+        } else if (elapsedFraction < GridViewerPanel.PROLOGUE_DROP_START) {
           return m_maxHeight;
         } else {
-          elapsedFraction = 1 - MathUtils.rangeFraction(elapsedFraction, 0.6f, 1.0f);
+          elapsedFraction = 1 - MathUtils.rangeFraction(elapsedFraction, GridViewerPanel.PROLOGUE_DROP_START, 1.0f);
           return EASE_TO_FUNC.getInterpFraction(elapsedFraction) * m_maxHeight;
         }
       case GridViewerPanel.CardAnimationType.EPILOGUE_TRANSITION:
-        if (elapsedFraction <= 0.4f) {
-          elapsedFraction = MathUtils.rangeFraction(elapsedFraction, 0, 0.4f);
+        if (elapsedFraction <= GridViewerPanel.EPILOGUE_LIFT_END) {
+          elapsedFraction = MathUtils.rangeFraction(elapsedFraction, 0, GridViewerPanel.EPILOGUE_LIFT_END);
           return EASE_THROUGH_FUNC.getInterpFraction(elapsedFraction) * m_maxHeight;
-        } else if (elapsedFraction < 0.6f) {
+        } else if (elapsedFraction < GridViewerPanel.EPILOGUE_DROP_START) {
           return m_maxHeight;
         } else {
-          elapsedFraction = 1 - MathUtils.rangeFraction(elapsedFraction, 0.6f, 1);
+          elapsedFraction = 1 - MathUtils.rangeFraction(elapsedFraction, GridViewerPanel.EPILOGUE_DROP_START, 1);
           return EASE_TO_FUNC.getInterpFraction(elapsedFraction) * m_maxHeight;
         }
       case GridViewerPanel.CardAnimationType.NEW_GAME:
