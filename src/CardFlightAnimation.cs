@@ -123,7 +123,7 @@ public class CardFlightAnimation : SimulationClockAnimation {
 
       float ease1 = EASE_TO_FUNC.getInterpFraction(elapsedFraction);
       float distX = MathUtils.interpolate(ease1, dist, 0);
-      float angCurr = (float) MathUtils.interpolate((double) elapsedFraction, (double) angle0, angle0 + MathUtils.TWO_PI * 0.75);
+      float angCurr = (float) MathUtils.interpolate(elapsedFraction, angle0, angle0 + MathUtils.TWO_PI * 0.75);
       float currdX = distX * Mathf.Cos(angCurr);
       float currdY = distX * Mathf.Sin(angCurr);
       float currSizeX = MathUtils.interpolate(elapsedFraction, m_startBounds.width, m_endBounds.width);
@@ -131,8 +131,7 @@ public class CardFlightAnimation : SimulationClockAnimation {
 
       float x = m_endBounds.x + currdX;
       float y = m_endBounds.y + currdY;
-      Rect r = new Rect(x, y, currSizeX, currSizeY);
-      return r;
+      return new Rect(x, y, currSizeX, currSizeY);
     } else if (m_mode == GridViewerPanel.CardAnimationType.NEW_GAME) {
       float dx = m_endBounds.x - m_startBounds.x;
       float dy = m_endBounds.y - m_startBounds.y;
@@ -141,7 +140,7 @@ public class CardFlightAnimation : SimulationClockAnimation {
 
       float ease1 = EASE_TO_FUNC.getInterpFraction(elapsedFraction);
       float distX = MathUtils.interpolate(ease1, dist, 0);
-      float angCurr = (float) MathUtils.interpolate((double) elapsedFraction, (double) angle0, angle0 + MathUtils.TWO_PI * 0.75);
+      float angCurr = (float) MathUtils.interpolate(elapsedFraction, angle0, angle0 + MathUtils.TWO_PI * 0.75);
       float currdX = distX * Mathf.Cos(angCurr);
       // Same spiral as the epilogue, but the vertical offset is halved and flipped, flattening the
       // path into an ellipse.
@@ -151,16 +150,14 @@ public class CardFlightAnimation : SimulationClockAnimation {
 
       float x = m_endBounds.x + currdX;
       float y = m_endBounds.y + currdY;
-      Rect r = new Rect(x, y, currSizeX, currSizeY);
-      return r;
+      return new Rect(x, y, currSizeX, currSizeY);
     } else {
       // Different easing on x and y curves the path instead of moving in a straight line.
       int x = (int) MathUtils.interpolate(EASE_TO_FUNC.getInterpFraction(elapsedFraction), m_startBounds.x, m_endBounds.x);
       int y = (int) MathUtils.interpolate(EASE_FROM_FUNC.getInterpFraction(elapsedFraction), m_startBounds.y, m_endBounds.y);
       int width = (int) MathUtils.interpolate(elapsedFraction, m_startBounds.width, m_endBounds.width);
       int height = (int) MathUtils.interpolate(elapsedFraction, m_startBounds.height, m_endBounds.height);
-      Rect r = new Rect(x, y, width, height);
-      return r;
+      return new Rect(x, y, width, height);
     }
   }
 
