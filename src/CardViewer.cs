@@ -202,9 +202,9 @@ public class CardViewer
         // m_renderers, so graphic activation and state updates reach it too.
         if (m_projectComponentsByType.ContainsKey(typeof(LinkedGraphic)))
         {
-            foreach (ProjectComponent componenent in m_projectComponentsByType[typeof(LinkedGraphic)])
+            foreach (ProjectComponent component in m_projectComponentsByType[typeof(LinkedGraphic)])
             {
-                LinkedGraphic linkedGraphic = (LinkedGraphic)componenent;
+                LinkedGraphic linkedGraphic = (LinkedGraphic)component;
                 SceneLocation targetLocation = linkedGraphic.getTargetLocation();
                 if (targetLocation != null)
                 {
@@ -1480,7 +1480,7 @@ public class CardViewer
         {
             if (!graphicsToUse.Contains(graphic))
             {
-                deactiveGraphic(locLayer, graphic);
+                deactivateGraphic(locLayer, graphic);
             }
         }
 
@@ -1493,7 +1493,7 @@ public class CardViewer
             if (graphicsInUse.Contains(graphic)
                 && !isAnimating(graphic))
             {
-                deactiveGraphic(locLayer, graphic);
+                deactivateGraphic(locLayer, graphic);
                 graphicsInUse.Remove(graphic);
             }
             // This covers both newly enabled graphics and ones just torn down above.
@@ -1511,7 +1511,7 @@ public class CardViewer
         m_currentGraphicsByLocationLayer[locLayer] = graphicsToUse;
     }
 
-    private void deactiveGraphic
+    private void deactivateGraphic
         (SceneLocationLayer locLayer, LocationLayerGraphic graphic)
     {
         ActiveGraphic activeGraphic = null;

@@ -98,23 +98,23 @@ public class CardViewerRenderer {
         m_visibleLocationLayers.Clear();
         m_visibleSceneLayers.Clear();
 
-        List<SceneLocation> trasitionLocations = new List<SceneLocation>();
+        List<SceneLocation> transitionLocations = new List<SceneLocation>();
         // A transition target shows all its animation's locations; any other target shows only its
         // nearest enclosing SceneLocation, or nothing if it has none.
         LocationTransition transition = m_displayTarget as LocationTransition;
         if (transition != null) {
             LocationTransitionAnimation animator = transition.getTransitionAnimation();
             if (animator != null) {
-                trasitionLocations = animator.getTransitionLocations();
+                transitionLocations = animator.getTransitionLocations();
             }
         } else if (m_displayTarget != null) {
             SceneLocation loc = m_displayTarget.getAncestorByType<SceneLocation>();
             if (loc != null) {
-                trasitionLocations.Add(loc);
+                transitionLocations.Add(loc);
             }
         }
         
-        foreach (SceneLocation location in trasitionLocations) {
+        foreach (SceneLocation location in transitionLocations) {
             addVisibleLocation(location, new Transform3D(true));
         }
 
