@@ -1177,7 +1177,7 @@ public class CardViewer
             if (locationLayer != null)
             {
                 ActiveGraphic activeGraphic =
-                    new ActiveGraphic(locationLayerGraphic, 0, this, 20);
+                    new ActiveGraphic(locationLayerGraphic, 0, this, GridViewerPanel.MILLIS_PER_TICK);
                 activeGraphic.setCurrentGridCoords(m_displayedGridCoords);
                 m_primaryRenderer.setSelectedGraphicAnimator(activeGraphic);
                 m_selectedActiveGraphic = activeGraphic;
@@ -1563,7 +1563,7 @@ public class CardViewer
         }
 
         ActiveGraphic activeGraphic = new ActiveGraphic
-            (graphic, indexWithinLayer, this, 20);
+            (graphic, indexWithinLayer, this, GridViewerPanel.MILLIS_PER_TICK);
         m_activeGraphicByGUID[guid] = activeGraphic;
         foreach (CardViewerRenderer renderer in m_renderers)
         {
