@@ -1362,10 +1362,9 @@ public class CardViewer
         }
         else
         {
-            ActiveGraphic graphic = animation as ActiveGraphic;
-            if (graphic != null)
+            ActiveGraphic activeGraphic = animation as ActiveGraphic;
+            if (activeGraphic != null)
             {
-                ActiveGraphic activeGraphic = (ActiveGraphic)animation;
                 // The selected graphic is not in m_animatedGraphicsBySceneLayer, so it must keep
                 // its listener and skip the removal below. Removing it would stop further
                 // completion callbacks for it.
@@ -1379,7 +1378,7 @@ public class CardViewer
                 // This assumes every non-selected ActiveGraphic that reports completion was
                 // registered under its layer by activateGraphic. Only graphics given the animation
                 // listener there can reach this point.
-                bool found = m_animatedGraphicsBySceneLayer[layer].Remove(activeGraphic);
+                m_animatedGraphicsBySceneLayer[layer].Remove(activeGraphic);
                 // The layer entry is dropped as soon as its list empties. allAnimationsComplete
                 // and isInteractionEnabled treat a missing key as "nothing animating".
                 if (m_animatedGraphicsBySceneLayer[layer].Count == 0)
@@ -1398,8 +1397,7 @@ public class CardViewer
         LocationTransition transition = adjustedTarget as LocationTransition;
         if (transition != null)
         {
-            LocationTransition locationTransition = (LocationTransition)adjustedTarget;
-            LocationTransitionAnimation transitionAnimation = locationTransition.getTransitionAnimation();
+            LocationTransitionAnimation transitionAnimation = transition.getTransitionAnimation();
             if (transitionAnimation != null)
             {
                 m_homeViewpoint = transitionAnimation.getFromLocation().getViewpoint();
@@ -1789,8 +1787,7 @@ public class CardViewer
                 m_location = location;
             }
 
-            List<VirtualTexture> textures = m_renderer.GetTextures();
-            return textures;
+            return m_renderer.GetTextures();
         }
 
         public List<ActiveGraphicImage> GetGraphics
@@ -1815,8 +1812,7 @@ public class CardViewer
                 m_location = location;
             }
 
-            graphics = m_renderer.GetGraphics(mat);
-            return graphics;
+            return m_renderer.GetGraphics(mat);
         }
 
         public CardViewerRenderer getRenderer()
