@@ -1876,13 +1876,13 @@ public class CardViewer
         // this will only cover the card itself;
         //  the shadow will be large by comparison,
         //  and shifted both right and down
-        float wid = bounds.width;
-        float hig = bounds.height;
+        float width = bounds.width;
+        float height = bounds.height;
         // The bounds are moved to start at the origin, keeping only the panel's width and height.
         bounds.xMin = 0.0f;
         bounds.yMin = 0.0f;
-        bounds.xMax = wid;
-        bounds.yMax = hig;
+        bounds.xMax = width;
+        bounds.yMax = height;
         return bounds;
     }
 
