@@ -2059,11 +2059,11 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
 
         // The flag is true when no card is moving. Mouse-over is resolved only then, so cards in
         // flight are never hovered.
-        bool moveInProgress = !isCardMoveInProgress();
+        bool noMoveInProgress = !isCardMoveInProgress();
         // A circle gesture in progress overrides the pointer position. A NaN x means no circle is
         // active.
         var mousePos = !float.IsNaN(m_currentCircleCenter.x) ? m_currentCircleCenter : m_mouseCurrentLocation;
-        if (moveInProgress)
+        if (noMoveInProgress)
         {
             m_mouseOverCoords = m_layout.getCellCoords(this, mousePos);
             Card card = null;
@@ -2697,7 +2697,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
     /// </summary>
     private void recheckDroppingCard()
     {
-        List<CardFlightAnimation> reflipping = new List<CardFlightAnimation>();
+        List<CardFlightAnimation> replacements = new List<CardFlightAnimation>();
 
         for (int i = 0; i < m_cardFlightAnimations.Count; i++)
         {
@@ -2722,7 +2722,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
 
                     CardFlightAnimation newAnim = new CardFlightAnimation(CardAnimationType.DROP,
                         vwr, anim.getCardBounds(), m_layout.getCellBounds(this, endCoords), endCoords, endCoords);
-                    reflipping.Add(newAnim);
+                    replacements.Add(newAnim);
                     // Removing while iterating forward requires stepping the index back, otherwise
                     // the next animation would be skipped. Replacements are collected separately
                     // and appended after the loop, so they are not re-examined in this pass.
@@ -2733,7 +2733,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
             }
         }
 
-        m_cardFlightAnimations.AddRange(reflipping);
+        m_cardFlightAnimations.AddRange(replacements);
     }
 
     private void updateFinalTransitionLayer( int elapsedTicks, long elapsedMillis )
