@@ -431,7 +431,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
         m_gridPainter.m_instructionAnimation = m_instructionAnimation;
 
         // Create the drag handler
-        m_dragDropHandler = new CardDragHandler(this, 6);
+        m_dragDropHandler = new CardDragHandler(this, CardViewer.MAX_SHADOW_HEIGHT);
 
         // Set the selected grid coords
         m_selectedGridCoords = new GridCoords(0, 0);
