@@ -886,8 +886,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
 
     public GridCoords getCoords(Card card)
     {
-        GridCoords coords = m_playingGrid.getCoords(card);
-        return coords;
+        return m_playingGrid.getCoords(card);
     }
 
     public GridCoords getGridCoords(Card card)
@@ -2447,8 +2446,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
             Card topCard = m_playingGrid.getTopCard(gridCoords);
             if (topCard != null)
             {
-                CardViewer viewer = null;
-                viewer = m_cardViewers[topCard];
+                CardViewer viewer = m_cardViewers[topCard];
 
                 if (viewer != null)
                 {
@@ -2811,10 +2809,9 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
             }
         }
 
-        foreach (CardFlightAnimation anim in completeList)
+        foreach (CardFlightAnimation animation in completeList)
         { 
             // Since the card is finished animating, put it back into the grid
-            CardFlightAnimation animation = anim;
             CardViewer viewer = animation.getViewer();
 
             // A bounced card is returned with byUser true, so its drop sound plays and released
