@@ -77,11 +77,10 @@ public class CardDragHandler {
     // accumulate.
     Vector2 updatedLocation = m_dragStartLocation;
     updatedLocation += delta;
-    Vector2 newDragDelta = updatedLocation;
-    Vector2 restrictedDragDelta = Vector2.zero;
-    restrictedDragDelta.x = MathUtils.clamp(newDragDelta.x, m_dragLocationLimits.x, m_dragLocationLimits.x + m_dragLocationLimits.width);
-    restrictedDragDelta.y = MathUtils.clamp(newDragDelta.y, m_dragLocationLimits.y, m_dragLocationLimits.y + m_dragLocationLimits.height);
-    m_dragCurrentLocation = restrictedDragDelta;
+    Vector2 restrictedLocation = Vector2.zero;
+    restrictedLocation.x = MathUtils.clamp(updatedLocation.x, m_dragLocationLimits.x, m_dragLocationLimits.x + m_dragLocationLimits.width);
+    restrictedLocation.y = MathUtils.clamp(updatedLocation.y, m_dragLocationLimits.y, m_dragLocationLimits.y + m_dragLocationLimits.height);
+    m_dragCurrentLocation = restrictedLocation;
     cardViewer.getPanel().SetAsLastSibling();
   }
 
@@ -123,8 +122,7 @@ public class CardDragHandler {
     int y = (int) (m_dragRelativeBoundsGrid.y + m_dragCurrentLocation.y);
     int width = (int) m_dragRelativeBoundsGrid.width;
     int height = (int) m_dragRelativeBoundsGrid.height;
-    Rect rect = new Rect(x, y, width, height);
-    return rect;
+    return new Rect(x, y, width, height);
   }
 
   private Rect getCardConstraints() {
