@@ -134,21 +134,18 @@ public class CardStateManager : PredicateEvaluator
 
             var satisfied = isSatisfiedNonNegated(atomicPredicate);
 
-            satisfied = atomicPredicate.isNegated() ? !satisfied : satisfied;
-
-            isSatisfied = satisfied;
+            isSatisfied = atomicPredicate.isNegated() ? !satisfied : satisfied;
         }
         else
         {
             if (predicate is CompoundPredicate)
             {
                 var compoundPredicate = (CompoundPredicate)predicate;
-                bool satisfied = predicatesAreSatisfied(
+                isSatisfied = predicatesAreSatisfied(
                                     compoundPredicate.getChildPredicates(),
                                     compoundPredicate.getChildVarValues(),
                                     compoundPredicate.getOperator(),
                                     compoundPredicate.getFormula());
-                isSatisfied = satisfied;
             }
         }
 
@@ -467,7 +464,6 @@ public class CardStateManager : PredicateEvaluator
 
             foreach (var key in stateKeys)
             {
-                var stateContainer = key;
                 var animationIsComplete = true;
 
                 if (key is SceneLayer)
@@ -541,7 +537,7 @@ public class CardStateManager : PredicateEvaluator
                             {
                                 if (completedTransitions.Contains(transition))
                                 {
-                                    LOGGER.warn(string.Format("Illegal transition loop detected (inverse)."));
+                                    LOGGER.warn("Illegal transition loop detected (inverse).");
                                 }
                                 else
                                 {
