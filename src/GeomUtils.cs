@@ -95,7 +95,7 @@ using UnityEngine;
 		/// The result is a position in the rect's own units, measured from its bottom-left corner,
 		/// or from the top edge when flipY is set.
 		/// </summary>
-		public static Vector2 _ScreenToPanelPosition(RectTransform bounds, Vector2 screenLocation, bool flipY)
+		public static Vector2 ScreenToPanelPosition(RectTransform bounds, Vector2 screenLocation, bool flipY)
         {
             //Elements of worldCorners are in the order: bottom left; top left; top right; bottom right. 
             Vector3[] worldCorners = new Vector3[4];

@@ -8,7 +8,7 @@ public class JPanel : awt_Container
 {
     public void ScreenToPanelPosition(Vector2 screen, out Vector2 panel)
     {
-        panel = GeomUtils._ScreenToPanelPosition(GetRectTransform(), screen, true);
+        panel = GeomUtils.ScreenToPanelPosition(GetRectTransform(), screen, true);
     }
 
     /// <summary>

@@ -844,7 +844,7 @@ public class Startup : MonoBehaviour
       }
       // The mouse pointer lines up with the panel,
       // regardless of the screen's resolution or the user's playing area dimensions.
-      m_mousePointerRect.anchoredPosition3D = GeomUtils._ScreenToPanelPosition(m_mousePointerRect.parent as RectTransform, Input.mousePosition, false);
+      m_mousePointerRect.anchoredPosition3D = GeomUtils.ScreenToPanelPosition(m_mousePointerRect.parent as RectTransform, Input.mousePosition, false);
     }
 
     // Do the animation update of everything in the game.
