@@ -121,8 +121,7 @@ public class PlayingGridLayout : awt_LayoutManager {
 	*/
 	public GridCoords getCellCoords(awt_Container parent, Vector2 point)
 	{
-		GridCoords gridCoords = getGridCellCoords(parent, point);
-		return gridCoords;
+		return getGridCellCoords(parent, point);
 	}
 	
 	/** Get the coordinates of the cell whose center is closest to the given point.<br>
@@ -130,8 +129,7 @@ public class PlayingGridLayout : awt_LayoutManager {
 	*/
 	public GridCoords getClosestCellCenterCoords(awt_Container parent, Vector2 location)
 	{
-		GridCoords gridCoords = getClosestGridCenterCoords(parent, location);
-		return gridCoords;
+		return getClosestGridCenterCoords(parent, location);
 	}
 
 	public Rect getGridCellBounds(awt_Container parent, GridCoords coords)
@@ -278,7 +276,7 @@ public class PlayingGridLayout : awt_LayoutManager {
 	private GridCoords getGridCoords(awt_Component component)
 	{
 		if(m_componentCoords.ContainsKey(component)) {
-			return (GridCoords)m_componentCoords[component];
+			return m_componentCoords[component];
 		}
 		return GridCoords.INVALID;
 	}
