@@ -115,10 +115,10 @@ public class PlayingGridPainter : Graphic
 			// row, so lines reveal one after another. With 4 rows, row 2 starts at 0.375 and is
 			// fully drawn at 1.
 			float
-				A = 0.5f - 0.25f / m_layout.getRows() * row,
-				B = MathUtils.clamp(MathUtils.rangeFraction(fractionComplete, A, 1f), 0f, 1f);
+				startFraction = 0.5f - 0.25f / m_layout.getRows() * row,
+				lineFraction = MathUtils.clamp(MathUtils.rangeFraction(fractionComplete, startFraction, 1f), 0f, 1f);
 
-			drawLine(vbo, end, start, B, lineColor0, new Vector2(0, thickness));
+			drawLine(vbo, end, start, lineFraction, lineColor0, new Vector2(0, thickness));
 		}
 
 		for (int column = 1, n = m_layout.getColumns(); column < n; column++) {
@@ -130,10 +130,10 @@ public class PlayingGridPainter : Graphic
 			// Columns start early, from 0 up towards 0.25, so vertical lines appear before the
 			// horizontal ones.
 			float
-				A = 0.25f / m_layout.getColumns() * column,
-				B = MathUtils.clamp(MathUtils.rangeFraction(fractionComplete, A, 1f), 0f, 1f);
+				startFraction = 0.25f / m_layout.getColumns() * column,
+				lineFraction = MathUtils.clamp(MathUtils.rangeFraction(fractionComplete, startFraction, 1f), 0f, 1f);
 
-			drawLine(vbo, end, start, B, lineColor0, new Vector2(thickness, 0));
+			drawLine(vbo, end, start, lineFraction, lineColor0, new Vector2(thickness, 0));
 		}
 
 		// The border follows the scaled grid rectangle each rebuild, so it has to be set before
@@ -157,11 +157,11 @@ public class PlayingGridPainter : Graphic
 	/// <param name="thickness">thickness.</param>
 	private void drawLine(VertexHelper vbo, Vector2 from, Vector2 to, float fractionComplete, Color color, Vector2 thickness) {
 		// The end point is cast to whole units so partial lines land on whole pixel positions.
-		Vector2 Point = new Vector2(
+		Vector2 point = new Vector2(
 				           (int) MathUtils.interpolate(fractionComplete, from.x, to.x),
 				           (int) MathUtils.interpolate(fractionComplete, from.y, to.y));
 
-		VBOUtil.DrawLine(vbo, from, Point, color, thickness);
+		VBOUtil.DrawLine(vbo, from, point, color, thickness);
 	}
 
 	/// <summary>
@@ -191,12 +191,12 @@ public class PlayingGridPainter : Graphic
 
 		if (scaledLeftMarginImage != null) {
 			float
-				delta = gridBounds.height / scaledLeftMarginImage.getHeight();
+				scale = gridBounds.height / scaledLeftMarginImage.getHeight();
 			Rect
-				rect = new Rect(bounds.center.x - (delta * scaledLeftMarginImage.getWidth()),
+				rect = new Rect(bounds.center.x - (scale * scaledLeftMarginImage.getWidth()),
 					            bounds.center.y,
-					            delta * scaledLeftMarginImage.getWidth(),
-					            delta * scaledLeftMarginImage.getHeight());
+					            scale * scaledLeftMarginImage.getWidth(),
+					            scale * scaledLeftMarginImage.getHeight());
 
 			MarginImage.SetRect(MarginImage.Side.LEFT, rect);
 		}
@@ -204,12 +204,12 @@ public class PlayingGridPainter : Graphic
 
 		if (scaledRightMarginImage != null) {
 			float
-				delta = gridBounds.height / scaledRightMarginImage.getHeight();
+				scale = gridBounds.height / scaledRightMarginImage.getHeight();
 			Rect
 				rect = new Rect(bounds.center.x + bounds.width,
 					            bounds.center.y,
-					            delta * scaledRightMarginImage.getWidth(),
-					            delta * scaledRightMarginImage.getHeight());
+					            scale * scaledRightMarginImage.getWidth(),
+					            scale * scaledRightMarginImage.getHeight());
 
 			MarginImage.SetRect(MarginImage.Side.RIGHT, rect);
 		}
@@ -217,12 +217,12 @@ public class PlayingGridPainter : Graphic
 
 		if (scaledTopMarginImage != null) {
 			float
-				delta = gridBounds.width / scaledTopMarginImage.getWidth();
+				scale = gridBounds.width / scaledTopMarginImage.getWidth();
 			Rect
 				rect = new Rect(bounds.center.x,
 					            bounds.center.y + bounds.height,
-					            delta * scaledTopMarginImage.getWidth(),
-					            delta * scaledTopMarginImage.getHeight());
+					            scale * scaledTopMarginImage.getWidth(),
+					            scale * scaledTopMarginImage.getHeight());
 
 			MarginImage.SetRect(MarginImage.Side.TOP, rect);
 		}
@@ -230,12 +230,12 @@ public class PlayingGridPainter : Graphic
 
 		if (scaledBottomMarginImage != null) {
 			float
-				delta = gridBounds.width / scaledBottomMarginImage.getWidth();
+				scale = gridBounds.width / scaledBottomMarginImage.getWidth();
 			Rect
 				rect = new Rect(bounds.center.x,
-					            -delta * scaledBottomMarginImage.getHeight(),
-					            delta * scaledBottomMarginImage.getWidth(),
-					            delta * scaledBottomMarginImage.getHeight());
+					            -scale * scaledBottomMarginImage.getHeight(),
+					            scale * scaledBottomMarginImage.getWidth(),
+					            scale * scaledBottomMarginImage.getHeight());
 
 			MarginImage.SetRect(MarginImage.Side.BOTTOM, rect);
 		}
