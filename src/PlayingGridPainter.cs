@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using Vertex = UnityEngine.UI.VertexHelper;
 
 /// <summary>
 /// Draws the grid background, the row and column lines and the progress border as one mesh, all
