@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using Vertex = UnityEngine.UI.VertexHelper;
 
 public class ProgressRectanglePainter
 {
@@ -44,7 +43,7 @@ public class ProgressRectanglePainter
 	/// Every 25 percent is one side of the border, drawn anticlockwise from the bottom edge. At 60
 	/// percent, sides 0 and 1 are full and side 2 is drawn 40 percent of the way.
 	/// </summary>
-	public void PopulateMesh(Vertex vbo, float alpha) {
+	public void PopulateMesh(VertexHelper vbo, float alpha) {
 		// The fill and the outline fade with the alpha passed in.
 		Color
 			fillColor = m_fillColor,
