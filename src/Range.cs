@@ -24,10 +24,10 @@ public struct Range<T> where T : IComparable
     {
         if (str != null)
         {
-            string[] hyphenated = str.Split(new String[] { "," }, StringSplitOptions.None);
-            if (hyphenated.Length == 2)
+            string[] parts = str.Split(new String[] { "," }, StringSplitOptions.None);
+            if (parts.Length == 2)
             {
-                return new Range<int>(int.Parse(hyphenated[0]), int.Parse(hyphenated[1]));
+                return new Range<int>(int.Parse(parts[0]), int.Parse(parts[1]));
             }
         }
         return Range<int>.DEFAULT;

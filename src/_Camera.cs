@@ -103,7 +103,7 @@ public struct _Camera
 	public Vector3 cameraToProjected(Vector3 point)
 	{
 		// Divides by tan(FOV), the full field of view. With FOV pi/4 this gives a scale of 1/z.
-		float invTanHalfFOV = 1 / Mathf.Tan((float)getFOV());
+		float invTanFOV = 1 / Mathf.Tan((float)getFOV());
 		float cameraScale = -point.z;
 		Vector3 projPoint = new Vector3(float.NaN, float.NaN, float.NaN);
 		// Points at or behind the camera plane (z >= 0) have no projection and come back as NaN.
@@ -112,7 +112,7 @@ public struct _Camera
 			return projPoint;
 		}
 
-		float scale = invTanHalfFOV / Mathf.Abs(cameraScale);
+		float scale = invTanFOV / Mathf.Abs(cameraScale);
 		projPoint.x = point.x * scale;
 		projPoint.y = point.y * scale;
 		// z keeps the positive depth, for use in depth ordering.
