@@ -74,7 +74,6 @@ public class CardShadow {
   }
 
   private awt_BufferedImage generateShadow(int radius) {
-    awt_BufferedImage image = new awt_BufferedImage();
-    return image;
+    return new awt_BufferedImage();
   }
 }

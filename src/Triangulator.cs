@@ -70,9 +70,9 @@ public class Triangulator
                 a = V[u];
                 b = V[v];
                 c = V[w];
-                indices.Add( (int)a );
-                indices.Add( (int)b );
-                indices.Add( (int)c );
+                indices.Add( a );
+                indices.Add( b );
+                indices.Add( c );
                 // Removes corner v by shifting the later entries down.
                 for ( int s = v, t = v + 1; t<nv; s++, t++)
                 {
