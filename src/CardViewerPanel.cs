@@ -200,7 +200,7 @@ public class CardViewerPanel : JPanel {
     /// and goes up by one for each graphic that is not a card shadow. Each nesting level adds
     /// stencil bit stencilBit to the stencil mask, unless the mask is inverted.
     /// </summary>
-    private void AddSprite(Matrix4x4 inverseDelta, RectTransform parentRect, ActiveGraphicImage g, ref int siblingIndex, float _alpha, int stencilMask = 1, int stencilBit = 1) {
+    private void AddSprite(Matrix4x4 inverseDelta, RectTransform parentRect, ActiveGraphicImage g, ref int siblingIndex, float parentAlpha, int stencilMask = 1, int stencilBit = 1) {
 
         // Invisible or unsupported shadow type
         // Dummy check will catch most of these _hopefully_
@@ -241,7 +241,7 @@ public class CardViewerPanel : JPanel {
             Debug.Log("Catch me!");
         }
 
-        float alpha = g.m_alpha * _alpha;
+        float alpha = g.m_alpha * parentAlpha;
 
         GameObject childObject;
         RectTransform childRect;
