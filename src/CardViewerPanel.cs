@@ -89,7 +89,7 @@ public class CardViewerPanel : JPanel {
         RenderTexture renderTexture;
         Canvas canvas;
         RectTransform canvasRT, node;
-        UnityStandardAssets.ImageEffects.BlurOptimized bo;
+        UnityStandardAssets.ImageEffects.BlurOptimized blurEffect;
 
         // No free pooled camera, so build the whole rig: camera with blur effect and render
         // texture, a camera-space canvas, and a "scaler" node with a hidden-graphic mask that the
@@ -105,7 +105,7 @@ public class CardViewerPanel : JPanel {
             // on the default layer.
             camera.cullingMask = 1;
             camera.useOcclusionCulling = false;
-            bo = go.AddComponent<UnityStandardAssets.ImageEffects.BlurOptimized>();
+            blurEffect = go.AddComponent<UnityStandardAssets.ImageEffects.BlurOptimized>();
 
             renderTexture = new RenderTexture(PatchworkProject.CARD_SIZE, PatchworkProject.CARD_SIZE, 24, RenderTextureFormat.ARGB32);
             renderTexture.Create();
@@ -150,13 +150,13 @@ public class CardViewerPanel : JPanel {
             node.anchorMax = Vector2.zero;
             node.anchoredPosition3D = Vector3.zero;
             node.pivot = new Vector2(0, 0);
-            bo = camera.GetComponent<UnityStandardAssets.ImageEffects.BlurOptimized>();
+            blurEffect = camera.GetComponent<UnityStandardAssets.ImageEffects.BlurOptimized>();
         }
 
-        bo.blurShader = Startup.BlurShader();
-        bo.blurSize = blurSize;
-        bo.blurIterations = blurIterations;
-        bo.enabled = blur;
+        blurEffect.blurShader = Startup.BlurShader();
+        blurEffect.blurSize = blurSize;
+        blurEffect.blurIterations = blurIterations;
+        blurEffect.enabled = blur;
 
         // Each render moves X on by 1 before and after, giving cameras 2 units apart along this
         // panel's row; LateUpdate sets X back to 0 each frame.

@@ -2127,9 +2127,9 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
         Startup.SetCursor( cur );
     }
 
-    private void onPointerInputEvent(PointerInputEvent _e)
+    private void onPointerInputEvent(PointerInputEvent pointerEvent)
     {
-        Vector2 p = _e.getPointerLocation();
+        Vector2 p = pointerEvent.getPointerLocation();
         // Events are ignored while paused or while any card is flying, except drag updates and
         // drag ends, which are always processed.
         bool interactive = !m_isPaused && m_cardFlightAnimations.Count == 0;
@@ -2138,7 +2138,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
         // Get the click or drag event. The location is in the panel's coordinate system
         m_mouseCurrentLocation = p;
 
-        switch (_e.getType())
+        switch (pointerEvent.getType())
         {
             case PointerInputEvent.Type.MOVED:
             case PointerInputEvent.Type.ENTERED:
@@ -2219,7 +2219,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
                 // Drag updates and drag ends are handled even while paused, so a drag that started
                 // earlier is always finished and never left open.
                 m_lastTapFrame = Time.frameCount;
-                m_dragDropHandler.updateDrag(_e.getDelta(), m_draggingCard);
+                m_dragDropHandler.updateDrag(pointerEvent.getDelta(), m_draggingCard);
                 break;
             }
             case PointerInputEvent.Type.DRAG_ENDED:
@@ -2238,15 +2238,15 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
             {
                 if (interactive && !isDragInProgress())
                 {
-                    PointerCircleEvent t = (PointerCircleEvent) _e;
+                    PointerCircleEvent circleEvent = (PointerCircleEvent) pointerEvent;
                     // A circle gesture counts as a tap only when a circle was already in progress
                     // on an earlier event and at least 70% of it has been traced. Because the
                     // centre is stored after this check, the first event of a circle never taps.
-                    if (!float.IsNaN(m_currentCircleCenter.x) && t.getCircleFractionComplete() > 0.7f)
+                    if (!float.IsNaN(m_currentCircleCenter.x) && circleEvent.getCircleFractionComplete() > 0.7f)
                     {
-                        onTap(t.getCircleCenter(), t.getCircleRadius());
+                        onTap(circleEvent.getCircleCenter(), circleEvent.getCircleRadius());
                     }
-                    m_currentCircleCenter = t.getCircleCenter();
+                    m_currentCircleCenter = circleEvent.getCircleCenter();
                 }
                 break;
             }
