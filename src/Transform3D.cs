@@ -1,6 +1,6 @@
 using UnityEngine;
 
-public partial struct Transform3D
+public struct Transform3D
 {
 	private static Transform3D _INVALID;
 
