@@ -783,8 +783,7 @@ public class CardViewerPanel : JPanel {
     /// centre wins, and only radius picks update s_hotSpotDist.
     /// </summary>
     public LocationTransition getHotspotForLocation(Vector2 point, double pickRadius) {
-        Vector2 offset = Vector2.zero;
-        Vector2 relative = new Vector2(point.x - offset.x, point.y - offset.y);
+        Vector2 relative = point;
         Rectangle4d size = new Rectangle4d(m_preferredSize);
         LocationTransition result = null;
         float resultDist = float.MaxValue;
