@@ -202,9 +202,9 @@ public class CardViewer
         // m_renderers, so graphic activation and state updates reach it too.
         if (m_projectComponentsByType.ContainsKey(typeof(LinkedGraphic)))
         {
-            foreach (ProjectComponent componenent in m_projectComponentsByType[typeof(LinkedGraphic)])
+            foreach (ProjectComponent component in m_projectComponentsByType[typeof(LinkedGraphic)])
             {
-                LinkedGraphic linkedGraphic = (LinkedGraphic)componenent;
+                LinkedGraphic linkedGraphic = (LinkedGraphic)component;
                 SceneLocation targetLocation = linkedGraphic.getTargetLocation();
                 if (targetLocation != null)
                 {
@@ -1177,7 +1177,7 @@ public class CardViewer
             if (locationLayer != null)
             {
                 ActiveGraphic activeGraphic =
-                    new ActiveGraphic(locationLayerGraphic, 0, this, 20);
+                    new ActiveGraphic(locationLayerGraphic, 0, this, GridViewerPanel.MILLIS_PER_TICK);
                 activeGraphic.setCurrentGridCoords(m_displayedGridCoords);
                 m_primaryRenderer.setSelectedGraphicAnimator(activeGraphic);
                 m_selectedActiveGraphic = activeGraphic;
@@ -1362,10 +1362,9 @@ public class CardViewer
         }
         else
         {
-            ActiveGraphic graphic = animation as ActiveGraphic;
-            if (graphic != null)
+            ActiveGraphic activeGraphic = animation as ActiveGraphic;
+            if (activeGraphic != null)
             {
-                ActiveGraphic activeGraphic = (ActiveGraphic)animation;
                 // The selected graphic is not in m_animatedGraphicsBySceneLayer, so it must keep
                 // its listener and skip the removal below. Removing it would stop further
                 // completion callbacks for it.
@@ -1379,7 +1378,7 @@ public class CardViewer
                 // This assumes every non-selected ActiveGraphic that reports completion was
                 // registered under its layer by activateGraphic. Only graphics given the animation
                 // listener there can reach this point.
-                bool found = m_animatedGraphicsBySceneLayer[layer].Remove(activeGraphic);
+                m_animatedGraphicsBySceneLayer[layer].Remove(activeGraphic);
                 // The layer entry is dropped as soon as its list empties. allAnimationsComplete
                 // and isInteractionEnabled treat a missing key as "nothing animating".
                 if (m_animatedGraphicsBySceneLayer[layer].Count == 0)
@@ -1398,8 +1397,7 @@ public class CardViewer
         LocationTransition transition = adjustedTarget as LocationTransition;
         if (transition != null)
         {
-            LocationTransition locationTransition = (LocationTransition)adjustedTarget;
-            LocationTransitionAnimation transitionAnimation = locationTransition.getTransitionAnimation();
+            LocationTransitionAnimation transitionAnimation = transition.getTransitionAnimation();
             if (transitionAnimation != null)
             {
                 m_homeViewpoint = transitionAnimation.getFromLocation().getViewpoint();
@@ -1480,7 +1478,7 @@ public class CardViewer
         {
             if (!graphicsToUse.Contains(graphic))
             {
-                deactiveGraphic(locLayer, graphic);
+                deactivateGraphic(locLayer, graphic);
             }
         }
 
@@ -1493,7 +1491,7 @@ public class CardViewer
             if (graphicsInUse.Contains(graphic)
                 && !isAnimating(graphic))
             {
-                deactiveGraphic(locLayer, graphic);
+                deactivateGraphic(locLayer, graphic);
                 graphicsInUse.Remove(graphic);
             }
             // This covers both newly enabled graphics and ones just torn down above.
@@ -1511,7 +1509,7 @@ public class CardViewer
         m_currentGraphicsByLocationLayer[locLayer] = graphicsToUse;
     }
 
-    private void deactiveGraphic
+    private void deactivateGraphic
         (SceneLocationLayer locLayer, LocationLayerGraphic graphic)
     {
         ActiveGraphic activeGraphic = null;
@@ -1563,7 +1561,7 @@ public class CardViewer
         }
 
         ActiveGraphic activeGraphic = new ActiveGraphic
-            (graphic, indexWithinLayer, this, 20);
+            (graphic, indexWithinLayer, this, GridViewerPanel.MILLIS_PER_TICK);
         m_activeGraphicByGUID[guid] = activeGraphic;
         foreach (CardViewerRenderer renderer in m_renderers)
         {
@@ -1789,8 +1787,7 @@ public class CardViewer
                 m_location = location;
             }
 
-            List<VirtualTexture> textures = m_renderer.GetTextures();
-            return textures;
+            return m_renderer.GetTextures();
         }
 
         public List<ActiveGraphicImage> GetGraphics
@@ -1815,8 +1812,7 @@ public class CardViewer
                 m_location = location;
             }
 
-            graphics = m_renderer.GetGraphics(mat);
-            return graphics;
+            return m_renderer.GetGraphics(mat);
         }
 
         public CardViewerRenderer getRenderer()
@@ -1880,13 +1876,13 @@ public class CardViewer
         // this will only cover the card itself;
         //  the shadow will be large by comparison,
         //  and shifted both right and down
-        float wid = bounds.width;
-        float hig = bounds.height;
+        float width = bounds.width;
+        float height = bounds.height;
         // The bounds are moved to start at the origin, keeping only the panel's width and height.
         bounds.xMin = 0.0f;
         bounds.yMin = 0.0f;
-        bounds.xMax = wid;
-        bounds.yMax = hig;
+        bounds.xMax = width;
+        bounds.yMax = height;
         return bounds;
     }
 

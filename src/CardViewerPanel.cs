@@ -89,7 +89,7 @@ public class CardViewerPanel : JPanel {
         RenderTexture renderTexture;
         Canvas canvas;
         RectTransform canvasRT, node;
-        UnityStandardAssets.ImageEffects.BlurOptimized bo;
+        UnityStandardAssets.ImageEffects.BlurOptimized blurEffect;
 
         // No free pooled camera, so build the whole rig: camera with blur effect and render
         // texture, a camera-space canvas, and a "scaler" node with a hidden-graphic mask that the
@@ -105,7 +105,7 @@ public class CardViewerPanel : JPanel {
             // on the default layer.
             camera.cullingMask = 1;
             camera.useOcclusionCulling = false;
-            bo = go.AddComponent<UnityStandardAssets.ImageEffects.BlurOptimized>();
+            blurEffect = go.AddComponent<UnityStandardAssets.ImageEffects.BlurOptimized>();
 
             renderTexture = new RenderTexture(PatchworkProject.CARD_SIZE, PatchworkProject.CARD_SIZE, 24, RenderTextureFormat.ARGB32);
             renderTexture.Create();
@@ -150,13 +150,13 @@ public class CardViewerPanel : JPanel {
             node.anchorMax = Vector2.zero;
             node.anchoredPosition3D = Vector3.zero;
             node.pivot = new Vector2(0, 0);
-            bo = camera.GetComponent<UnityStandardAssets.ImageEffects.BlurOptimized>();
+            blurEffect = camera.GetComponent<UnityStandardAssets.ImageEffects.BlurOptimized>();
         }
 
-        bo.blurShader = Startup.BlurShader();
-        bo.blurSize = blurSize;
-        bo.blurIterations = blurIterations;
-        bo.enabled = blur;
+        blurEffect.blurShader = Startup.BlurShader();
+        blurEffect.blurSize = blurSize;
+        blurEffect.blurIterations = blurIterations;
+        blurEffect.enabled = blur;
 
         // Each render moves X on by 1 before and after, giving cameras 2 units apart along this
         // panel's row; LateUpdate sets X back to 0 each frame.
@@ -200,7 +200,7 @@ public class CardViewerPanel : JPanel {
     /// and goes up by one for each graphic that is not a card shadow. Each nesting level adds
     /// stencil bit stencilBit to the stencil mask, unless the mask is inverted.
     /// </summary>
-    private void AddSprite(Matrix4x4 inverseDelta, RectTransform parentRect, ActiveGraphicImage g, ref int siblingIndex, float _alpha, int stencilMask = 1, int stencilBit = 1) {
+    private void AddSprite(Matrix4x4 inverseDelta, RectTransform parentRect, ActiveGraphicImage g, ref int siblingIndex, float parentAlpha, int stencilMask = 1, int stencilBit = 1) {
 
         // Invisible or unsupported shadow type
         // Dummy check will catch most of these _hopefully_
@@ -241,7 +241,7 @@ public class CardViewerPanel : JPanel {
             Debug.Log("Catch me!");
         }
 
-        float alpha = g.m_alpha * _alpha;
+        float alpha = g.m_alpha * parentAlpha;
 
         GameObject childObject;
         RectTransform childRect;
@@ -783,8 +783,7 @@ public class CardViewerPanel : JPanel {
     /// centre wins, and only radius picks update s_hotSpotDist.
     /// </summary>
     public LocationTransition getHotspotForLocation(Vector2 point, double pickRadius) {
-        Vector2 offset = Vector2.zero;
-        Vector2 relative = new Vector2(point.x - offset.x, point.y - offset.y);
+        Vector2 relative = point;
         Rectangle4d size = new Rectangle4d(m_preferredSize);
         LocationTransition result = null;
         float resultDist = float.MaxValue;

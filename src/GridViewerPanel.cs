@@ -431,7 +431,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
         m_gridPainter.m_instructionAnimation = m_instructionAnimation;
 
         // Create the drag handler
-        m_dragDropHandler = new CardDragHandler(this, 6);
+        m_dragDropHandler = new CardDragHandler(this, CardViewer.MAX_SHADOW_HEIGHT);
 
         // Set the selected grid coords
         m_selectedGridCoords = new GridCoords(0, 0);
@@ -886,8 +886,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
 
     public GridCoords getCoords(Card card)
     {
-        GridCoords coords = m_playingGrid.getCoords(card);
-        return coords;
+        return m_playingGrid.getCoords(card);
     }
 
     public GridCoords getGridCoords(Card card)
@@ -2059,11 +2058,11 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
 
         // The flag is true when no card is moving. Mouse-over is resolved only then, so cards in
         // flight are never hovered.
-        bool moveInProgress = !isCardMoveInProgress();
+        bool noMoveInProgress = !isCardMoveInProgress();
         // A circle gesture in progress overrides the pointer position. A NaN x means no circle is
         // active.
         var mousePos = !float.IsNaN(m_currentCircleCenter.x) ? m_currentCircleCenter : m_mouseCurrentLocation;
-        if (moveInProgress)
+        if (noMoveInProgress)
         {
             m_mouseOverCoords = m_layout.getCellCoords(this, mousePos);
             Card card = null;
@@ -2128,9 +2127,9 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
         Startup.SetCursor( cur );
     }
 
-    private void onPointerInputEvent(PointerInputEvent _e)
+    private void onPointerInputEvent(PointerInputEvent pointerEvent)
     {
-        Vector2 p = _e.getPointerLocation();
+        Vector2 p = pointerEvent.getPointerLocation();
         // Events are ignored while paused or while any card is flying, except drag updates and
         // drag ends, which are always processed.
         bool interactive = !m_isPaused && m_cardFlightAnimations.Count == 0;
@@ -2139,7 +2138,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
         // Get the click or drag event. The location is in the panel's coordinate system
         m_mouseCurrentLocation = p;
 
-        switch (_e.getType())
+        switch (pointerEvent.getType())
         {
             case PointerInputEvent.Type.MOVED:
             case PointerInputEvent.Type.ENTERED:
@@ -2220,7 +2219,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
                 // Drag updates and drag ends are handled even while paused, so a drag that started
                 // earlier is always finished and never left open.
                 m_lastTapFrame = Time.frameCount;
-                m_dragDropHandler.updateDrag(_e.getDelta(), m_draggingCard);
+                m_dragDropHandler.updateDrag(pointerEvent.getDelta(), m_draggingCard);
                 break;
             }
             case PointerInputEvent.Type.DRAG_ENDED:
@@ -2239,15 +2238,15 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
             {
                 if (interactive && !isDragInProgress())
                 {
-                    PointerCircleEvent t = (PointerCircleEvent) _e;
+                    PointerCircleEvent circleEvent = (PointerCircleEvent) pointerEvent;
                     // A circle gesture counts as a tap only when a circle was already in progress
                     // on an earlier event and at least 70% of it has been traced. Because the
                     // centre is stored after this check, the first event of a circle never taps.
-                    if (!float.IsNaN(m_currentCircleCenter.x) && t.getCircleFractionComplete() > 0.7f)
+                    if (!float.IsNaN(m_currentCircleCenter.x) && circleEvent.getCircleFractionComplete() > 0.7f)
                     {
-                        onTap(t.getCircleCenter(), t.getCircleRadius());
+                        onTap(circleEvent.getCircleCenter(), circleEvent.getCircleRadius());
                     }
-                    m_currentCircleCenter = t.getCircleCenter();
+                    m_currentCircleCenter = circleEvent.getCircleCenter();
                 }
                 break;
             }
@@ -2447,8 +2446,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
             Card topCard = m_playingGrid.getTopCard(gridCoords);
             if (topCard != null)
             {
-                CardViewer viewer = null;
-                viewer = m_cardViewers[topCard];
+                CardViewer viewer = m_cardViewers[topCard];
 
                 if (viewer != null)
                 {
@@ -2697,7 +2695,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
     /// </summary>
     private void recheckDroppingCard()
     {
-        List<CardFlightAnimation> reflipping = new List<CardFlightAnimation>();
+        List<CardFlightAnimation> replacements = new List<CardFlightAnimation>();
 
         for (int i = 0; i < m_cardFlightAnimations.Count; i++)
         {
@@ -2722,7 +2720,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
 
                     CardFlightAnimation newAnim = new CardFlightAnimation(CardAnimationType.DROP,
                         vwr, anim.getCardBounds(), m_layout.getCellBounds(this, endCoords), endCoords, endCoords);
-                    reflipping.Add(newAnim);
+                    replacements.Add(newAnim);
                     // Removing while iterating forward requires stepping the index back, otherwise
                     // the next animation would be skipped. Replacements are collected separately
                     // and appended after the loop, so they are not re-examined in this pass.
@@ -2733,7 +2731,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
             }
         }
 
-        m_cardFlightAnimations.AddRange(reflipping);
+        m_cardFlightAnimations.AddRange(replacements);
     }
 
     private void updateFinalTransitionLayer( int elapsedTicks, long elapsedMillis )
@@ -2811,10 +2809,9 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
             }
         }
 
-        foreach (CardFlightAnimation anim in completeList)
+        foreach (CardFlightAnimation animation in completeList)
         { 
             // Since the card is finished animating, put it back into the grid
-            CardFlightAnimation animation = anim;
             CardViewer viewer = animation.getViewer();
 
             // A bounced card is returned with byUser true, so its drop sound plays and released
