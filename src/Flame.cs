@@ -223,8 +223,8 @@ public class Flame {
 		while (shapeStartIdx <= end) {
 			// Slice index maps to a path fraction, e.g. slice 20 of 40 is 20/39.
 			float sliceFraction = shapeStartIdx / ((float) widths.Length - 1);
-			m_motionKeyframes.getValueForFraction(sliceFraction, 0, out p);
-			m_motionKeyframes.getValueForFraction(sliceFraction, 1, out f);
+			m_motionKeyframes.getValueForFraction(sliceFraction, MotionKeyframes.Channel.POSITION, out p);
+			m_motionKeyframes.getValueForFraction(sliceFraction, MotionKeyframes.Channel.ROTATION, out f);
 
 			// The z value of the second keyframe channel is taken as the angle of the
 			// cross-section.
@@ -304,8 +304,8 @@ public class Flame {
 		Vector3 ptPrev = Vector3.zero;
 		bool firstpt = true;
 		double ret = 0;
-		foreach (double frame in motionKeyframes.getKeyframeTimes(0)) {
-			motionKeyframes.getValueForFrame(frame, 0, out pt);
+		foreach (double frame in motionKeyframes.getKeyframeTimes(MotionKeyframes.Channel.POSITION)) {
+			motionKeyframes.getValueForFrame(frame, MotionKeyframes.Channel.POSITION, out pt);
 			if (!firstpt) {
 				ret += (pt - ptPrev).magnitude;
 			}
