@@ -29,9 +29,9 @@ public class Flame {
 		m_motionKeyframes = frames;
 		m_canvasSize = canvasSize;
 
-		int numCrossCollectionSlices = 40;
-		m_crossSectionWidths = new float[numCrossCollectionSlices];
-		m_crossSectionOffsets = new float[numCrossCollectionSlices];
+		int numCrossSectionSlices = 40;
+		m_crossSectionWidths = new float[numCrossSectionSlices];
+		m_crossSectionOffsets = new float[numCrossSectionSlices];
 		m_sparkParticles = new List<SparkParticle>();
 
 		m_color = color;
@@ -175,8 +175,7 @@ public class Flame {
 			// Spark chance and size follow the energy curve, so fewer and smaller sparks appear
 			// near the ends.
 			if (UnityEngine.Random.Range(0f, 1f) < energy * spawnRate) {
-				float s = energy;
-				result.Add(new SparkParticle(energy * maxSize, startOfSpawn, startOfSpawn + m_maxSparkLifetime, s));
+				result.Add(new SparkParticle(energy * maxSize, startOfSpawn, startOfSpawn + m_maxSparkLifetime, energy));
 			}
 		}
 	}
@@ -218,20 +217,20 @@ public class Flame {
 		Vector3 shapeEnd;
 		shapeEnd = new Vector3();
 
-		int shapeStartIdx = start;
-		int shapeEndIdx = 0;
-		while (shapeStartIdx <= end) {
+		int sliceIdx = start;
+		int pointIdx = 0;
+		while (sliceIdx <= end) {
 			// Slice index maps to a path fraction, e.g. slice 20 of 40 is 20/39.
-			float sliceFraction = shapeStartIdx / ((float) widths.Length - 1);
+			float sliceFraction = sliceIdx / ((float) widths.Length - 1);
 			m_motionKeyframes.getValueForFraction(sliceFraction, MotionKeyframes.Channel.POSITION, out p);
 			m_motionKeyframes.getValueForFraction(sliceFraction, MotionKeyframes.Channel.ROTATION, out f);
 
 			// The z value of the second keyframe channel is taken as the angle of the
 			// cross-section.
 			float angle = f.z;
-			bool endcap = shapeStartIdx == start || shapeStartIdx == end;
-			float width = endcap ? 0 : widths[shapeStartIdx];
-			float offset = offsets[shapeStartIdx];
+			bool endcap = sliceIdx == start || sliceIdx == end;
+			float width = endcap ? 0 : widths[sliceIdx];
+			float offset = offsets[sliceIdx];
 			shapeTangent = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0);
 
 			// Offset shifts the cross-section off-center: one side gets half the width minus the
@@ -241,17 +240,17 @@ public class Flame {
 			shapeStart = new Vector3((p.x - (shapeTangent.x * s)), (p.y - (shapeTangent.y * s)), 0);
 			shapeEnd = new Vector3((p.x + (shapeTangent.x * s2)), (p.y + (shapeTangent.y * s2)), 0);
 
-			points[shapeEndIdx].x = MathUtils.interpolate(shapeStart.x, 0, m_canvasSize.x);
+			points[pointIdx].x = MathUtils.interpolate(shapeStart.x, 0, m_canvasSize.x);
 			// Path points are scaled to the canvas and the y is negated.
-			points[shapeEndIdx].y = -MathUtils.interpolate(shapeStart.y, 0, m_canvasSize.y);
+			points[pointIdx].y = -MathUtils.interpolate(shapeStart.y, 0, m_canvasSize.y);
 
 			if (!endcap) {
-				points[points.Length - shapeEndIdx].x = MathUtils.interpolate(shapeEnd.x, 0, m_canvasSize.x);
-				points[points.Length - shapeEndIdx].y = -MathUtils.interpolate(shapeEnd.y, 0, m_canvasSize.y);
+				points[points.Length - pointIdx].x = MathUtils.interpolate(shapeEnd.x, 0, m_canvasSize.x);
+				points[points.Length - pointIdx].y = -MathUtils.interpolate(shapeEnd.y, 0, m_canvasSize.y);
 			}
 
-			shapeStartIdx++;
-			shapeEndIdx++;
+			sliceIdx++;
+			pointIdx++;
 		}
 
 		return points;
@@ -268,7 +267,7 @@ public class Flame {
 		}
 
 		// Slice spacing, e.g. 1/39 for 40 slices.
-		float sliceOffset = 1f / (widths.Length - 1);
+		float sliceSpacing = 1f / (widths.Length - 1);
 
 		foreach (SparkParticle particle in m_sparkParticles) {
 			if (particle.isAlive(elapsedFraction)) {
@@ -278,18 +277,18 @@ public class Flame {
 					float particleOffset = particle.getOffset(elapsedFraction);
 					float spreadDistance = particle.getEffectRadius(elapsedFraction);
 
-					float minGrannyDistance = MathUtils.clamp(particlePos - spreadDistance, 0f, 1f);
-					float initialStartValue = MathUtils.clamp(particlePos + spreadDistance, 0f, 1f);
+					float spreadStart = MathUtils.clamp(particlePos - spreadDistance, 0f, 1f);
+					float spreadEnd = MathUtils.clamp(particlePos + spreadDistance, 0f, 1f);
 
-					int grannyIndex = (int) Mathf.Floor(minGrannyDistance / sliceOffset);
-					int childIndex = (int) Mathf.Ceil(initialStartValue / sliceOffset);
+					int firstSlice = (int) Mathf.Floor(spreadStart / sliceSpacing);
+					int lastSlice = (int) Mathf.Ceil(spreadEnd / sliceSpacing);
 					// Keeps the loop running at least over one slice when the clamped range
 					// collapses.
-					childIndex = Mathf.Max(grannyIndex, childIndex);
+					lastSlice = Mathf.Max(firstSlice, lastSlice);
 
-					for (int index = grannyIndex; index <= childIndex; index++) {
-						float sliceCount = (float) index / (widths.Length - 1);
-						float dist_to_particle = Mathf.Abs(sliceCount - particlePos);
+					for (int index = firstSlice; index <= lastSlice; index++) {
+						float slicePosition = (float) index / (widths.Length - 1);
+						float dist_to_particle = Mathf.Abs(slicePosition - particlePos);
 						float width_magnitude = Mathf.Max(1f - dist_to_particle / spreadDistance, 0f);
 						widths[index] = (widths[index] + (width_magnitude * particleSize));
 						offsets[index] = (offsets[index] + (width_magnitude * particleOffset));
