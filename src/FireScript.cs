@@ -191,9 +191,9 @@ public class FireScript : AbstractScriptObject {
 		}
 
 		protected int next(int bits) {
-			int nextNextSeed = (int)(m_seed >> (48 - bits));
+			int result = (int)(m_seed >> (48 - bits));
 			m_seed = (m_seed * 0x5DEECE66DL + 0xBL) & ((1L << 48) - 1);
-			return nextNextSeed;
+			return result;
 		}
 	}
 
