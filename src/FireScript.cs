@@ -97,14 +97,14 @@ public class FireScript : AbstractScriptObject {
 			c1 = c1 / 255.0f;
 			Color color1 = new Color(c1.x, c1.y, c1.z, 1);
 
-			flames.Add(new Flame(frames, new Vector2((float) PatchworkProject.CARD_SIZE, (float) PatchworkProject.CARD_SIZE), seed, color1));
+			flames.Add(new Flame(frames, new Vector2(PatchworkProject.CARD_SIZE, PatchworkProject.CARD_SIZE), seed, color1));
 			// Seeds differ by 11 per flame, from 10 upward.
 			seed += 11;
 
 			Vector3 c2 = flameColors[idx++];
 			c2 = c2 / 255.0f;
 			Color color2 = new Color(c2.x, c2.y, c2.z, 1);
-			alternateFlames.Add(new Flame(frames, new Vector2((float) PatchworkProject.CARD_SIZE, (float) PatchworkProject.CARD_SIZE), seed, color2));
+			alternateFlames.Add(new Flame(frames, new Vector2(PatchworkProject.CARD_SIZE, PatchworkProject.CARD_SIZE), seed, color2));
 			seed += 11;
 		}
 	}
