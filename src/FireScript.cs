@@ -81,7 +81,7 @@ public class FireScript : AbstractScriptObject {
 			Debug.LogError("Unknown flame type: " + scriptId);
 		}
 
-		// Fixed seed; this generator is not used further in the shown code.
+		// Fixed seed; this generator is not used further.
 		RandomJava random = new RandomJava(7);
 
 		MotionKeyframesGraphic flamePathGraphic = (MotionKeyframesGraphic) getVariableValue(VAR_FLAME_PATH_GRAPHIC);
