@@ -74,9 +74,9 @@ public class ParallaxLayerBlender : System.Object {
 		private Vector3 m_cameraPosition;
 		private Vector2 m_viewportPosition;
 
-		public SceneLocationLayer_Comparer(ParallaxLayerBlender owner, Vector3 cameraPostion, Vector2 viewportPosition) {
+		public SceneLocationLayer_Comparer(ParallaxLayerBlender owner, Vector3 cameraPosition, Vector2 viewportPosition) {
 			m_owner = owner;
-			m_cameraPosition = cameraPostion;
+			m_cameraPosition = cameraPosition;
 			m_viewportPosition = viewportPosition;
 		}
 
@@ -498,10 +498,10 @@ public class ParallaxLayerBlender : System.Object {
 
 	private Vector3 getRefPoint(SceneLocationLayer layer) {
 		if ( m_graphicsByLocLayer[ layer ].Count > 0 ) {
-			ParallaxLayer pLayity = m_graphicsByLocLayer[ layer ][ 0 ];
+			ParallaxLayer pLayer = m_graphicsByLocLayer[ layer ][ 0 ];
 			// Background layers always use the origin as reference point.
-			if ( ! layer.isBackground() && pLayity != null ) {
-				return pLayity.getRefPoint();
+			if ( ! layer.isBackground() && pLayer != null ) {
+				return pLayer.getRefPoint();
 			}
 		}
 		return Vector3.zero;
