@@ -338,8 +338,8 @@ public class ParallaxLayerBlender : System.Object {
 			List<float> alphas = new List<float>();
 			// Each alpha is the other layer's share of total distance, so the nearer layer weighs
 			// more; for example d0 = 1, d1 = 3 gives 0.75 and 0.25.
-			alphas.Add( (isLateral) ? (float)1.0 : (float)(distance1 / totalDistance) );
-			alphas.Add( (isLateral) ? (float)1.0 : (float)(distance0 / totalDistance) );
+			alphas.Add( (isLateral) ? 1f : (float)(distance1 / totalDistance) );
+			alphas.Add( (isLateral) ? 1f : (float)(distance0 / totalDistance) );
 			
 			if ( LOGGER.isDebugEnabled() ) {
 				String msg = "" + layer0.getIDPath(1,".") + " = " + alphas[0] + ", " + layer1.getIDPath(1,".") + " = " + alphas[1] + ", d0to1 = " + distance01;
@@ -386,11 +386,11 @@ public class ParallaxLayerBlender : System.Object {
 				float approachTrans = m_blendLocationLayers[1].getApproachTransition();
 				// The approach transition of the second layer splits the ramp: layer0 ramps over 0
 				// to 1 minus it, layer1 over 0 to it.
-				float alpha0 = RampInterpFunction.getInterpFraction( (float)alphas[0], 0f, 1f - approachTrans );
-				float alpha1 = RampInterpFunction.getInterpFraction( (float)alphas[1], 0f, approachTrans );
+				float alpha0 = RampInterpFunction.getInterpFraction( alphas[0], 0f, 1f - approachTrans );
+				float alpha1 = RampInterpFunction.getInterpFraction( alphas[1], 0f, approachTrans );
 				this.setAlpha( layer0, alpha0 );
 				this.setAlpha( layer1, alpha1 );
-				Color hazeColor = Color.Lerp( layer0.getHazeBlendColor(), layer1.getHazeBlendColor(), (float)alphas[1] );
+				Color hazeColor = Color.Lerp( layer0.getHazeBlendColor(), layer1.getHazeBlendColor(), alphas[1] );
 				// Haze is applied once, on layer1 only, as a blend of both hazes weighted by
 				// layer1's alpha, so it is not doubled.
 				this.setHazeColor( layer0, s_noHaze );
