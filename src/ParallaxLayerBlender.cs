@@ -576,8 +576,6 @@ public class ParallaxLayerBlender : System.Object {
 		// With two blend layers, both image lists are merged: each image of the first list is
 		// followed by the images of the second list up to and including the next one with the same
 		// name, and any rest of the second list comes last.
-		int layerCount = m_blendParallaxLayers[0].Count;
-		bool oldStyle = s_oldStyle;
 		if ( m_blendParallaxLayers.Count != 2 ) {
 			foreach ( List<ParallaxLayer> layers in m_blendParallaxLayers ) {
 				foreach ( ParallaxLayer layer in layers ) {
