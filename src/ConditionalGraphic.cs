@@ -165,7 +165,7 @@ public class ConditionalGraphic : LocationLayerGraphic
             result.Add( 
                 new KeyValuePair<LocationLayerGraphic, Predicate>(
                     graphic, 
-                    (Predicate)m_predicates[i]) );
+                    m_predicates[i]) );
             ++i;
         }
 

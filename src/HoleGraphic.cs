@@ -207,7 +207,7 @@ public class HoleGraphic : LocationLayerGraphic
         
         // If the mask's parent is this object itself, then don't return anything.
         // This can happen through inheritance.
-        if (this.Equals( (ProjectComponent)result) )
+        if (this.Equals( result) )
         {
             return null;
         }

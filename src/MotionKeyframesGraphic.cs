@@ -484,7 +484,7 @@ public class MotionKeyframesGraphic : LocationLayerGraphic {
         }
 
         if (motionKeyframes != null) {
-            Vector3 _shapeOrigin = (Vector3) motionKeyframes.getShapeOrigin();
+            Vector3 _shapeOrigin = motionKeyframes.getShapeOrigin();
             Rectangle4d cutout_bounds = motionKeyframes.getCutoutBounds();
             // A NaN x in the shape origin means the track has no origin, and then no offset is
             // applied.
