@@ -100,12 +100,7 @@ public class ConditionalOffsetGraphic : LocationLayerGraphic
 
     public LocationLayerGraphic getTargetGraphic()
     {
-        ProjectComponent result = m_targetGraphic.resolve();
-        
-        LocationLayerGraphic resultAs = result as LocationLayerGraphic;
-        if ( resultAs != null ) return resultAs;
-        
-        return null;
+        return m_targetGraphic.resolve();
     }
 
     /// Fetch the graphic/predicate pairs.

@@ -78,13 +78,7 @@ public class LinkedGraphic : LocationLayerGraphic
 
     public SceneLocation getTargetLocation()
     {
-        var target = m_graphic.resolve();
-        var location = target as SceneLocation;
-        if (location != null) 
-        {
-            return (target as SceneLocation);
-        }
-        return null;
+        return m_graphic.resolve() as SceneLocation;
     }
 
     public bool getUseRemoteCamera()
