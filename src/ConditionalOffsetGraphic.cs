@@ -218,7 +218,6 @@ public class ConditionalOffsetGraphic : LocationLayerGraphic
         }
 
         // Nothing is drawn when the target is missing or no predicate held.
-        List<ActiveGraphicImage> result = ActiveGraphicImage.GetList();
-        return result;
+        return ActiveGraphicImage.GetList();
     }
 }

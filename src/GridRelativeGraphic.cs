@@ -24,8 +24,7 @@ public class GridRelativeGraphic : LocationLayerGraphic
         Matrix4x4 mat )
     {
         // Contributes no images of its own; always returns an empty list.
-        List< ActiveGraphicImage > result = ActiveGraphicImage.GetList();
-        return result;
+        return ActiveGraphicImage.GetList();
     }
 
 }

@@ -249,7 +249,6 @@ public class LinkedGraphic : LocationLayerGraphic
                 return targetGraphic.GetGraphics(elapsedFraction, gridCoords, mat, true);
             }
         }
-        var images = ActiveGraphicImage.GetList();
-        return images;
+        return ActiveGraphicImage.GetList();
     }
 }

@@ -719,14 +719,12 @@ public class LocationLayerGraphic : ProjectComponent {
 	}
 
 	protected virtual List<ActiveGraphicImage> GetGraphicsImpl(float elapsedFraction, bool doScale, GridCoords gridCoords, Matrix4x4 mat) {
-		List<ActiveGraphicImage> result = ActiveGraphicImage.GetList();
-		return result;
+		return ActiveGraphicImage.GetList();
 	}
 
 	public override bool PostLoadImpl()
 	{
-		bool result = base.PostLoadImpl();
-		return result;
+		return base.PostLoadImpl();
 	}
 
 }

@@ -146,8 +146,7 @@ public class MarginGraphics : ProjectComponent
 
         // The sprite covers the whole texture, with its pivot at the bottom-left corner.
         Sprite spr = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), Vector2.zero);
-        awt_BufferedImage result = new awt_BufferedImage(spr);
-        return result;
+        return new awt_BufferedImage(spr);
     }
 
     public awt_BufferedImage getLeftImage()

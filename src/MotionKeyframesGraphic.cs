@@ -315,9 +315,7 @@ public class MotionKeyframesGraphic : LocationLayerGraphic {
             return null;
         }
 
-        awt_BufferedImage src = new awt_BufferedImage();
-
-        return src;
+        return new awt_BufferedImage();
     }
 
 

@@ -20,8 +20,7 @@ public class ParallaxEngine
        }
 
         protected override awt_BufferedImage newInstance() {
-            awt_BufferedImage result = new awt_BufferedImage();
-            return result;
+            return new awt_BufferedImage();
         }
     }
    

@@ -56,8 +56,7 @@ public struct ParallaxTransform {
 		p0 = camera.cameraToDisplay( p0, viewport, outputSize );
 		p1 = camera.cameraToDisplay( p1, viewport, outputSize );
 		
-		Rectangle4d rect = new Rectangle4d( p0.x, p0.y, p1.x-p0.x, p1.y-p0.y );
-		return rect;
+		return new Rectangle4d( p0.x, p0.y, p1.x-p0.x, p1.y-p0.y );
 	}
 
 	public void setToTranslation(double x, double y) {

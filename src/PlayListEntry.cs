@@ -69,9 +69,7 @@ public class PlayListEntry : ProjectComponent
 
     public override bool _Import(XmlTextReader reader)
     {
-        bool success = base._Import(reader);
-
-        return success;
+        return base._Import(reader);
     }
 
 

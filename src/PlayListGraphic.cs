@@ -156,8 +156,7 @@ public class PlayListGraphic : LocationLayerGraphic
                 PlayListEntry entry = entries[entryIndex];
                 float localFraction = MathUtils.rangeFraction(elapsedFraction, entryFractionalRange.getMin(), entryFractionalRange.getMax());
 
-                Vector2 result = entry.getAdditionalOffset(localFraction);
-                return result;
+                return entry.getAdditionalOffset(localFraction);
             }
         }
 

@@ -44,9 +44,7 @@ public class ProgressiveRevealGraphic : LocationLayerGraphic
 
     public override bool _Import(XmlTextReader reader)
     {
-        bool success = base._Import(reader);
-
-        return success;
+        return base._Import(reader);
     }
 
 

@@ -27,9 +27,7 @@ public class ScriptedGraphic : LocationLayerGraphic
 
     public override bool _Import(XmlTextReader reader)
     {
-        bool success = base._Import(reader);
-
-        return success;
+        return base._Import(reader);
     }
 
     public override string Type() { return ELEMENT_NAME; }

@@ -47,8 +47,7 @@ public class ShadowGraphic : LocationLayerGraphic
 
     public override bool _Import(XmlTextReader reader)
     {
-        bool success = base._Import(reader);
-        return success;
+        return base._Import(reader);
     }
 
 

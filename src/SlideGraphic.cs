@@ -14,8 +14,6 @@ public class SlideGraphic : LocationLayerGraphic
     protected override List<ActiveGraphicImage> GetGraphicsImpl(float elapsedFraction, bool doScale, GridCoords gridCoords, Matrix4x4 mat)
     {
         // A new empty list is returned each call, never null.
-        List<ActiveGraphicImage> result = ActiveGraphicImage.GetList();
-
-        return result;
+        return ActiveGraphicImage.GetList();
     }
 }

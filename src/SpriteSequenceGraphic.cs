@@ -53,8 +53,7 @@ public class SpriteSequenceGraphic : LocationLayerGraphic
 
     public override bool _Import(XmlTextReader reader) 
     {
-        bool result = base._Import(reader); 
-        return result;
+        return base._Import(reader); 
     }
 
     public override string Type() { return ELEMENT_NAME; }
