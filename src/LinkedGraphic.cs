@@ -47,11 +47,7 @@ public class LinkedGraphic : LocationLayerGraphic
 
     public override bool _Import(XmlTextReader reader)
     {
-        var status = base._Import(reader);
-        if (!status)
-        {
-        }
-        return status;
+        return base._Import(reader);
     }
 
     public override string Type()

@@ -605,8 +605,6 @@ public class MotionKeyframesGraphic : LocationLayerGraphic {
     private Vector2 getChildScale(float elapsedFraction, MotionKeyframes motionKeyframes) {
         Vector3 rval = Vector3.zero;
         motionKeyframes.getValueForFraction(elapsedFraction, (int) MotionKeyframes.ValueType.SCALE, out rval);
-        if (LOGGER.isDebugEnabled()) {
-        }
         return new Vector2(rval.x, rval.y);
     }
 
@@ -614,8 +612,6 @@ public class MotionKeyframesGraphic : LocationLayerGraphic {
     private bool isVisible(float elapsedFraction, MotionKeyframes motionKeyframes) {
         Vector3 scale = new Vector3();
         motionKeyframes.getValueForFraction(elapsedFraction, (int) MotionKeyframes.ValueType.SCALE, out scale);
-        if (LOGGER.isDebugEnabled()) {
-        }
         // A part is hidden once its smaller SCALE axis drops to 0.2 or below. The threshold is
         // strict, so a scale of exactly 0.2 is hidden.
         return Mathf.Min(scale.x, scale.y) > .2;
