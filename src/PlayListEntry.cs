@@ -11,7 +11,7 @@ public class PlayListEntry : ProjectComponent
 {
     public const string ELEMENT_NAME = "PlayListEntry";
 
-    private const string ATTR_DEST = "graphic";
+    private const string ATTR_GRAPHIC = "graphic";
     private const string ATTR_START_FRACTION = "startFraction";
     private const string ATTR_END_FRACTION = "endFraction";
     private const string ATTR_DURATION_SCALE = "durationScale";
@@ -49,7 +49,7 @@ public class PlayListEntry : ProjectComponent
 
         // The graphic reference does not count toward import success, so an entry with no graphic
         // still imports and later yields no images.
-        _Component.GetAttribute(attributes, ATTR_DEST, this, out m_graphic);
+        _Component.GetAttribute(attributes, ATTR_GRAPHIC, this, out m_graphic);
         success &= _Component.GetAttribute(attributes, ATTR_START_FRACTION, out m_startFraction);
         success &= _Component.GetAttribute(attributes, ATTR_END_FRACTION, out m_endFraction);
         success &= _Component.GetAttribute(attributes, ATTR_DURATION_SCALE, out m_durationScale);
