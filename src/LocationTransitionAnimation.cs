@@ -32,7 +32,7 @@ public class LocationTransitionAnimation : SimulationClockAnimation
     private bool m_reverseKeyframes;
     private int m_startKeyframe;
 
-    private List<SceneLocation> s_empty = new List<SceneLocation>();
+    private List<SceneLocation> m_emptyLocations = new List<SceneLocation>();
     private InterpFunction m_interpFunction = InterpFunction.NONE;
 
     public LocationTransitionAnimation(string id) : base()
@@ -99,7 +99,7 @@ public class LocationTransitionAnimation : SimulationClockAnimation
     {
         // Returns the shared empty list when either end is missing, so callers get an empty list
         // rather than null.
-        if (m_fromLocation == null || m_toLocation == null) return s_empty;
+        if (m_fromLocation == null || m_toLocation == null) return m_emptyLocations;
         Scene owner = m_fromLocation.getParentComponent<Scene>();
         return owner.getInterpLocations(m_fromLocation, m_toLocation);
     }
