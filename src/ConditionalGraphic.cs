@@ -340,7 +340,7 @@ public class ConditionalGraphic : LocationLayerGraphic
             return entry.Key.getMarginsRegion();
         }
 
-        return new Rectangle4d( 0,0,1,1 );
+        return Rectangle4d.UNIT_RECTANGLE;
     }
 
     // Choose the graphics to show based on the script.

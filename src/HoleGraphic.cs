@@ -366,7 +366,7 @@ public class HoleGraphic : LocationLayerGraphic
             return maskGraphic.getMarginsRegion();
         }
 
-        return new Rectangle4d( 0,0,1,1 );
+        return Rectangle4d.UNIT_RECTANGLE;
     }
 
 	private

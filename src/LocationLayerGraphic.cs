@@ -277,7 +277,7 @@ public class LocationLayerGraphic : ProjectComponent {
 			return parentScene.getMarginsRegion();
 		}
 		
-		return new Rectangle4d(0.0f, 0.0f, 1.0f, 1.0f);
+		return Rectangle4d.UNIT_RECTANGLE;
 	}
 	
 	public Rectangle4d getViewport(bool includeMargins) {
