@@ -184,9 +184,9 @@ public class LocationLayerGraphic : ProjectComponent {
 				}
 				break;
 			case MotionKeyframesGraphic.ELEMENT_NAME:
-				MotionKeyframesGraphic dynamicGraphic = new MotionKeyframesGraphic();
-				if (dynamicGraphic.Import(reader)) {
-					result = dynamicGraphic;
+				MotionKeyframesGraphic motionGraphic = new MotionKeyframesGraphic();
+				if (motionGraphic.Import(reader)) {
+					result = motionGraphic;
 				}
 				break;
 			case PlayListGraphic.ELEMENT_NAME:
