@@ -192,7 +192,7 @@ public class MotionKeyframesGraphic : LocationLayerGraphic {
                 Debug.Log("Unexpected element - " + reader.NodeType.ToString() + " : " + reader.Name);
                 success = false;
             }
-            else if (reader.Name == ATTR_GRAPHIC) {
+            else if (reader.Name == FIELD_CHILD_GRAPHIC) {
                 reader.Skip();
                 success = true;
             }
