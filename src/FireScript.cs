@@ -81,7 +81,7 @@ public class FireScript : AbstractScriptObject {
 			Debug.LogError("Unknown flame type: " + scriptId);
 		}
 
-		// Fixed seed; this generator is not used further in the shown code.
+		// Fixed seed; this generator is not used further.
 		RandomJava random = new RandomJava(7);
 
 		MotionKeyframesGraphic flamePathGraphic = (MotionKeyframesGraphic) getVariableValue(VAR_FLAME_PATH_GRAPHIC);
@@ -97,14 +97,14 @@ public class FireScript : AbstractScriptObject {
 			c1 = c1 / 255.0f;
 			Color color1 = new Color(c1.x, c1.y, c1.z, 1);
 
-			flames.Add(new Flame(frames, new Vector2((float) PatchworkProject.CARD_SIZE, (float) PatchworkProject.CARD_SIZE), seed, color1));
+			flames.Add(new Flame(frames, new Vector2(PatchworkProject.CARD_SIZE, PatchworkProject.CARD_SIZE), seed, color1));
 			// Seeds differ by 11 per flame, from 10 upward.
 			seed += 11;
 
 			Vector3 c2 = flameColors[idx++];
 			c2 = c2 / 255.0f;
 			Color color2 = new Color(c2.x, c2.y, c2.z, 1);
-			alternateFlames.Add(new Flame(frames, new Vector2((float) PatchworkProject.CARD_SIZE, (float) PatchworkProject.CARD_SIZE), seed, color2));
+			alternateFlames.Add(new Flame(frames, new Vector2(PatchworkProject.CARD_SIZE, PatchworkProject.CARD_SIZE), seed, color2));
 			seed += 11;
 		}
 	}
@@ -191,9 +191,9 @@ public class FireScript : AbstractScriptObject {
 		}
 
 		protected int next(int bits) {
-			int nextNextSeed = (int)(m_seed >> (48 - bits));
+			int result = (int)(m_seed >> (48 - bits));
 			m_seed = (m_seed * 0x5DEECE66DL + 0xBL) & ((1L << 48) - 1);
-			return nextNextSeed;
+			return result;
 		}
 	}
 

@@ -207,7 +207,7 @@ public class HoleGraphic : LocationLayerGraphic
         
         // If the mask's parent is this object itself, then don't return anything.
         // This can happen through inheritance.
-        if (this.Equals( (ProjectComponent)result) )
+        if (this.Equals( result) )
         {
             return null;
         }
@@ -366,7 +366,7 @@ public class HoleGraphic : LocationLayerGraphic
             return maskGraphic.getMarginsRegion();
         }
 
-        return new Rectangle4d( 0,0,1,1 );
+        return Rectangle4d.UNIT_RECTANGLE;
     }
 
 	private

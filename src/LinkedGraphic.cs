@@ -47,11 +47,7 @@ public class LinkedGraphic : LocationLayerGraphic
 
     public override bool _Import(XmlTextReader reader)
     {
-        var status = base._Import(reader);
-        if (!status)
-        {
-        }
-        return status;
+        return base._Import(reader);
     }
 
     public override string Type()
@@ -78,13 +74,7 @@ public class LinkedGraphic : LocationLayerGraphic
 
     public SceneLocation getTargetLocation()
     {
-        var target = m_graphic.resolve();
-        var location = target as SceneLocation;
-        if (location != null) 
-        {
-            return (target as SceneLocation);
-        }
-        return null;
+        return m_graphic.resolve() as SceneLocation;
     }
 
     public bool getUseRemoteCamera()
@@ -255,7 +245,6 @@ public class LinkedGraphic : LocationLayerGraphic
                 return targetGraphic.GetGraphics(elapsedFraction, gridCoords, mat, true);
             }
         }
-        var images = ActiveGraphicImage.GetList();
-        return images;
+        return ActiveGraphicImage.GetList();
     }
 }

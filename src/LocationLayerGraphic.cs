@@ -184,9 +184,9 @@ public class LocationLayerGraphic : ProjectComponent {
 				}
 				break;
 			case MotionKeyframesGraphic.ELEMENT_NAME:
-				MotionKeyframesGraphic dynamicGraphic = new MotionKeyframesGraphic();
-				if (dynamicGraphic.Import(reader)) {
-					result = dynamicGraphic;
+				MotionKeyframesGraphic motionGraphic = new MotionKeyframesGraphic();
+				if (motionGraphic.Import(reader)) {
+					result = motionGraphic;
 				}
 				break;
 			case PlayListGraphic.ELEMENT_NAME:
@@ -277,7 +277,7 @@ public class LocationLayerGraphic : ProjectComponent {
 			return parentScene.getMarginsRegion();
 		}
 		
-		return new Rectangle4d(0.0f, 0.0f, 1.0f, 1.0f);
+		return Rectangle4d.UNIT_RECTANGLE;
 	}
 	
 	public Rectangle4d getViewport(bool includeMargins) {
@@ -719,14 +719,12 @@ public class LocationLayerGraphic : ProjectComponent {
 	}
 
 	protected virtual List<ActiveGraphicImage> GetGraphicsImpl(float elapsedFraction, bool doScale, GridCoords gridCoords, Matrix4x4 mat) {
-		List<ActiveGraphicImage> result = ActiveGraphicImage.GetList();
-		return result;
+		return ActiveGraphicImage.GetList();
 	}
 
 	public override bool PostLoadImpl()
 	{
-		bool result = base.PostLoadImpl();
-		return result;
+		return base.PostLoadImpl();
 	}
 
 }

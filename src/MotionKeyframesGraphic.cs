@@ -192,7 +192,7 @@ public class MotionKeyframesGraphic : LocationLayerGraphic {
                 Debug.Log("Unexpected element - " + reader.NodeType.ToString() + " : " + reader.Name);
                 success = false;
             }
-            else if (reader.Name == ATTR_GRAPHIC) {
+            else if (reader.Name == FIELD_CHILD_GRAPHIC) {
                 reader.Skip();
                 success = true;
             }
@@ -315,9 +315,7 @@ public class MotionKeyframesGraphic : LocationLayerGraphic {
             return null;
         }
 
-        awt_BufferedImage src = new awt_BufferedImage();
-
-        return src;
+        return new awt_BufferedImage();
     }
 
 
@@ -484,7 +482,7 @@ public class MotionKeyframesGraphic : LocationLayerGraphic {
         }
 
         if (motionKeyframes != null) {
-            Vector3 _shapeOrigin = (Vector3) motionKeyframes.getShapeOrigin();
+            Vector3 _shapeOrigin = motionKeyframes.getShapeOrigin();
             Rectangle4d cutout_bounds = motionKeyframes.getCutoutBounds();
             // A NaN x in the shape origin means the track has no origin, and then no offset is
             // applied.
@@ -607,8 +605,6 @@ public class MotionKeyframesGraphic : LocationLayerGraphic {
     private Vector2 getChildScale(float elapsedFraction, MotionKeyframes motionKeyframes) {
         Vector3 rval = Vector3.zero;
         motionKeyframes.getValueForFraction(elapsedFraction, (int) MotionKeyframes.ValueType.SCALE, out rval);
-        if (LOGGER.isDebugEnabled()) {
-        }
         return new Vector2(rval.x, rval.y);
     }
 
@@ -616,8 +612,6 @@ public class MotionKeyframesGraphic : LocationLayerGraphic {
     private bool isVisible(float elapsedFraction, MotionKeyframes motionKeyframes) {
         Vector3 scale = new Vector3();
         motionKeyframes.getValueForFraction(elapsedFraction, (int) MotionKeyframes.ValueType.SCALE, out scale);
-        if (LOGGER.isDebugEnabled()) {
-        }
         // A part is hidden once its smaller SCALE axis drops to 0.2 or below. The threshold is
         // strict, so a scale of exactly 0.2 is hidden.
         return Mathf.Min(scale.x, scale.y) > .2;
