@@ -20,8 +20,8 @@ public class Settings
 		public Data()
 		{
 			this.maxMilestone = 0;
-			this.volume = new float[2];
-			for ( int i = 0; i < 2; ++i )
+			this.volume = new float[(int)VolumeCategory.TOTAL];
+			for ( int i = 0; i < (int)VolumeCategory.TOTAL; ++i )
 			{
 				this.volume[i] = 1.0f;
 			}
@@ -95,10 +95,10 @@ public class Settings
 				}
 				// An older or edited file may lack volumes, so missing or short arrays are reset
 				// to full volume.
-				if ( ( s_data.volume == null ) || ( s_data.volume.Length < 2 ) )
+				if ( ( s_data.volume == null ) || ( s_data.volume.Length < (int)VolumeCategory.TOTAL ) )
 				{
-					s_data.volume = new float[ 2 ];
-					for ( int i = 0; i < 2; ++i )
+					s_data.volume = new float[ (int)VolumeCategory.TOTAL ];
+					for ( int i = 0; i < (int)VolumeCategory.TOTAL; ++i )
 					{
 						s_data.volume[i] = 1.0f;
 					}
