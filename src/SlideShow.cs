@@ -46,9 +46,9 @@ public class SlideShow : MonoBehaviour
 	{
 		// With m_fadeAlpha, alpha carries the fade and color stays white; otherwise the color
 		// darkens at full alpha.
-		float alpha = m_fadeAlpha ? 1.0f : fade;
-		float gray  = m_fadeAlpha ? fade : 1.0f;
-		return new Color( alpha, alpha, alpha, gray );
+		float gray  = m_fadeAlpha ? 1.0f : fade;
+		float alpha = m_fadeAlpha ? fade : 1.0f;
+		return new Color( gray, gray, gray, alpha );
 	}
 
 	private void SetImage(int index)
