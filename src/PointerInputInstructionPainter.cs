@@ -16,7 +16,7 @@ public abstract class PointerInputInstructionPainter
 	private PointerInputInstructionPainter.InstructionPhase
 		m_instructionPhase;
 	private int
-		m_hostpotActivationCount;
+		m_hotspotActivationCount;
 	private GridViewerListener
 		m_gridViewerListener;
 	private CardViewerListener
@@ -35,7 +35,7 @@ public abstract class PointerInputInstructionPainter
 		m_instructionPhase = InstructionPhase.INIT;
 		m_alpha = 0;
 		m_alphaDest = 0;
-		m_hostpotActivationCount = 0;
+		m_hotspotActivationCount = 0;
 	}
 
 	/// <summary>
@@ -100,7 +100,7 @@ public abstract class PointerInputInstructionPainter
 			case InstructionPhase.BUTTON_INSTRUCTIONS:
 				// The button hints stay up until more than two hotspot transitions have been seen,
 				// so the third one ends them.
-				if (m_hostpotActivationCount > 2) {
+				if (m_hotspotActivationCount > 2) {
 					nextPhase = InstructionPhase.INTERMISSION;
 					this.m_alpha = 1;
 					this.m_alphaDest = 0;
@@ -228,7 +228,7 @@ public abstract class PointerInputInstructionPainter
 		public void targetChanged(CardViewer source) {
 			if (m_owner.m_instructionPhase == InstructionPhase.BUTTON_INSTRUCTIONS
 			    && source.isInTransition()) {
-				m_owner.m_hostpotActivationCount++;
+				m_owner.m_hotspotActivationCount++;
 			}
 			m_owner.update();
 		}
