@@ -19,7 +19,7 @@ public class InstructionAnimation : AbstractAnimation {
 	/// Kept in step with phaseValues: phase i runs from phaseValues[i] to phaseValues[i + 1], so
 	/// this array must hold exactly one fewer entry.
 	/// </summary>
-	private Phase[] s_phases = { Phase.NONE, Phase.MOUSE_TO_CARD, Phase.MOVE_CARD, Phase.MOUSE_FROM_CARD };
+	private Phase[] m_phases = { Phase.NONE, Phase.MOUSE_TO_CARD, Phase.MOVE_CARD, Phase.MOUSE_FROM_CARD };
 
 	// in fractions
 	private static Vector2[] CURSOR_STOPS_PROPORTIONAL = {
@@ -82,11 +82,11 @@ public class InstructionAnimation : AbstractAnimation {
 	}
 
     private Phase getPhase() {
-		for(int i = 0; i < s_phases.Length; ++i) {
+		for(int i = 0; i < m_phases.Length; ++i) {
 			float start = phaseValues[i];
 			float end = phaseValues[i + 1];
 			if(m_elapsedFraction >= start && m_elapsedFraction < end) {
-				return s_phases[i];
+				return m_phases[i];
 			}
 		}
 		// Reached at an elapsed fraction of exactly 1 or more, because every range excludes its
@@ -94,7 +94,7 @@ public class InstructionAnimation : AbstractAnimation {
 		return Phase.NONE;
 	}
 	private float getPhaseFraction() {
-		for(int i = 0; i < s_phases.Length; ++i) {
+		for(int i = 0; i < m_phases.Length; ++i) {
 			float start = phaseValues[i];
 			float end = phaseValues[i + 1];
 			if(m_elapsedFraction >= start && m_elapsedFraction < end) {
@@ -130,21 +130,21 @@ public class InstructionAnimation : AbstractAnimation {
 	}
 	private void updateCursor(awt_BufferedImage cursorImage, Vector2 loc, float alpha) {
 
-        Image pointerGO = Startup.GetInstructionPointer();
-        if (pointerGO != null) {
+        Image pointer = Startup.GetInstructionPointer();
+        if (pointer != null) {
 			// The pointer is deactivated rather than drawn invisible while at zero alpha.
 			if (alpha == 0f) {
-                pointerGO.gameObject.SetActive(false);
+                pointer.gameObject.SetActive(false);
 			} else {
-                pointerGO.gameObject.SetActive(true);
-                pointerGO.transform.localPosition = loc;
-                pointerGO.sprite = cursorImage.GetSprite();
+                pointer.gameObject.SetActive(true);
+                pointer.transform.localPosition = loc;
+                pointer.sprite = cursorImage.GetSprite();
                 // The pointer is sized to the sprite's own texture rect, so the cursor images show
                 // at native pixel size.
-                pointerGO.rectTransform.sizeDelta = new Vector2(pointerGO.sprite.textureRect.width, pointerGO.sprite.textureRect.height);
-				Color c = pointerGO.color;
+                pointer.rectTransform.sizeDelta = new Vector2(pointer.sprite.textureRect.width, pointer.sprite.textureRect.height);
+				Color c = pointer.color;
 				c.a = alpha;
-				pointerGO.color = c;
+				pointer.color = c;
 			}
 		}
 	}
