@@ -71,17 +71,17 @@ public class WinScreenPainter
 		// Radius big enough to cover the screen, 1.2 times half its diagonal, e.g. 1920x1080 gives
 		// (int)(1.2*2202.9/2) = 1321.
 		float halfDiagonal = (int) (1.2 * Mathf.Sqrt(Mathf.Pow(screenDimensions.width, 2) + Mathf.Pow(screenDimensions.height, 2))/2);
-		float cardCountOffScreen = PatchworkProject.CARD_SIZE/10;
-		float minTransitionFraction = halfDiagonal/cardCountOffScreen;
+		float minRadius = PatchworkProject.CARD_SIZE/10;
+		float minTransitionFraction = halfDiagonal/minRadius;
 		// Uses the stored fraction, not the argument. At fraction 0 the radius comes out at
 		// CARD_SIZE/10, and it grows to halfDiagonal at fraction 1.
 		float calc_transition =  MathUtils.interpolate (m_transitionFraction, minTransitionFraction, 1);
 		m_radius = (int)(halfDiagonal / calc_transition);
-		int radius = 2 * m_radius;
+		int diameter = 2 * m_radius;
 		int xPosition = (int)(screenDimensions.x + screenDimensions.width/2);
 		int yPosition = (int)(screenDimensions.y + screenDimensions.height/2);
 		// Square centred on the screen, with side twice the radius.
-		return new Rect (xPosition - m_radius, yPosition - m_radius, radius, radius);
+		return new Rect (xPosition - m_radius, yPosition - m_radius, diameter, diameter);
 	}
 
 	public void setTransitionFractionComplete(float elapsedFraction)
