@@ -523,10 +523,10 @@ public class Startup : MonoBehaviour
     Filter<awt_MouseEvent> mouseEventFilter =
       new Filter_MouseEvent();
 
-    PatchworkMouseInput PMI = m_grid.AddComponent<PatchworkMouseInput>();
-    PMI.Init(2, 200, mouseEventFilter);
+    PatchworkMouseInput mouseInput = m_grid.AddComponent<PatchworkMouseInput>();
+    mouseInput.Init(2, 200, mouseEventFilter);
 
-    m_mouseInputSensor = PMI;
+    m_mouseInputSensor = mouseInput;
 
     // Hack for the start game to work the first time for the demo
     StartCoroutine(DelayedUnpause());
