@@ -13,9 +13,9 @@ using System;
         private Range<double> m_range;
         private bool m_inverted;
 
-        public PointerInputDeviceParameter(string propertyName, string dispalyName, string description,
+        public PointerInputDeviceParameter(string propertyName, string displayName, string description,
             double defaultValue, Range<double> range)
-            : this(propertyName, dispalyName, description, defaultValue, range, false)
+            : this(propertyName, displayName, description, defaultValue, range, false)
         {
         }
 
