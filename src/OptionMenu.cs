@@ -275,7 +275,7 @@ public class OptionMenu : MonoBehaviour
         }
         else
         {
-            GameObject newButtonObject = GameObject.Instantiate(template.gameObject, template.transform.parent) as GameObject;
+            GameObject newButtonObject = GameObject.Instantiate(template.gameObject, template.transform.parent);
             newButton = newButtonObject.GetComponent<Button>();
         }
 
@@ -422,7 +422,7 @@ public class OptionMenu : MonoBehaviour
             else
             {
                 // Make new button
-                GameObject newButtonObject = GameObject.Instantiate( buttonManual.gameObject, buttonManual.transform.parent ) as GameObject;
+                GameObject newButtonObject = GameObject.Instantiate( buttonManual.gameObject, buttonManual.transform.parent );
                 currentButton = newButtonObject.GetComponent<Button>();
                 Vector3 newChildPosition = pos;
                 newChildPosition.x += delta * i;
@@ -530,7 +530,7 @@ public class OptionMenu : MonoBehaviour
             else
             {
                 // Make new button
-                GameObject newButtonObject = GameObject.Instantiate( buttonManual.gameObject, buttonManual.transform.parent ) as GameObject;
+                GameObject newButtonObject = GameObject.Instantiate( buttonManual.gameObject, buttonManual.transform.parent );
                 currentButton = newButtonObject.GetComponent<Button>();
                 Vector3 newChildPosition = pos;
                 newChildPosition.x += delta * i;
