@@ -247,8 +247,7 @@ public class GameSaveData : _Component {
             commentOffset++;
         }
 
-        string s = result.ToString();
-        SteamSave.Save(s, fileName);
+        SteamSave.Save(result.ToString(), fileName);
 	}
 	
 	public List<CardSaveData> getCardSaveData(PatchworkProject project) {		
@@ -266,9 +265,7 @@ public class GameSaveData : _Component {
 	
 	public Card getSelectedCard(PatchworkProject project) {
 		if (m_selectedCardGUID != null) {
-			ProjectComponent result = project.resolveGUID(m_selectedCardGUID);
-			Card card = result as Card;
-			return card;
+			return project.resolveGUID(m_selectedCardGUID) as Card;
 		}
 		return null;
 	}

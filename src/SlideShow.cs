@@ -56,9 +56,7 @@ public class SlideShow : MonoBehaviour
 		// An index past the end or negative hides the image or text instead of throwing.
 		if ( ( m_images != null ) && ( m_images.Length > index ) )
 		{
-			UnityEngine.Sprite sprite0 = Resources.Load<Sprite>(m_images[index]);
-
-			m_image.sprite = sprite0;
+			m_image.sprite = Resources.Load<Sprite>(m_images[index]);
 			m_image.enabled = true;
 		}
 		else

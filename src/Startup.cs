@@ -1004,8 +1004,7 @@ public class Startup : MonoBehaviour
     if (s_startup != null)
     {
       // Each call adds a new AudioSource to this object; none is pooled or removed here.
-      AudioSource src = s_startup.gameObject.AddComponent<AudioSource>();
-      return src;
+      return s_startup.gameObject.AddComponent<AudioSource>();
     }
     return null;
   }

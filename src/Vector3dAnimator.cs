@@ -13,7 +13,6 @@ public class Vector3dAnimator : TransformAnimator {
     /// Linear interpolation: fraction 0.25 from (0,0,0) to (4,8,0) gives (1,2,0).
     /// </summary>
     protected override Vector3 interpolate(Vector3 from, Vector3 to, double intervalFraction) {
-        Vector3 val = from + ((to - from) * (float)intervalFraction);
-        return val;
+        return from + ((to - from) * (float)intervalFraction);
     }
 }

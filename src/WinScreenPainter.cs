@@ -61,8 +61,7 @@ public class WinScreenPainter
 	public Rect GetContainerBounds()
 	{
 		Vector2 scale = m_container.getSize ();
-		Rect bounds = new Rect (0, 0, scale.x, scale.y);
-		return bounds;
+		return new Rect (0, 0, scale.x, scale.y);
 	}
 	
 	public Rect getBounds(float transitionFraction)
@@ -86,8 +85,7 @@ public class WinScreenPainter
 
 	public void setTransitionFractionComplete(float elapsedFraction)
 	{
-		float adjustedElapsedFraction = elapsedFraction;
-		m_transitionFraction = adjustedElapsedFraction;
+		m_transitionFraction = elapsedFraction;
 		// The fraction is stored here and also forwarded to the win screen controller when one
 		// exists.
 		WinScreenController winScreenController = Startup.GetWinScreen();
