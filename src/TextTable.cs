@@ -124,27 +124,27 @@ public class TextTable : MonoBehaviour
             doc.LoadXml( m_tableXML.text );
             // Only a top-level element named "ns1:text" is read, and each of its children is one
             // row.
-            foreach (XmlNode child1 in doc)
+            foreach (XmlNode node in doc)
             {
-                if (child1.Name == "ns1:text" )
+                if (node.Name == "ns1:text" )
                 {
-                    foreach (XmlNode child2 in child1.ChildNodes)
+                    foreach (XmlNode row in node.ChildNodes)
                     {
                         TextLine line = new TextLine();
-                        foreach (XmlNode child3 in child2.ChildNodes)
+                        foreach (XmlNode cell in row.ChildNodes)
                         {
-                            if (child3.Name == "StringID")
+                            if (cell.Name == "StringID")
                             {
-                                line.id = child3.InnerText;
+                                line.id = cell.InnerText;
                             }
                             else
                             {
                                 // Element names not listed in s_langName are ignored.
                                 for (int i = 0; i < (int)Language.TOTAL; ++i)
                                 {
-                                    if (child3.Name == s_langName[i])
+                                    if (cell.Name == s_langName[i])
                                     {
-                                        line.text[i] = child3.InnerText;
+                                        line.text[i] = cell.InnerText;
                                         break;
                                     }
                                 }
