@@ -192,17 +192,17 @@ public class OptionMenu : MonoBehaviour
 
             // Update sprite
             Transform tran = toggle.transform.GetChild(0);
-            Image sprite = tran.GetComponent<Image>();
+            Image image = tran.GetComponent<Image>();
             if ( toggle.isOn )
             {
-                sprite.sprite = m_pingOn;
+                image.sprite = m_pingOn;
 
                 Startup.Get().PlaySFX( Startup.Get().m_sfxMenuSelect );
                 Rumble.MenuSuccess();
             }
             else
             {
-                sprite.sprite = m_pingOff;
+                image.sprite = m_pingOff;
 
                 Startup.Get().PlaySFX( Startup.Get().m_sfxMenuDeselect );
                 Rumble.Light();

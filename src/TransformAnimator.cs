@@ -115,11 +115,11 @@ public abstract class TransformAnimator
             return Vector3.zero;
         }
 
-        Vector3 val2;
+        Vector3 exactValue;
         // See if there is an exact match for our frame
-        if (m_valuesByKeyframe.TryGetValue(frame, out val2))
+        if (m_valuesByKeyframe.TryGetValue(frame, out exactValue))
         {
-            return val2;
+            return exactValue;
         }
 
         int floorIndex; // inclusive
