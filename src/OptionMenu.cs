@@ -192,17 +192,17 @@ public class OptionMenu : MonoBehaviour
 
             // Update sprite
             Transform tran = toggle.transform.GetChild(0);
-            Image sprite = tran.GetComponent<Image>();
+            Image image = tran.GetComponent<Image>();
             if ( toggle.isOn )
             {
-                sprite.sprite = m_pingOn;
+                image.sprite = m_pingOn;
 
                 Startup.Get().PlaySFX( Startup.Get().m_sfxMenuSelect );
                 Rumble.MenuSuccess();
             }
             else
             {
-                sprite.sprite = m_pingOff;
+                image.sprite = m_pingOff;
 
                 Startup.Get().PlaySFX( Startup.Get().m_sfxMenuDeselect );
                 Rumble.Light();
@@ -275,7 +275,7 @@ public class OptionMenu : MonoBehaviour
         }
         else
         {
-            GameObject newButtonObject = GameObject.Instantiate(template.gameObject, template.transform.parent) as GameObject;
+            GameObject newButtonObject = GameObject.Instantiate(template.gameObject, template.transform.parent);
             newButton = newButtonObject.GetComponent<Button>();
         }
 
@@ -422,7 +422,7 @@ public class OptionMenu : MonoBehaviour
             else
             {
                 // Make new button
-                GameObject newButtonObject = GameObject.Instantiate( buttonManual.gameObject, buttonManual.transform.parent ) as GameObject;
+                GameObject newButtonObject = GameObject.Instantiate( buttonManual.gameObject, buttonManual.transform.parent );
                 currentButton = newButtonObject.GetComponent<Button>();
                 Vector3 newChildPosition = pos;
                 newChildPosition.x += delta * i;
@@ -530,7 +530,7 @@ public class OptionMenu : MonoBehaviour
             else
             {
                 // Make new button
-                GameObject newButtonObject = GameObject.Instantiate( buttonManual.gameObject, buttonManual.transform.parent ) as GameObject;
+                GameObject newButtonObject = GameObject.Instantiate( buttonManual.gameObject, buttonManual.transform.parent );
                 currentButton = newButtonObject.GetComponent<Button>();
                 Vector3 newChildPosition = pos;
                 newChildPosition.x += delta * i;

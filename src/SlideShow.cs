@@ -46,9 +46,9 @@ public class SlideShow : MonoBehaviour
 	{
 		// With m_fadeAlpha, alpha carries the fade and color stays white; otherwise the color
 		// darkens at full alpha.
-		float alpha = m_fadeAlpha ? 1.0f : fade;
-		float gray  = m_fadeAlpha ? fade : 1.0f;
-		return new Color( alpha, alpha, alpha, gray );
+		float gray  = m_fadeAlpha ? 1.0f : fade;
+		float alpha = m_fadeAlpha ? fade : 1.0f;
+		return new Color( gray, gray, gray, alpha );
 	}
 
 	private void SetImage(int index)
@@ -56,9 +56,7 @@ public class SlideShow : MonoBehaviour
 		// An index past the end or negative hides the image or text instead of throwing.
 		if ( ( m_images != null ) && ( m_images.Length > index ) )
 		{
-			UnityEngine.Sprite sprite0 = Resources.Load<Sprite>(m_images[index]);
-
-			m_image.sprite = sprite0;
+			m_image.sprite = Resources.Load<Sprite>(m_images[index]);
 			m_image.enabled = true;
 		}
 		else
