@@ -421,12 +421,12 @@ public class AudioPlayer
             {
                 // if we want to pause the track, but silently ignore the last few frames
                 // then do so
-                bool paused;
+                bool isDelayed;
                 // Startup decides whether to pause at all and whether the pause is delayed by a
                 // short tail of 0.11 s.
-                if (Startup.ShouldIPause(m_id, out paused))
+                if (Startup.ShouldIPause(m_id, out isDelayed))
                 {
-                    if (paused)
+                    if (isDelayed)
                     {
                         Startup.DelayedPauseAudio(m_audioSource, .11f);
                     }
