@@ -39,7 +39,7 @@ public class AmbientSoundEntry : ProjectComponent
     /// Defaults to "Ambient", but the import replaces it with whatever the attribute read gives,
     /// and a missing attribute fails the import.
     /// </summary>
-    private string m_layerID = "Ambient";
+    private string m_layerID = LayeredAudioPlayer.AMBIENT;
 
     //-----------------------------------------------------------------------------------------
     // Constructors

@@ -164,7 +164,7 @@ public class SoundtrackManager
 			SoundClipSettings settings = entry.getSoundClipSettings();
 			settings.setLoop(false);
 			LayeredAudioPlayer audioPlayer = m_gridViewer.getAudioPlayer();
-			audioPlayer.playClip("Interface", settings, 0);
+			audioPlayer.playClip(LayeredAudioPlayer.INTERFACE, settings, 0);
 
 			// Round-robin through the entries, e.g. with 3 entries the indices go 0, 1, 2, 0.
 			m_indexBySoundType[type] = (index + 1) % entries.Count;
@@ -380,7 +380,7 @@ public class SoundtrackManager
 			}
 
 			SoundClipSettings settings = entry.getSoundClipSettings();
-			schedule("Score Foreground", settings, entry.isInterrupt());
+			schedule(LayeredAudioPlayer.SCORE_FOREGROUND, settings, entry.isInterrupt());
 		}
 		// else: nothing applies now.
 	}
@@ -528,7 +528,7 @@ public class SoundtrackManager
 				SoundClipSettings settings = entry.getSoundClipSettings();
 				LayeredAudioPlayer audioPlayer = m_gridViewer.getAudioPlayer();
 				settings.setLoop(false);
-				audioPlayer.playClip("Transition", settings, fadeMillis);
+				audioPlayer.playClip(LayeredAudioPlayer.LOC_TRANSITION, settings, fadeMillis);
 			}
 		}
 	}
