@@ -452,15 +452,15 @@ public class SoundtrackManager
 		if (viewer.Equals(m_audioFocusCardViewer))
 		{
 			ProjectComponent target = viewer.getTarget();
-			LocationTransition location = target as LocationTransition;
+			LocationTransition transition = target as LocationTransition;
 
-			if (location != null)
+			if (transition != null)
 			{
-				SceneLocation destLocation = location.getDestLocation();
+				SceneLocation destLocation = transition.getDestLocation();
 				// The transition sound starts at once, while the destination ambience fades in
 				// over the whole transition.
-				playAmbientSoundForTransition(location, 0);
-				fadeInAmbientSoundForLocation(destLocation, location.getTransitionDuration());
+				playAmbientSoundForTransition(transition, 0);
+				fadeInAmbientSoundForLocation(destLocation, transition.getTransitionDuration());
 			}
 			else
 			{
@@ -568,14 +568,13 @@ public class SoundtrackManager
 			return null;
 		}
 
-		List<SoundtrackEntry> entriesWithNoMilestone = m_soundtrack.getGlobalScoreEntries();
-		if (entriesWithNoMilestone != null)
+		List<SoundtrackEntry> globalScoreEntries = m_soundtrack.getGlobalScoreEntries();
+		if (globalScoreEntries != null)
 		{
-			foreach (SoundtrackEntry entry in entriesWithNoMilestone)
+			foreach (SoundtrackEntry entry in globalScoreEntries)
 			{
 				Milestone entryMilestone = entry.getMilestone();
-				// Despite the variable name, only entries whose milestone equals the given one are
-				// returned.
+				// Only an entry whose milestone equals the given one is returned.
 				if (milestone.Equals(entryMilestone))
 				{
 					return entry;
