@@ -602,9 +602,9 @@ public class SoundtrackManager
 
 		Scene ancestorScene = location.getParentComponent<Scene>();
 
-		List<SoundClipSettings> decrescendos = new List<SoundClipSettings>();
+		List<SoundClipSettings> unlayeredSettings = new List<SoundClipSettings>();
 
-		Dictionary<string, SoundClipSettings> musicBedForLayer = new Dictionary<string, SoundClipSettings>();
+		Dictionary<string, SoundClipSettings> settingsByUserLayer = new Dictionary<string, SoundClipSettings>();
 		Soundtrack.SoundtrackEntrySet entries = m_soundtrack.getAmbientEntriesForScene(ancestorScene);
 		if (entries != null)
 		{
@@ -616,11 +616,11 @@ public class SoundtrackManager
 					string assignedLayer = entry.getUserLayerName();
 					if (assignedLayer == null)
 					{
-						decrescendos.Add(entry.getSoundClipSettings());
+						unlayeredSettings.Add(entry.getSoundClipSettings());
 					}
 					else
 					{
-						musicBedForLayer[assignedLayer] = entry.getSoundClipSettings();
+						settingsByUserLayer[assignedLayer] = entry.getSoundClipSettings();
 					}
 				}
 			}
@@ -640,12 +640,12 @@ public class SoundtrackManager
 					string assignedLayer = entry.getUserLayerName();
 					if (assignedLayer == null)
 					{
-						decrescendos.Add(entry.getSoundClipSettings());
+						unlayeredSettings.Add(entry.getSoundClipSettings());
 					}
 					else
 					{
 						SoundClipSettings existingSettings;
-						musicBedForLayer.TryGetValue(assignedLayer, out existingSettings);
+						settingsByUserLayer.TryGetValue(assignedLayer, out existingSettings);
 
 						// 'existingSettings' and 'entry' are on the same layer.
 						// one provides a sound, and the other adjusts the
@@ -655,7 +655,7 @@ public class SoundtrackManager
 						{
 							// layer has no music or this is an audio
 							// source, not a volume control
-							musicBedForLayer[assignedLayer] = entry.getSoundClipSettings();
+							settingsByUserLayer[assignedLayer] = entry.getSoundClipSettings();
 						}
 						else
 						{
@@ -684,7 +684,7 @@ public class SoundtrackManager
 		// once the layers run out is dropped.
 		if (layerAssigmentForScene != null)
 		{
-			foreach (string userLayer in musicBedForLayer.Keys)
+			foreach (string userLayer in settingsByUserLayer.Keys)
 			{
 				string mappedLayer;
 				layerAssigmentForScene.TryGetValue(userLayer, out mappedLayer);
@@ -697,7 +697,7 @@ public class SoundtrackManager
 				{
 					availableLayers.Remove(mappedLayer);
 					SoundClipSettings settings;
-					if (musicBedForLayer.TryGetValue(userLayer, out settings))
+					if (settingsByUserLayer.TryGetValue(userLayer, out settings))
 					{
 						result[mappedLayer] = settings;
 					}
@@ -705,7 +705,7 @@ public class SoundtrackManager
 			}
 		}
 
-		foreach (SoundClipSettings settings in decrescendos)
+		foreach (SoundClipSettings settings in unlayeredSettings)
 		{
 			if (availableLayers.Count > 0)
 			{
