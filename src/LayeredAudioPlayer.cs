@@ -297,9 +297,7 @@ public class LayeredAudioPlayer
 
         if (!string.Equals(currentTrackID, newTrackID))
         {
-            AudioInputStream clip = null;
-
-            clip = settings.getAudioInputStream();
+            AudioInputStream clip = settings.getAudioInputStream();
 
             if (clip != null)
             {
@@ -370,9 +368,7 @@ public class LayeredAudioPlayer
             }
             m_currentTrackByLayer.Remove(layerID);
 
-            AudioInputStream clip = null;
-
-            clip = settings.getAudioInputStream();
+            AudioInputStream clip = settings.getAudioInputStream();
 
             if (clip != null)
             {

@@ -159,8 +159,7 @@ public class SoundtrackEntry : ProjectComponent
 
     public LocationLayerGraphic getAnimation()
     {
-        LocationLayerGraphic graphic = getComponentForPath(m_animationPath) as LocationLayerGraphic;
-        return graphic;
+        return getComponentForPath(m_animationPath) as LocationLayerGraphic;
     }
 
     public SceneLocation getLocation()
