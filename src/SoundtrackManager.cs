@@ -164,7 +164,7 @@ public class SoundtrackManager
 			SoundClipSettings settings = entry.getSoundClipSettings();
 			settings.setLoop(false);
 			LayeredAudioPlayer audioPlayer = m_gridViewer.getAudioPlayer();
-			audioPlayer.playClip("Interface", settings, 0);
+			audioPlayer.playClip(LayeredAudioPlayer.INTERFACE, settings, 0);
 
 			// Round-robin through the entries, e.g. with 3 entries the indices go 0, 1, 2, 0.
 			m_indexBySoundType[type] = (index + 1) % entries.Count;
@@ -380,7 +380,7 @@ public class SoundtrackManager
 			}
 
 			SoundClipSettings settings = entry.getSoundClipSettings();
-			schedule("Score Foreground", settings, entry.isInterrupt());
+			schedule(LayeredAudioPlayer.SCORE_FOREGROUND, settings, entry.isInterrupt());
 		}
 		// else: nothing applies now.
 	}
@@ -452,15 +452,15 @@ public class SoundtrackManager
 		if (viewer.Equals(m_audioFocusCardViewer))
 		{
 			ProjectComponent target = viewer.getTarget();
-			LocationTransition location = target as LocationTransition;
+			LocationTransition transition = target as LocationTransition;
 
-			if (location != null)
+			if (transition != null)
 			{
-				SceneLocation destLocation = location.getDestLocation();
+				SceneLocation destLocation = transition.getDestLocation();
 				// The transition sound starts at once, while the destination ambience fades in
 				// over the whole transition.
-				playAmbientSoundForTransition(location, 0);
-				fadeInAmbientSoundForLocation(destLocation, location.getTransitionDuration());
+				playAmbientSoundForTransition(transition, 0);
+				fadeInAmbientSoundForLocation(destLocation, transition.getTransitionDuration());
 			}
 			else
 			{
@@ -528,7 +528,7 @@ public class SoundtrackManager
 				SoundClipSettings settings = entry.getSoundClipSettings();
 				LayeredAudioPlayer audioPlayer = m_gridViewer.getAudioPlayer();
 				settings.setLoop(false);
-				audioPlayer.playClip("Transition", settings, fadeMillis);
+				audioPlayer.playClip(LayeredAudioPlayer.LOC_TRANSITION, settings, fadeMillis);
 			}
 		}
 	}
@@ -568,14 +568,13 @@ public class SoundtrackManager
 			return null;
 		}
 
-		List<SoundtrackEntry> entriesWithNoMilestone = m_soundtrack.getGlobalScoreEntries();
-		if (entriesWithNoMilestone != null)
+		List<SoundtrackEntry> globalScoreEntries = m_soundtrack.getGlobalScoreEntries();
+		if (globalScoreEntries != null)
 		{
-			foreach (SoundtrackEntry entry in entriesWithNoMilestone)
+			foreach (SoundtrackEntry entry in globalScoreEntries)
 			{
 				Milestone entryMilestone = entry.getMilestone();
-				// Despite the variable name, only entries whose milestone equals the given one are
-				// returned.
+				// Only an entry whose milestone equals the given one is returned.
 				if (milestone.Equals(entryMilestone))
 				{
 					return entry;
@@ -603,9 +602,9 @@ public class SoundtrackManager
 
 		Scene ancestorScene = location.getParentComponent<Scene>();
 
-		List<SoundClipSettings> decrescendos = new List<SoundClipSettings>();
+		List<SoundClipSettings> unlayeredSettings = new List<SoundClipSettings>();
 
-		Dictionary<string, SoundClipSettings> musicBedForLayer = new Dictionary<string, SoundClipSettings>();
+		Dictionary<string, SoundClipSettings> settingsByUserLayer = new Dictionary<string, SoundClipSettings>();
 		Soundtrack.SoundtrackEntrySet entries = m_soundtrack.getAmbientEntriesForScene(ancestorScene);
 		if (entries != null)
 		{
@@ -617,11 +616,11 @@ public class SoundtrackManager
 					string assignedLayer = entry.getUserLayerName();
 					if (assignedLayer == null)
 					{
-						decrescendos.Add(entry.getSoundClipSettings());
+						unlayeredSettings.Add(entry.getSoundClipSettings());
 					}
 					else
 					{
-						musicBedForLayer[assignedLayer] = entry.getSoundClipSettings();
+						settingsByUserLayer[assignedLayer] = entry.getSoundClipSettings();
 					}
 				}
 			}
@@ -641,12 +640,12 @@ public class SoundtrackManager
 					string assignedLayer = entry.getUserLayerName();
 					if (assignedLayer == null)
 					{
-						decrescendos.Add(entry.getSoundClipSettings());
+						unlayeredSettings.Add(entry.getSoundClipSettings());
 					}
 					else
 					{
 						SoundClipSettings existingSettings;
-						musicBedForLayer.TryGetValue(assignedLayer, out existingSettings);
+						settingsByUserLayer.TryGetValue(assignedLayer, out existingSettings);
 
 						// 'existingSettings' and 'entry' are on the same layer.
 						// one provides a sound, and the other adjusts the
@@ -656,7 +655,7 @@ public class SoundtrackManager
 						{
 							// layer has no music or this is an audio
 							// source, not a volume control
-							musicBedForLayer[assignedLayer] = entry.getSoundClipSettings();
+							settingsByUserLayer[assignedLayer] = entry.getSoundClipSettings();
 						}
 						else
 						{
@@ -685,7 +684,7 @@ public class SoundtrackManager
 		// once the layers run out is dropped.
 		if (layerAssigmentForScene != null)
 		{
-			foreach (string userLayer in musicBedForLayer.Keys)
+			foreach (string userLayer in settingsByUserLayer.Keys)
 			{
 				string mappedLayer;
 				layerAssigmentForScene.TryGetValue(userLayer, out mappedLayer);
@@ -698,7 +697,7 @@ public class SoundtrackManager
 				{
 					availableLayers.Remove(mappedLayer);
 					SoundClipSettings settings;
-					if (musicBedForLayer.TryGetValue(userLayer, out settings))
+					if (settingsByUserLayer.TryGetValue(userLayer, out settings))
 					{
 						result[mappedLayer] = settings;
 					}
@@ -706,7 +705,7 @@ public class SoundtrackManager
 			}
 		}
 
-		foreach (SoundClipSettings settings in decrescendos)
+		foreach (SoundClipSettings settings in unlayeredSettings)
 		{
 			if (availableLayers.Count > 0)
 			{
