@@ -73,8 +73,7 @@ public class AmbientSoundEntry : ProjectComponent
 
     public override bool _Import(XmlTextReader reader)
     {
-        bool shallSucceed = base._Import(reader);
-        return shallSucceed;
+        return base._Import(reader);
     }
 
     public override string Type()
