@@ -83,7 +83,7 @@ public class ReferenceList<T> : ReferenceList where T : ProjectComponent
 			}
 		}
 
-		return StringUtils.toDelimitedList( m_guids, "," );
+		return StringUtils.toDelimitedList( m_guids, DELIMITER );
 	}
 
 	private List<T>			m_referentList;
