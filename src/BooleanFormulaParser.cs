@@ -34,9 +34,9 @@ public class BooleanFormulaParser
             private part m_left;
             private part m_right;
 
-            public part(Type _type, string name, part left, part right)
+            public part(Type type, string name, part left, part right)
             {
-                m_type = _type;
+                m_type = type;
                 m_name = name;
                 m_left = left;
                 m_right = right;

@@ -34,10 +34,10 @@ public class Milestone : ProjectComponent
                         case FIELD_PREDICATE:
                             // Only the first predicate is used. An empty list leaves the milestone
                             // with no predicate.
-                            List<CompoundPredicate> predicate = ComponentList<CompoundPredicate>.Import(reader, null);
-                            if (predicate.Count > 0)
+                            List<CompoundPredicate> predicates = ComponentList<CompoundPredicate>.Import(reader, null);
+                            if (predicates.Count > 0)
                             {
-                                setPredicate(predicate[0]);
+                                setPredicate(predicates[0]);
                             }
 
                             result = true;

@@ -332,10 +332,10 @@ public partial class MotionKeyframes : ProjectComponent
 	public Vector3 getBaseScale()
 	{
 		// A resolvable script supplies the base scale in any input mode, not only SCRIPT.
-		ScriptObject obj = getScriptObject();
-		if (obj != null)
+		ScriptObject scriptObj = getScriptObject();
+		if (scriptObj != null)
 		{
-			return obj.getKeyframesBaseScale(this);
+			return scriptObj.getKeyframesBaseScale(this);
 		}
 		return m_baseScale;
 	}
