@@ -60,7 +60,7 @@ public class SceneLocation : ProjectComponent
     private Reference<SceneLocation> m_inheritSoundFromLocation;
 
     // Outgoing transitions from this location
-    private List<LocationTransition> m_transition;
+    private List<LocationTransition> m_transitions;
 
     // Optional card triggers at this location
     private List<CardLink> m_cardLinks;
@@ -85,7 +85,7 @@ public class SceneLocation : ProjectComponent
         : base()
     {
         m_cardLinks = new List<CardLink>();
-        m_transition = new List<LocationTransition>();
+        m_transitions = new List<LocationTransition>();
         m_locationLayers = new List<SceneLocationLayer>();
     }
 
@@ -125,8 +125,8 @@ public class SceneLocation : ProjectComponent
                             shallSucceed = true;
                             break;
                         case FIELD_TRANSITIONS:
-                            m_transition = ComponentList<LocationTransition>.Import(reader, null);
-                            RegisterChildren<LocationTransition>(m_transition);
+                            m_transitions = ComponentList<LocationTransition>.Import(reader, null);
+                            RegisterChildren<LocationTransition>(m_transitions);
                             shallSucceed = true;
                             break;
                         case FIELD_CARD_LINKS:
@@ -229,7 +229,7 @@ public class SceneLocation : ProjectComponent
     */
     public List<LocationTransition> getTransitions()
     {
-        return m_transition;
+        return m_transitions;
     }
 
     /**
