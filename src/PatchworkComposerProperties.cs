@@ -20,7 +20,7 @@ public class PatchworkComposerProperties {
 	public static PatchworkComposerProperties ART_DIR = new PatchworkComposerProperties( "file.artDir", "." );
 	public static PatchworkComposerProperties ASSET_DIR = new PatchworkComposerProperties( "file.assetDir", "." );
 	public static PatchworkComposerProperties POINTER_INPUT_CLASS_NAME = new PatchworkComposerProperties( "pointerInputClassName", null );
-	public static PatchworkComposerProperties START_MAXMIZED = new PatchworkComposerProperties( "startMaximzed", "false" );
+	public static PatchworkComposerProperties START_MAXIMIZED = new PatchworkComposerProperties( "startMaximzed", "false" );
 
 	private string m_propertyName;
 	private string m_defaultValue;
