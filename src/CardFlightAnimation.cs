@@ -213,7 +213,7 @@ public class CardFlightAnimation : SimulationClockAnimation {
     } else if (dy < 0) { // top side
       angle = Mathf.PI - Mathf.Atan(dx / dy);
     } else { // bottom side
-      angle = dx > 0 ? (float) (Mathf.PI * 2 - Mathf.Atan(dx / dy)) : -Mathf.Atan(dx / dy);
+      angle = dx > 0 ? Mathf.PI * 2 - Mathf.Atan(dx / dy) : -Mathf.Atan(dx / dy);
     }
     angle += Mathf.PI / 2; // angle 0 is at top, so we need to shift it by 1/4
 
