@@ -783,7 +783,6 @@ public class CardViewerPanel : JPanel {
     /// centre wins, and only radius picks update s_hotSpotDist.
     /// </summary>
     public LocationTransition getHotspotForLocation(Vector2 point, double pickRadius) {
-        Vector2 relative = point;
         Rectangle4d size = new Rectangle4d(m_preferredSize);
         LocationTransition result = null;
         float resultDist = float.MaxValue;
@@ -798,9 +797,9 @@ public class CardViewerPanel : JPanel {
                     rect = rect.scale(scale);
                 }
                 if (pickRadius == 0) {
-                    if (rect.asRect().Contains(relative)) {
+                    if (rect.asRect().Contains(point)) {
                         Vector2 buttonCenter = rect.getCenter();
-                        float dist = (buttonCenter - relative).magnitude;
+                        float dist = (buttonCenter - point).magnitude;
                         if (dist < resultDist) {
                             result = hotspot;
                             resultDist = dist;
@@ -809,7 +808,7 @@ public class CardViewerPanel : JPanel {
                 }
                 if (pickRadius > 0) {
                     Vector2 buttonCenter = rect.getCenter();
-                    float dist = (buttonCenter - relative).magnitude;
+                    float dist = (buttonCenter - point).magnitude;
                     if (dist <= pickRadius && dist < resultDist) {
                         result = hotspot;
                         resultDist = dist;
