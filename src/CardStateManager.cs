@@ -702,8 +702,8 @@ public class CardStateManager : PredicateEvaluator
                         {
                             if (predSubject is SceneLayerState)
                             {
-                                var states = predSubject.getAncestorByType<StateContainer>();
-                                isSatisfied = predSubject.Equals(cardViewer.getCurrentState(states));
+                                var stateContainer = predSubject.getAncestorByType<StateContainer>();
+                                isSatisfied = predSubject.Equals(cardViewer.getCurrentState(stateContainer));
                             }
                             else
                             {
