@@ -493,10 +493,10 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
         {
             m_pointerInputDevice.setTarget(null);
             m_pointerInputDevice.removeListener(m_pointerInputListener);
-            PointerInputInstructionPainter ip = m_pointerInputDevice.getInstructionPainter();
-            if (ip != null)
+            PointerInputInstructionPainter instructionPainter = m_pointerInputDevice.getInstructionPainter();
+            if (instructionPainter != null)
             {
-                ip.setGridViewer(null);
+                instructionPainter.setGridViewer(null);
             }
         }
 
@@ -1835,15 +1835,15 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
 
         removeCard(toShuffle, false, false);
 
-        CardFlightAnimation r = new CardFlightAnimation(CardAnimationType.SHUFFLE,
+        CardFlightAnimation shuffleAnimation = new CardFlightAnimation(CardAnimationType.SHUFFLE,
             toShuffle, m_layout.getCellBounds(this, toShuffleCoords), m_layout.getCellBounds(this, shuffleDestination),
             shuffleDestination, toShuffleCoords);
         // Inserted at the front so recheckDroppingCard and updateDragLayer process the shuffle
         // before the drop that caused it.
-        m_cardFlightAnimations.Insert(0, r);
-        r.start();
+        m_cardFlightAnimations.Insert(0, shuffleAnimation);
+        shuffleAnimation.start();
 
-        return r;
+        return shuffleAnimation;
     }
 
     private void bounceCard(CardViewer toBounce)
@@ -1852,10 +1852,10 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
         Rect cellBounds = m_layout.getCellBounds(this, fromCoords);
         removeCard(toBounce, true, false);
         m_bouncingCard = toBounce;
-        CardFlightAnimation r = new CardFlightAnimation(
+        CardFlightAnimation bounceAnimation = new CardFlightAnimation(
             CardAnimationType.BOUNCE, toBounce, cellBounds, cellBounds, fromCoords, fromCoords);
-        m_cardFlightAnimations.Insert(0, r);
-        r.start();
+        m_cardFlightAnimations.Insert(0, bounceAnimation);
+        bounceAnimation.start();
     }
     /// <summary>
     /// Get the card on which the given card (not necessarily its top card) rests
@@ -2453,10 +2453,10 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
                     if (!viewer.isInteractionEnabled() && m_storyPhase != StoryPhase.EPILOGUE)
                     {
                         Vector2 busyLocation;
-                        Vector2 pos2 = gridCellBounds.center;
-                        pos2.x -= 0.35f*gridCellBounds.width;
-                        pos2.y -= 0.35f*gridCellBounds.height;
-                        PanelToScreenPosition( pos2, out busyLocation ); 
+                        Vector2 busyPanelPosition = gridCellBounds.center;
+                        busyPanelPosition.x -= 0.35f*gridCellBounds.width;
+                        busyPanelPosition.y -= 0.35f*gridCellBounds.height;
+                        PanelToScreenPosition( busyPanelPosition, out busyLocation ); 
 
                         BusyIcon.Show(busyLocation);
 
@@ -2702,10 +2702,10 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
             CardFlightAnimation anim = m_cardFlightAnimations[i];
             if (anim.getMode() != CardAnimationType.NEW_GAME)
             {
-                CardViewer vwr = anim.getViewer();
+                CardViewer viewer = anim.getViewer();
                 GridCoords gridCoords = anim.getEndCoords();
                 Card targetTopCard = getCard(gridCoords);
-                if (targetTopCard != null && !canStack(vwr.getCard(), targetTopCard))
+                if (targetTopCard != null && !canStack(viewer.getCard(), targetTopCard))
                 {
                     // A slot has been taken
                     GridCoords endCoords = anim.getRevertToCoords();
@@ -2719,7 +2719,7 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
                     }
 
                     CardFlightAnimation newAnim = new CardFlightAnimation(CardAnimationType.DROP,
-                        vwr, anim.getCardBounds(), m_layout.getCellBounds(this, endCoords), endCoords, endCoords);
+                        viewer, anim.getCardBounds(), m_layout.getCellBounds(this, endCoords), endCoords, endCoords);
                     replacements.Add(newAnim);
                     // Removing while iterating forward requires stepping the index back, otherwise
                     // the next animation would be skipped. Replacements are collected separately
@@ -2850,10 +2850,10 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
     {
         if (m_pointerInputDevice != null && m_pointerInputDevice.showInstructionsInContext())
         {
-            PointerInputInstructionPainter ip = m_pointerInputDevice.getInstructionPainter();
-            if (ip != null && ip.isAnimating())
+            PointerInputInstructionPainter instructionPainter = m_pointerInputDevice.getInstructionPainter();
+            if (instructionPainter != null && instructionPainter.isAnimating())
             {
-                ip.update(elapsedMillis);
+                instructionPainter.update(elapsedMillis);
                 return true;
             }
         }
@@ -3110,9 +3110,9 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
             m_owner = owner;
         }
 
-        public void eventOccurred(PointerInputDevice source, PointerInputEvent _event)
+        public void eventOccurred(PointerInputDevice source, PointerInputEvent pointerEvent)
         {
-            m_owner.onPointerInputEvent(_event);
+            m_owner.onPointerInputEvent(pointerEvent);
         }
 
         public void statusChanged(PointerInputDevice source, _PointerInputDevice.Status status, string statusMessage)
