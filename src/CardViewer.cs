@@ -144,9 +144,9 @@ public class CardViewer
                     }
                 }
 
-                foreach (ActiveGraphic tmp in animatedGraphics)
+                foreach (ActiveGraphic animatedGraphic in animatedGraphics)
                 {
-                    tmp.setElapsedTicks(elapsedTicks, elapsedMillis);
+                    animatedGraphic.setElapsedTicks(elapsedTicks, elapsedMillis);
                 }
             }
         }
@@ -1743,10 +1743,10 @@ public class CardViewer
         {
             foreach (ProjectComponent component in m_projectComponentsByType[typeof(T)])
             {
-                T type = component as T;
-                if (type != null)
+                T descendant = component as T;
+                if (descendant != null)
                 {
-                    result.Add(type);
+                    result.Add(descendant);
                 }
             }
         }
