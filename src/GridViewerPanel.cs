@@ -1578,16 +1578,16 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
 
         // A card captured over the top card is not on the grid. It is brought into play here, and
         // from this point the drag handles it rather than the top card.
-        Card releasedUnderCard = getReleasedOverCard(topCardViewer);
-        if (releasedUnderCard != null)
+        Card releasedOverCard = getReleasedOverCard(topCardViewer);
+        if (releasedOverCard != null)
         {
-            CardViewer releasedUnderCardViewer = m_cardViewers[releasedUnderCard];
-            releasedUnderCardViewer.prepareForDisplay();
-            releasedUnderCardViewer.setInPlay(true);
+            CardViewer releasedOverCardViewer = m_cardViewers[releasedOverCard];
+            releasedOverCardViewer.prepareForDisplay();
+            releasedOverCardViewer.setInPlay(true);
 
-            topCardViewer.removeOverCapturedCard(releasedUnderCardViewer);
+            topCardViewer.removeOverCapturedCard(releasedOverCardViewer);
 
-            movingCardViewer = releasedUnderCardViewer;
+            movingCardViewer = releasedOverCardViewer;
 
             onGridContentsChanged();
         }
@@ -1900,8 +1900,8 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
     /// <param name="underCard">The card to check over-containment for</param>
     private bool overCapturesUnder(CardViewer overCardViewer, Card underCard)
     {
-        var activeLinks = m_cardStateManager.getEnabledCardLinks(overCardViewer);
-        foreach (CardLink link in activeLinks)
+        var enabledLinks = m_cardStateManager.getEnabledCardLinks(overCardViewer);
+        foreach (CardLink link in enabledLinks)
         {
             if (link.getDirection() == Grid.Direction.UNDER && underCard.Equals(link.getOtherCard()))
             {
@@ -1918,8 +1918,8 @@ public class GridViewerPanel : TargetablePanel<ProjectComponent>
     /// <param name="underCardViewer">The card's viewer</param>
     private bool underCapturesOver(Card overCard, CardViewer underCardViewer)
     {
-        var activeLinks = m_cardStateManager.getEnabledCardLinks(underCardViewer);
-        foreach (CardLink link in activeLinks)
+        var enabledLinks = m_cardStateManager.getEnabledCardLinks(underCardViewer);
+        foreach (CardLink link in enabledLinks)
         {
             if (link.getDirection() == Grid.Direction.OVER && overCard.Equals(link.getOtherCard()))
             {
