@@ -419,7 +419,7 @@ public class CardViewerPanel : JPanel {
         childRect.offsetMin = Vector2.zero;
         childRect.offsetMax = parentRect.sizeDelta;
         var vec = new Vector3(translation.x, translation.y, 0);
-        var point = (Vector3)((Vector2)parentRect.sizeDelta);
+        var point = (Vector3)parentRect.sizeDelta;
         point.Scale(childRect.pivot);
         point.y = parentRect.sizeDelta.y - point.y;
         point.Scale(scale);
