@@ -192,11 +192,11 @@ public class CardBorder : Graphic
 
             // Fixed 7 pixel inset per edge, removed on edges with an active link so linked cards
             // join without a gap.
-            int bdr = 7;
-            int north = m_activeLinkDirs.Contains(Grid.Direction.NORTH) ? 0 : bdr;
-            int south = m_activeLinkDirs.Contains(Grid.Direction.SOUTH) ? 0 : bdr;
-            int west = m_activeLinkDirs.Contains(Grid.Direction.WEST) ? 0 : bdr;
-            int east = m_activeLinkDirs.Contains(Grid.Direction.EAST) ? 0 : bdr;
+            int inset = 7;
+            int north = m_activeLinkDirs.Contains(Grid.Direction.NORTH) ? 0 : inset;
+            int south = m_activeLinkDirs.Contains(Grid.Direction.SOUTH) ? 0 : inset;
+            int west = m_activeLinkDirs.Contains(Grid.Direction.WEST) ? 0 : inset;
+            int east = m_activeLinkDirs.Contains(Grid.Direction.EAST) ? 0 : inset;
             m_progressPainter.setInsets(new awt_Insets(north, west, south, east));
             m_progressPainter.PopulateMesh(vbo, 1.0f);
         }
@@ -217,11 +217,11 @@ public class CardBorder : Graphic
             border.m_progressPainter.setControlRectangle(rectTransform.rect);
             border.m_progressPainter.setFillColor(border.m_selected ? SELECTED_FILL_COLOR : STANDARD_FILL_COLOR);
 
-            int bdr = 7;
-            int north = border.m_activeLinkDirs.Contains(Grid.Direction.NORTH) ? 0 : bdr;
-            int south = border.m_activeLinkDirs.Contains(Grid.Direction.SOUTH) ? 0 : bdr;
-            int west = border.m_activeLinkDirs.Contains(Grid.Direction.WEST) ? 0 : bdr;
-            int east = border.m_activeLinkDirs.Contains(Grid.Direction.EAST) ? 0 : bdr;
+            int inset = 7;
+            int north = border.m_activeLinkDirs.Contains(Grid.Direction.NORTH) ? 0 : inset;
+            int south = border.m_activeLinkDirs.Contains(Grid.Direction.SOUTH) ? 0 : inset;
+            int west = border.m_activeLinkDirs.Contains(Grid.Direction.WEST) ? 0 : inset;
+            int east = border.m_activeLinkDirs.Contains(Grid.Direction.EAST) ? 0 : inset;
             border.m_progressPainter.setInsets(new awt_Insets(north, west, south, east));
             border.m_progressPainter.PopulateMesh(vbo, 1.0f);
         }
