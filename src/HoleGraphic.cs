@@ -536,11 +536,9 @@ public class HoleGraphic : LocationLayerGraphic
         image.m_matrix = mat;
         image.m_sprite = s_blankSprite;
 
-        List< ActiveGraphicImage > result = new List<ActiveGraphicImage>(
+        return new List<ActiveGraphicImage>(
             new ActiveGraphicImage[]{image}
             );
-
-        return result;
     }
     
     private 

@@ -177,10 +177,8 @@ public class LocationTransitionAnimation : SimulationClockAnimation
 
         // The fraction is mapped onto the keyframe range from m_startKeyframe to the last
         // keyframe.
-        Vector3 position = m_positionKeyframes.getValueAt(
+        result = m_positionKeyframes.getValueAt(
                     MathUtils.interpolate(elapsedFraction, m_startKeyframe, m_positionKeyframes.getLastKeyframe()));
-
-        result = position;
 
         // The offset is taken relative to the last keyframe when reversed and to the start
         // keyframe otherwise, so it is zero at the starting end of the motion.

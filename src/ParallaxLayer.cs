@@ -192,8 +192,7 @@ public class ParallaxLayer
 
         // The layer shows only when its reference point lies more than the clip distance (0.1) in
         // front of the camera.
-        bool onLayer = (camera.globalToCamera(m_refPoint).z < -m_clipDistance);
-        return onLayer;
+        return (camera.globalToCamera(m_refPoint).z < -m_clipDistance);
     }
 
 	  public void dispose() {

@@ -109,8 +109,7 @@ public class PlayListEntry : ProjectComponent
 
                 // Example: fractions 0.25 to 0.75 of a 2000 ms graphic at scale 1.5 give 0.5 *
                 // 2000 * 1.5 = 1500 ms.
-                int intrinsicDuration = (int)(fractionalRange * graphic.getDurationInMillis() * m_durationScale);
-                m_intrinsicDurationMillis = intrinsicDuration;
+                m_intrinsicDurationMillis = (int)(fractionalRange * graphic.getDurationInMillis() * m_durationScale);
             }
             else
             {

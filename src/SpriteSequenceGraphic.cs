@@ -79,8 +79,7 @@ public class SpriteSequenceGraphic : LocationLayerGraphic
         // path is nested under the card, the scene and the animation name.
         if (sceneID.StartsWith(cardID)) return result;
 
-        string resultSuperfolder = result + '/' + cardID + '/' + sceneID;
-        return resultSuperfolder + '/' + m_animationName;
+        return result + '/' + cardID + '/' + sceneID + '/' + m_animationName;
     }
 
     public string getExpectedAnimationRootDir2()
