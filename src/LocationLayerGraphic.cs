@@ -623,7 +623,7 @@ public class LocationLayerGraphic : ProjectComponent {
 			mat = Matrix4x4.identity;
 		}
 
-		Vector3 offsetV = (Vector3)getStaticOffset();
+		Vector3 offsetV = getStaticOffset();
 		// The static offset is pushed through the current matrix so it is expressed in the
 		// parent's scaled or rotated space before it is added to the translation.
 		Vector3 offsetP = (Vector3)(mat * offsetV);

@@ -834,7 +834,7 @@ public class MotionKeyframesGraphic : LocationLayerGraphic {
             return null;
         }
         Texture2D imageResource = textures[0].texture;
-        Rectangle4d r = new Rectangle4d(0, 0, (double) textures[0].originalW, (double) textures[0].originalH).fromProportional(cutoutBounds);
+        Rectangle4d r = new Rectangle4d(0, 0, textures[0].originalW, textures[0].originalH).fromProportional(cutoutBounds);
         Rect rect = r.asRect();
 
         // Texture rows run bottom-up, so the cutout's top-left y is flipped: with originalH 256, a
