@@ -136,9 +136,9 @@ public class LocationLayerGraphic : ProjectComponent {
 			switch(reader.Name) {
 				case FIELD_PREDICATE:
 					// Only the first predicate is kept; any further ones are ignored.
-					List<CompoundPredicate>  temp = ComponentList<CompoundPredicate>.Import(reader);
-					if (temp.Count > 0) {
-						setPredicate(temp[0]);
+					List<CompoundPredicate>  predicates = ComponentList<CompoundPredicate>.Import(reader);
+					if (predicates.Count > 0) {
+						setPredicate(predicates[0]);
 					}
 					result = true;
 					break;
