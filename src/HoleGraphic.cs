@@ -165,17 +165,17 @@ public class HoleGraphic : LocationLayerGraphic
 	    // Built once; later calls reuse the existing sprite.
 	    if ( HoleGraphic.s_blankSprite == null )
 	    {
-	        Texture2D tempImage = new Texture2D( 4, 4, TextureFormat.RGBA32, false );
-	        tempImage.name = "BlankImage";
+	        Texture2D blankTexture = new Texture2D( 4, 4, TextureFormat.RGBA32, false );
+	        blankTexture.name = "BlankImage";
 	        for ( int x = 0; x < 4; ++x )
 	        {
 	            for ( int y = 0; y < 4; ++y )
 	            {
-                    tempImage.SetPixel(x, y, PatchworkProject.GRID_BG_COLOR);
+                    blankTexture.SetPixel(x, y, PatchworkProject.GRID_BG_COLOR);
 		        }
 	        }
-            tempImage.Apply();
-            HoleGraphic.s_blankSprite = Sprite.Create( tempImage, new Rect(0, 0, 4, 4), new Vector2(.5f, .5f), 100f );
+            blankTexture.Apply();
+            HoleGraphic.s_blankSprite = Sprite.Create( blankTexture, new Rect(0, 0, 4, 4), new Vector2(.5f, .5f), 100f );
         }
     }
 
