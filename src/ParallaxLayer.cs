@@ -36,9 +36,9 @@ public class ParallaxLayer
         if (cam.Invalid()) {
             m_homeCamera = _Camera.IDENTITY;
         } else if (coordTransform.Valid()) {
-            Transform3D temp = new Transform3D(coordTransform);
-            temp.mul(cam.getCumulativeTransform());
-            m_homeCamera = new _Camera(temp);
+            Transform3D cameraTransform = new Transform3D(coordTransform);
+            cameraTransform.mul(cam.getCumulativeTransform());
+            m_homeCamera = new _Camera(cameraTransform);
         } else {
             m_homeCamera = cam;
         }
@@ -246,7 +246,7 @@ public class ParallaxLayer
         if (m_disposed)
             return;
 
-        ParallaxTransform patrans;
+        ParallaxTransform parallaxTransform;
 
         if (!float.IsNaN(m_refPoint.x)) {
             _Camera camera = this.getHomeCamera();
@@ -255,16 +255,16 @@ public class ParallaxLayer
 
             // Maps the layer as seen from its home camera and viewport to the current camera and
             // viewport at the reference point's depth.
-            patrans = new ParallaxTransform(camera, viewport, m_currentCamera, currentViewport, m_outputSize, m_refPoint);
+            parallaxTransform = new ParallaxTransform(camera, viewport, m_currentCamera, currentViewport, m_outputSize, m_refPoint);
         } else {
             // Background layers get an identity parallax transform.
-            patrans = new ParallaxTransform(true);
+            parallaxTransform = new ParallaxTransform(true);
         }
 
-        if (!patrans.Valid())
+        if (!parallaxTransform.Valid())
             return;
 
-        Matrix4x4 newmat = mat * patrans.mat();
+        Matrix4x4 newmat = mat * parallaxTransform.mat();
 
 
 
