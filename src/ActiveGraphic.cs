@@ -184,16 +184,16 @@ public class ActiveGraphic : SimulationClockAnimation
         // added to the existing translation. Example: a 90 degree rotation with translation (10,
         // 0) and offset (5, 0) gives translation (10, 5).
         Vector2 graphicOffset = m_graphic.getDynamicOffset(m_currentGridCoords, getElapsedFraction());
-        float tempX = mat.m03;
-        float tempY = mat.m13;
+        float translationX = mat.m03;
+        float translationY = mat.m13;
         // Zeroing the translation column keeps the w component of the offset from adding the
         // translation twice.
         mat.m03 = 0;
         mat.m13 = 0;
         graphicOffset = (Vector2)(mat * (Vector4)graphicOffset);
 
-        mat.m03 = graphicOffset.x + tempX;
-        mat.m13 = graphicOffset.y + tempY;
+        mat.m03 = graphicOffset.x + translationX;
+        mat.m13 = graphicOffset.y + translationY;
 
         return m_graphic.GetGraphics(getElapsedFraction(), m_currentGridCoords, mat, false);
     }
