@@ -113,14 +113,14 @@ public class ParallaxLayerBlender : System.Object {
 		if ( graphics != null ) {
 			// Sorts a copy so the caller's list is left untouched while checking whether the
 			// existing parallax layers already hold exactly these graphics in display order.
-			List<ActiveGraphic> graphics2 = new List<ActiveGraphic>( graphics );
-			graphics2.Sort( ACTIVE_GRAPHIC_COMPARATOR );
+			List<ActiveGraphic> sortedGraphics = new List<ActiveGraphic>( graphics );
+			sortedGraphics.Sort( ACTIVE_GRAPHIC_COMPARATOR );
 			List<ParallaxLayer> layers = m_graphicsByLocLayer[ locationLayer ];
 			bool allMatching = true;
 			int layerNdx = 0;
 			int layerInnerNdx = 0;
 			ParallaxLayer cLayer = (layers == null || layers.Count == 0) ? null : layers[ layerNdx++ ];
-			foreach ( ActiveGraphic graphic in graphics2 ) {
+			foreach ( ActiveGraphic graphic in sortedGraphics ) {
 				if ( cLayer == null || graphic != cLayer.GetGraphic( layerInnerNdx++ ) ) {
 					allMatching = false;
 					break;
