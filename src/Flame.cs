@@ -166,11 +166,11 @@ public class Flame {
 		float numSpawnChances = 100f;
 		// Spawn times run from 0 to 1 minus the lifetime so that each spark ends by fraction 1;
 		// 101 chances are taken.
-		float a = 1f - m_maxSparkLifetime;
+		float lastSpawnStart = 1f - m_maxSparkLifetime;
 		float spawnRate = MAX_SPAWN_RATE;
 		float maxSize = MAX_SPARK_SIZE;
 		for (int i = 0; i <= numSpawnChances; ++i) {
-			float startOfSpawn = i / numSpawnChances * a;
+			float startOfSpawn = i / numSpawnChances * lastSpawnStart;
 			float energy = getEnergy(startOfSpawn);
 			// Spark chance and size follow the energy curve, so fewer and smaller sparks appear
 			// near the ends.
