@@ -186,17 +186,17 @@ public class SpriteSequenceGraphic : LocationLayerGraphic
     {
         List<ActiveGraphicImage> result = ActiveGraphicImage.GetList();
 
-        // With no frames loaded, neff is held at 0 so the clamp range stays valid and the index is
-        // 0.
-        int neff = m_frameCount - 1;
-        if (neff < 0) neff = 0;
+        // With no frames loaded, lastFrame is held at 0 so the clamp range stays valid and the
+        // index is 0.
+        int lastFrame = m_frameCount - 1;
+        if (lastFrame < 0) lastFrame = 0;
 
         // elapsedFraction is scaled by the frame count, so with 10 frames a fraction of 0.35 gives
         // 3.5 and frame 3; a fraction of 1.0 gives 10, which the clamp pulls back to the last
         // frame, 9.
-        float ef = elapsedFraction * (neff + 1);
+        float ef = elapsedFraction * (lastFrame + 1);
 
-        uint idx = (uint)MathUtils.clamp(Mathf.Floor(ef), 0, neff);
+        uint idx = (uint)MathUtils.clamp(Mathf.Floor(ef), 0, lastFrame);
 
         if (m_spriteSheet != null)
         {
