@@ -124,25 +124,25 @@ public class ShadowGraphic : LocationLayerGraphic
 
         List<ActiveGraphicImage> result = ActiveGraphicImage.GetList();
 
-        ActiveGraphicImage activeGraphic = ActiveGraphicImage.Get();
+        ActiveGraphicImage shadowImage = ActiveGraphicImage.Get();
 
         // Image id is taken from the id path passed through getIDPath with 10.
-        activeGraphic.m_id = getIDPath(10);
-        activeGraphic.m_shadowHeight = 0.25f;
-        activeGraphic.m_matrix = Matrix4x4.identity;
-        activeGraphic.m_alpha = (float)m_shadowAlpha;
+        shadowImage.m_id = getIDPath(10);
+        shadowImage.m_shadowHeight = 0.25f;
+        shadowImage.m_matrix = Matrix4x4.identity;
+        shadowImage.m_alpha = (float)m_shadowAlpha;
 
         if (m_fillWithBlack)
         {
             // Opaque black haze turns the caster into a solid black silhouette; when this is off,
             // the caster keeps its colours.
-            activeGraphic.m_haze = new Color(0f, 0f, 0f, 1f);
+            shadowImage.m_haze = new Color(0f, 0f, 0f, 1f);
         }
 
         LocationLayerGraphic receiving = getReceivingGraphic();
         if (receiving != null)
         {
-            activeGraphic.m_shadowReceiver = receiving.GetGraphics(elapsedFraction,
+            shadowImage.m_shadowReceiver = receiving.GetGraphics(elapsedFraction,
                 gridCoords, mat, false);
         }
 
@@ -161,10 +161,10 @@ public class ShadowGraphic : LocationLayerGraphic
 
         // The caster is rendered with the offset matrix, while the receiver used the original,
         // unshifted matrix.
-        activeGraphic.m_shadowCaster = castingGraphic.GetGraphics(elapsedFraction,
+        shadowImage.m_shadowCaster = castingGraphic.GetGraphics(elapsedFraction,
             gridCoords, mat, false);
 
-        result.Add(activeGraphic);
+        result.Add(shadowImage);
 
         return result;
     }
