@@ -327,10 +327,10 @@ public class PlayListGraphic : LocationLayerGraphic
                 List<ActiveGraphicImage> entryGraphics = entry.GetGraphics(localFraction, doScale, gridCoords, mat);
                 if (entryGraphics != null)
                 {
-                    foreach (ActiveGraphicImage activeGraphic in entryGraphics)
+                    foreach (ActiveGraphicImage image in entryGraphics)
                     {
                         // The entry's fade multiplies any alpha its graphic images already carry.
-                        activeGraphic.m_alpha *= entryAlpha;
+                        image.m_alpha *= entryAlpha;
                     }
 
                     result.AddRange(entryGraphics);
