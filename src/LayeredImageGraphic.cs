@@ -45,10 +45,10 @@ public class LayeredImageGraphic : LocationLayerGraphic
                 case FIELD_IMAGE:
                     // Only the first imported LayeredImage is kept; an empty list leaves any
                     // earlier image in place and still counts as handled.
-                    var fieldLayeredImage = ComponentList<LayeredImage>.Import(reader, null);
-                    if (fieldLayeredImage.Count > 0)
+                    var layeredImages = ComponentList<LayeredImage>.Import(reader, null);
+                    if (layeredImages.Count > 0)
                     {
-                        m_layeredImage = fieldLayeredImage[0];
+                        m_layeredImage = layeredImages[0];
                     }
                     status = true;
                     break;

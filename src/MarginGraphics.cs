@@ -57,12 +57,12 @@ public class MarginGraphics : ProjectComponent
                     switch (reader.Name)
                     {
                         case FIELD_PREDICATE:
-                            List<CompoundPredicate> predicate = ComponentList<CompoundPredicate>.Import(reader, null);
+                            List<CompoundPredicate> predicates = ComponentList<CompoundPredicate>.Import(reader, null);
                             // Only the first predicate in the list is kept, and an empty list
                             // leaves the predicate unset.
-                            if (predicate.Count > 0)
+                            if (predicates.Count > 0)
                             {
-                                setPredicate(predicate[0]);
+                                setPredicate(predicates[0]);
                             }
 
                             result = true;
