@@ -126,12 +126,12 @@ public class ActiveGraphic : SimulationClockAnimation
     /// </summary>
     public SceneLayer getSceneLayer()
     {
-        SceneLocationLayer pll = m_graphic.getAncestorByType<SceneLocationLayer>();
-        if (pll == null)
+        SceneLocationLayer locationLayer = m_graphic.getAncestorByType<SceneLocationLayer>();
+        if (locationLayer == null)
         {
             return null;
         }
-        return pll.getSceneLayer();
+        return locationLayer.getSceneLayer();
     }
 
     protected override void elapsedFractionChanged(float elapsedFraction)
