@@ -136,9 +136,9 @@ public class LocationLayerGraphic : ProjectComponent {
 			switch(reader.Name) {
 				case FIELD_PREDICATE:
 					// Only the first predicate is kept; any further ones are ignored.
-					List<CompoundPredicate>  temp = ComponentList<CompoundPredicate>.Import(reader);
-					if (temp.Count > 0) {
-						setPredicate(temp[0]);
+					List<CompoundPredicate>  predicates = ComponentList<CompoundPredicate>.Import(reader);
+					if (predicates.Count > 0) {
+						setPredicate(predicates[0]);
 					}
 					result = true;
 					break;
@@ -623,7 +623,7 @@ public class LocationLayerGraphic : ProjectComponent {
 			mat = Matrix4x4.identity;
 		}
 
-		Vector3 offsetV = (Vector3)getStaticOffset();
+		Vector3 offsetV = getStaticOffset();
 		// The static offset is pushed through the current matrix so it is expressed in the
 		// parent's scaled or rotated space before it is added to the translation.
 		Vector3 offsetP = (Vector3)(mat * offsetV);
