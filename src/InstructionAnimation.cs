@@ -234,8 +234,8 @@ public class InstructionAnimation : AbstractAnimation {
 		float gridXPos = m_boundaryRect.xMin + rect.x + m_boundaryRect.width / 4;
 		float gridYPos = rect.height - (m_boundaryRect.yMin + m_boundaryRect.height / 4) - gridHeight + rect.y;
 		Rect gridRect = new Rect(gridXPos, gridYPos, gridWidth, gridHeight);
-		Vector2 dashedLine1start = new Vector2 (0, 1);
-		Vector2 dashedLine1end = new Vector2 (1, 0);
+		Vector2 horizontalLineOffset = new Vector2 (0, 1);
+		Vector2 verticalLineOffset = new Vector2 (1, 0);
 
 		// draw gridlines
 		Color strokeColor = Color.Lerp(Color.white, Color.grey, s_colorFade);
@@ -245,9 +245,9 @@ public class InstructionAnimation : AbstractAnimation {
 		int gridCenterY = (int)(gridRect.y + gridRect.height / 2);
 
 		VBOUtil.DrawLine(vbo, new Vector2(gridRect.x, gridCenterY), new Vector2(gridRect.x + gridRect.width, gridCenterY),
-		                 strokeColor, dashedLine1start);
+		                 strokeColor, horizontalLineOffset);
 		VBOUtil.DrawLine(vbo, new Vector2(gridCenterX, gridRect.y), new Vector2(gridCenterX, gridRect.y + gridRect.height),
-		                 strokeColor, dashedLine1end);
+		                 strokeColor, verticalLineOffset);
 
 		// draw default card position
 		Vector2 cardDimension = new Vector2(gridRect.width / 2, gridRect.height / 2);
