@@ -42,15 +42,15 @@ public class LoadSaveMenuController : MenuController {
         }
 
         Button templateButton = m_content.GetChild(0).GetComponent<Button>();
-        Button buttonB = m_content.GetChild(1).GetComponent<Button>();
-        if (templateButton == null || buttonB == null)
+        Button secondButton = m_content.GetChild(1).GetComponent<Button>();
+        if (templateButton == null || secondButton == null)
         {
             Debug.Log("Badly set up menu - needs 2 child buttons");
             return;
         }
 
         Vector3 startPos = templateButton.transform.localPosition;
-        float spacing = buttonB.transform.localPosition.x - templateButton.transform.localPosition.x;
+        float spacing = secondButton.transform.localPosition.x - templateButton.transform.localPosition.x;
 
         for (int i = 0; i < range; i++)
         {

@@ -88,9 +88,9 @@ public class SlideShow : MonoBehaviour
 
 		if ( m_text != null )
 		{
-			Color color1 = m_text.color;
-			color1.a     = fade;
-			m_text.color = color1;
+			Color textColor = m_text.color;
+			textColor.a  = fade;
+			m_text.color = textColor;
 		}
 	}
 

@@ -60,8 +60,8 @@ public class WinScreenPainter
 
 	public Rect GetContainerBounds()
 	{
-		Vector2 scale = m_container.getSize ();
-		return new Rect (0, 0, scale.x, scale.y);
+		Vector2 size = m_container.getSize ();
+		return new Rect (0, 0, size.x, size.y);
 	}
 	
 	public Rect getBounds(float transitionFraction)
