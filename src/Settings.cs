@@ -221,7 +221,7 @@ public class Settings
 		return Data.joystickAccel;
 	}
 
-	public static void SetJoystickAccel( float speed )
+	public static void SetJoystickAccel( float acceleration )
 	{
 	}
 
@@ -230,7 +230,7 @@ public class Settings
 		return Data.joystickDecel;
 	}
 
-	public static void SetJoystickDecel( float speed )
+	public static void SetJoystickDecel( float deceleration )
 	{
 	}
 
