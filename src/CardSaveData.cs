@@ -143,12 +143,10 @@ public class CardSaveData : _Component, ISerializationCallbackReceiver {
     }
     // Empty lists are not written; import turns the missing attribute back into an empty array.
     if (m_underCardGUIDs != null && m_underCardGUIDs.Length > 0) {
-      string value = string.Join("|", m_underCardGUIDs);
-      writer.WriteAttributeString(ATTR_UNDER_CARD_GUIDS, value);
+      writer.WriteAttributeString(ATTR_UNDER_CARD_GUIDS, string.Join("|", m_underCardGUIDs));
     }
     if (m_overCardGUIDs != null && m_overCardGUIDs.Length > 0) {
-      string value = string.Join("|", m_overCardGUIDs);
-      writer.WriteAttributeString(ATTR_OVER_CARD_GUIDS, value);
+      writer.WriteAttributeString(ATTR_OVER_CARD_GUIDS, string.Join("|", m_overCardGUIDs));
     }
 
     writer.WriteStartElement(FIELD_STATE_GUID_MAP);
