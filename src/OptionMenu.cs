@@ -475,7 +475,6 @@ public class OptionMenu : MonoBehaviour
         }
 
         // Scale parent
-        RectTransform parentTransform = m_loadSaveManual.parent as RectTransform;
         // This is the same width rule as the manual slots, using the preset count in place of the
         // range.
         float width = (pos.x * 2) + ((textArray.Length - 1) * delta);
@@ -597,7 +596,6 @@ public class OptionMenu : MonoBehaviour
         }
 
         // Scale parent
-        RectTransform parentTransform = m_loadSaveManual.parent as RectTransform;
         // The width keeps the first button's x offset as a margin on both sides. For example,
         // pos.x = 100, delta = 150 and range = 10 give 200 + 9 * 150 = 1550.
         float width = (pos.x * 2) + ((range - 1) * delta);
