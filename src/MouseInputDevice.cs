@@ -218,9 +218,9 @@ using UnityEngine.EventSystems;
             // Everything runs only on a frame with movement or button activity.
             if (mouseMoved || newButtonPressed || currentButtonPressed || currentButtonReleased || currentButtonClicked || currentButtonDoubleClicked) {
                 //What was the last one?
-                bool lastIsInbounds = m_lastMouseLocation.x >= 0 && m_lastMouseLocation.x <= m_rectTransform.rect.width && m_lastMouseLocation.y >= 0 && m_lastMouseLocation.y <= m_rectTransform.rect.height; ;
+                bool lastIsInbounds = m_lastMouseLocation.x >= 0 && m_lastMouseLocation.x <= m_rectTransform.rect.width && m_lastMouseLocation.y >= 0 && m_lastMouseLocation.y <= m_rectTransform.rect.height;
                 //What is the new one
-                bool newIsInbounds = currentMousePosition.x >= 0 && currentMousePosition.x <= m_rectTransform.rect.width && currentMousePosition.y >= 0 && currentMousePosition.y <= m_rectTransform.rect.height; ;
+                bool newIsInbounds = currentMousePosition.x >= 0 && currentMousePosition.x <= m_rectTransform.rect.width && currentMousePosition.y >= 0 && currentMousePosition.y <= m_rectTransform.rect.height;
                 if (newIsInbounds && !lastIsInbounds) {
                     fireEvent(PointerInputEvent.Type.ENTERED, currentMousePosition, new Vector2(0, 0));
                 }
