@@ -1336,8 +1336,7 @@ public class Startup : MonoBehaviour
     // gives 3; a non-numeric suffix makes int.Parse throw.
     if (mName.StartsWith("chapter"))
     {
-      string sub = mName.Substring(7);
-      num = int.Parse(sub);
+      num = int.Parse(mName.Substring(7));
     }
     else if (mName == "finale")
     {
