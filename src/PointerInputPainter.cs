@@ -29,6 +29,6 @@ public class PointerInputPainter
 	public PointerInputPainter() {
 	}
 
-	public void setMaxDisplayedCircleRadius(double maxDisplayedCircleSize) {
+	public void setMaxDisplayedCircleRadius(double maxDisplayedCircleRadius) {
 	}
 }
