@@ -19,7 +19,7 @@ public class SoundtrackManager
 	MilestoneListener m_milestoneListener;
 
 	Dictionary<Card, string> m_localScoreLayerByCard = new Dictionary<Card, string>();
-	Dictionary<Scene, Dictionary<string, string>> m_layerAssigmentsByScene = new Dictionary<Scene, Dictionary<string, string>>();
+	Dictionary<Scene, Dictionary<string, string>> m_layerAssignmentsByScene = new Dictionary<Scene, Dictionary<string, string>>();
 
 	HashSet<string> m_availableScoreLayers = new HashSet<string>();
 	HashSet<string> m_playedOneTimeEntryIds = new HashSet<string>();
@@ -84,7 +84,7 @@ public class SoundtrackManager
 		m_soundtrack = soundtrack;
 		// Must run before any ambient lookup, because getAmbientSoundForLocation reads the
 		// per-scene layer map this rebuilds.
-		updateLayerAssigmentsByScene();
+		updateLayerAssignmentsByScene();
 
 		// Interface sound rotation restarts at the first entry of the new soundtrack, so stale
 		// indices cannot point past a shorter entry set.
@@ -181,9 +181,9 @@ public class SoundtrackManager
 	/// same names always land on the same layers. With 3 user layers and 2 ambient layers, the
 	/// third user layer gets no fixed mapping here.
 	/// </summary>
-	void updateLayerAssigmentsByScene()
+	void updateLayerAssignmentsByScene()
 	{
-		m_layerAssigmentsByScene.Clear();
+		m_layerAssignmentsByScene.Clear();
 
 		List<string> remainingLayers = new List<string>();
 		remainingLayers.AddRange(LayeredAudioPlayer.AMBIENT_LAYERS);
@@ -208,7 +208,7 @@ public class SoundtrackManager
 					{
 						assignmentMap[sceneLayers[i]] = remainingLayers[i];
 					}
-					m_layerAssigmentsByScene[scene] = assignmentMap;
+					m_layerAssignmentsByScene[scene] = assignmentMap;
 				}
 			}
 		}
@@ -677,17 +677,17 @@ public class SoundtrackManager
 		availableLayers.AddRange(LayeredAudioPlayer.AMBIENT_LAYERS);
 		availableLayers.Sort();
 
-		Dictionary<string, string> layerAssigmentForScene;
-		m_layerAssigmentsByScene.TryGetValue(ancestorScene, out layerAssigmentForScene);
+		Dictionary<string, string> layerAssignmentForScene;
+		m_layerAssignmentsByScene.TryGetValue(ancestorScene, out layerAssignmentForScene);
 		// User layers are placed only when the scene has a stored mapping. Unmapped user layers
 		// and unlayered sounds then take the lowest free sorted layers, and any sound left over
 		// once the layers run out is dropped.
-		if (layerAssigmentForScene != null)
+		if (layerAssignmentForScene != null)
 		{
 			foreach (string userLayer in settingsByUserLayer.Keys)
 			{
 				string mappedLayer;
-				layerAssigmentForScene.TryGetValue(userLayer, out mappedLayer);
+				layerAssignmentForScene.TryGetValue(userLayer, out mappedLayer);
 				if (mappedLayer == null && availableLayers.Count > 0)
 				{
 					mappedLayer = availableLayers[0];
