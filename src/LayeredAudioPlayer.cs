@@ -547,10 +547,10 @@ public class LayeredAudioPlayer
 
         foreach (string layerID in m_layerIDs)
         {
-            SoundClipSettings scheduledEntry = null;
-            if (m_scheduledClipsByLayer.TryGetValue(layerID, out scheduledEntry))
+            SoundClipSettings scheduledClip = null;
+            if (m_scheduledClipsByLayer.TryGetValue(layerID, out scheduledClip))
             {
-                if (scheduledEntry == null)
+                if (scheduledClip == null)
                 {
                     continue;
                 }
@@ -565,11 +565,11 @@ public class LayeredAudioPlayer
 
                 // For example, first seen at 5000 ms with a 2000 ms delay, the clip plays on the
                 // first tick at or after 7000 ms.
-                if (elapsedMillis >= transitionTime + scheduledEntry.getStartDelayMillis())
+                if (elapsedMillis >= transitionTime + scheduledClip.getStartDelayMillis())
                 {
                     m_scheduledClipsByLayer.Remove(layerID);
                     m_transitionTimesByLayer.Remove(layerID);
-                    playClip(layerID, scheduledEntry, scheduledEntry.getTransitionMillis());
+                    playClip(layerID, scheduledClip, scheduledClip.getTransitionMillis());
                 }
             }
         }
