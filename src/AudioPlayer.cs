@@ -137,14 +137,14 @@ public class AudioPlayer
         }
     }
 
-    public void pauseTrack(string id, bool p)
+    public void pauseTrack(string id, bool pause)
     {
         Track track;
         m_tracks.TryGetValue(id, out track);
 
         if (track != null)
         {
-            track.pause(p);
+            track.pause(pause);
         }
     }
 
