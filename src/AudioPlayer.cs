@@ -453,7 +453,7 @@ public class AudioPlayer
         public void setVolume(float volume)
         {
             m_volume = MathUtils.clamp(volume, 0, 1);
-            float f = 0;
+            float sourceVolume = 0;
             // Volumes at or below 0.001 are written as silence, which also avoids dividing by a
             // zero result from getDecibelsInv.
             if (m_volume > .001f)
@@ -461,9 +461,9 @@ public class AudioPlayer
                 int db = getDecibelsInv(m_volume);
                 // getDecibelsInv returns 0..100, so this maps the stored linear volume onto a
                 // curved source volume; full volume gives 100 and 1/(0.01*100) = 1.
-                f = 1f / (.01f * db);
+                sourceVolume = 1f / (.01f * db);
             }
-            m_audioSource.volume = f;
+            m_audioSource.volume = sourceVolume;
             if (AudioPlayer.LOGGER.isDebugEnabled())
             {
                 AudioPlayer.LOGGER.debug("Setting volume = " + volume);
