@@ -154,10 +154,10 @@ public class SoundtrackManager
 		if (entries != null && entries.Count > 0)
 		{
 			int index = 0;
-			int val;
-			if (m_indexBySoundType.TryGetValue(type, out val))
+			int storedIndex;
+			if (m_indexBySoundType.TryGetValue(type, out storedIndex))
 			{
-				index = val;
+				index = storedIndex;
 			}
 
 			SoundtrackEntry entry = entries[index];
