@@ -281,7 +281,6 @@ public class LayeredAudioPlayer
             throw new ArgumentException("No such layer: " + layerID);
         }
 
-        float volume = settings.getVolume();
         float pan = settings.getPan();
         bool loop = settings.isLoop();
 
